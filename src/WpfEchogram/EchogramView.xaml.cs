@@ -1,0 +1,256 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Shapes;
+using System.Windows.Interop;
+
+using Lornevia.CommonAndInterfaces.Interop.ScreenManagement;
+using Lornevia.CommonAndInterfaces.Interop.RemoteCommandManagement;
+using Lornevia.CommonAndInterfaces.Interop.StatusMessageManagement;
+using Lornevia.CommonAndInterfaces.Interop.ProcessingManagement;
+using Lornevia.CommonAndInterfaces.Interop.Parameter2;
+using Lornevia.CommonAndInterfaces.Interop.Parameter;
+using Lornevia.CommonAndInterfaces.ManagedInterfaces;
+using Lornevia.CommonAndInterfaces.Utility.Background;
+using Lornevia.CommonAndInterfaces.Utility;
+using Lornevia.CommonAndInterfaces.Utility.Parameter;
+using Lornevia.CommonAndInterfaces.Utility.Parameter.Common;
+using Lornevia.CommonAndInterfaces.Utility.Parameter.EchogramAppearance;
+using Lornevia.CommonAndInterfaces.Utility.Parameter.Environment;
+using Lornevia.CommonAndInterfaces.Utility.Parameter.LogBook;
+using Lornevia.CommonAndInterfaces.Utility.Parameter.LocalOption;
+using Lornevia.CommonAndInterfaces.Utility.Parameter.User;
+using Lornevia.CommonAndInterfaces.Utility.Parameter.Trawl;
+using Lornevia.CommonAndInterfaces.Interop.PersistState;
+using Lornevia.CommonAndInterfaces.Interop.PaletteControl;
+using Microsoft.Win32;
+using Lornevia.LogBook;
+using Lornevia.GlobalDisplay.Management;
+using Lornevia.GlobalDisplay;
+
+namespace Lornevia.EchoSounderViews.WpfEchogram
+{
+  /// <summary>
+  /// Interaction logic for EchogramView.xaml
+  /// </summary>
+  public partial class EchogramView : UserControl, 
+    IComponentInfo, IComponentRunControl, IScreenWindow, IProcessedDataSubscriber,
+    IParameterProviderDN, IPaletteObserver, IParameterSubscriber2, IEchogramView, IParameterProvider,
+    INotifyPropertyChanged, IHistoryProvider, IPersistStateDN, ILanguageUser,ISkinUser,
+    IScreenOpacity, IOptionProvider, IDataSourceObserver2, IDataSourceObserver
+  {
+    /// <summary>
+    /// Conversion factor from raw data to dB.
+    /// </summary>
+    public const double EK2DBWCONVERSION = 0.011758984;
+
+    /// <summary>
+    /// Kept public so other components share the same value rather than a copy of their own.
+    /// </summary>
+    public const int DATARESOLUTION = 2000;
+    /// <summary>
+    /// Number of 100-nanosecond ticks in one second, the unit used by Windows FILETIME and .NET
+    /// ticks; a time difference in ticks divided by this gives seconds, so 25,000,000 ticks is 2.5
+    /// s.
+    /// </summary>
+    public const ulong FTSECOND = 10000000;
+    public const double nmiFactor = 43079594.24;
+    /// <summary>
+    /// Fixed top margin, in device-independent units, kept free above the first echo row.
+    /// </summary>
+    public const double TOPMARGIN = 8.0;
+    /// <summary>
+    /// Tolerance for comparing doubles. Derived depths and pixel positions rarely compare exactly
+    /// equal, so a fixed small margin is used instead of exact equality.
+    /// </summary>
+    private const double Epsilon = 0.00001;
+
+    #region private variables
+    private WriteableBitmap historyBitmap;
+    private IProcessedDataPublisher processingMgr;
+    private IChannelWindowInfo channelWindow;
+    IProcessedDataSubscriber scopeView;
+    private IPaletteManager paletteManager;
+    private IParameterServerDN parameterServer;
+    private ILanguageManager languageManager;
+    private IHistoryStorer historyStorer;
+    private IWindowManager windowManager;
+    private IOptionsManager optionManager;
+    private TrawlInfo trawlInfo;
+    /// <summary>
+    /// Cookies returned by subscriptions. Keep each one so the same subscription can be removed
+    /// later; an unmatched cookie leaves a subscription behind.
+    /// </summary>
+    private int echoCookie;
+    private bool targetEchogram;
+    private int bottomCookie;
+    private int integrationLineCookie;
+    /// <summary>
+    /// Distance and ping accumulators for biomass integration. They carry state across pings, so
+    /// reset them together whenever integration restarts, or the next value mixes old and new data.
+    /// </summary>
+    private double lastIntDistance;
+    private double bioDistanceAccu;
+    private double bioPingAccu;
+    private double lastBioValue;
+    private int _integrationPoints;
+    private bool distanceIntegration;
+    private bool biomassError;
+    private bool sonarEchogram;
+    /// <summary>
+    /// Separate ping counters for receiving and drawing. Drawing can lag behind reception, and the
+    /// two must not be merged.
+    /// </summary>
+    private long currentPingNumber;
+    private long currentPingNumber2;
+    private long drawPingNumber;
+    private byte[] inputInt;
+    /// <summary>
+    /// Width, in pixels, of pings that are collected but not yet drawn.
+    /// </summary>
+    private int accumulatedPingWidth;
+    private ScreenOpacity screenOpacity;
+    private Color textColor;
+    private IEngineeringUnit depthUnit;
+    private IEngineeringUnit distanceUnit;
+
+    private ParameterProxySet paramSet;
+    private bool toolTipOpen;
+    private Point tooltipPoint;
+    private bool ttJustOpen;
+    private MouseEventArgs lastEventArgs;
+    private ParamStg rootState;
+    /// <summary>
+    /// Depth range table for the current layout. Replace it as a whole when the range changes, so
+    /// readers never see a half-updated table.
+    /// </summary>
+    private double[] _currentRangeTable;
+    private double _nextDistanceLine;
+    /// <summary>
+    /// Time and distance of the next scale mark. Each mark is drawn once when its threshold is
+    /// passed, and the threshold then moves forward.
+    /// </summary>
+    private ulong _nextNewLine;
+    private ulong lastTickmark;
+    private double lastTickDistance;
+    /// <summary>
+    /// A second echogram view tied to this one.
+    /// </summary>
+    private EchogramView otherView;
+    #endregion privates
+
+    #region borders
+    private ScrollLine upperBorder, lowerBorder;
+    /// <summary>
+    /// Bit flags for the echogram type mix, used together with the border values below.
+    /// </summary>
+    private uint typeMixFlag;
+    private double upBorder;
+    private int upBorderCookie;
+    private double loBorder;
+    private int loBorderCookie;
+    private int borderEchogramTypeCookie;
+    #endregion borders
+
+    private BackgroundLayer backgroundLayer;
+    #region selected echogramlayer
+    private IParameterProviderDN currentLayer;
+    private IntegrationControlClient _integrationClient;
+    #endregion selected echogramlayer
+    #region gui
+    private string dmText;
+    private string rangeU;
+    private string rangeL;
+    double screenCurtainOpacity;
+    private string channelTooltip;
+    private string channelLabel2;
+
+    #region INotifyPropertyChanged
+    public event PropertyChangedEventHandler PropertyChanged;
+    #endregion INotifyPropertyChanged
+    #endregion gui
+
+    private Lornevia.MenuManagement.TopValueItem tvi;
+    #region echogramlayers
+    public delegate void NameChangeEventHandler(object sender, EventArgs e);
+    private NameChangeEventHandler nameChanged;
+    #endregion echogramlayers
+    #region zoomRectangle
+    /// <summary>
+    /// Last zoom rectangle edges in pixels, used to tell whether the rectangle moved before it is
+    /// redrawn.
+    /// </summary>
+    private double lastZoomTopPixel;
+    private double lastZoomBottomPixel;
+    private double lastZoomStartPixel;
+    private double lastZoomStopPixel;
+    #endregion zoomRectangle
+
+    #region USBHistory
+    /// <summary>
+    /// Counts up from zero, so it also marks where the next column goes in the current file.
+    /// </summary>
+    private int historyPixel = 0; //how many pixel columns saved in current file
+    private int historyFiles = 0; //how many history files exist - file==2*width, ie 2 file handling per width
+
+    /// <summary>
+    /// One reusable buffer for a column of history pixels, so a new array is not allocated for
+    /// every stored column.
+    /// </summary>
+    private byte[] historyPixelData;
+    private System.IO.FileStream testFile;
+    #endregion USBHistory
+    private SubscriptionDataChanged unitChangeSubscription;
+    /// <summary>
+    /// Last maximum depth seen, used to detect a change that needs the depth scale rebuilt.
+    /// </summary>
+    private double lastMaxDepth;
+
+    #region layout elements
+    internal ToolTip echoTool;
+    internal Canvas echogramCanvas;
+    internal Image image1;
+    internal ScrollLine biomassLine;
+    internal Label channelLabel;
+    internal Label label0;
+    internal Label labelM;
+    internal Label label1;
+    internal Line line1;
+    internal Line line2;
+    internal Line line3;
+    internal Line line4;
+    internal Line line5;
+    internal Line line6;
+    internal Line line7;
+    internal Line line8;
+    internal Line line9;
+    internal Line line10;
+    internal Line line11;
+    internal Line line12;
+    internal Label label2;
+    internal Label label3;
+    internal Label label4;
+    internal Label label5;
+    internal Label label6;
+    internal Label label7;
+    internal Label label8;
+    internal Label label9;
+    internal Label label10;
+    internal Label label11;
+    internal Label label12;
+    internal Label timeLabelL;
+    internal Label timeLabelR;
+    internal Line timeTick;
+    internal ZoomRectangle zoomRectangle;
+    internal Grid dmGrid;
+    internal Label depthMarkerLabel;
+    internal Grid dmGrid2;
+    internal GridSplitter dmGs;
+    #endregion layout elements
+  }
+}
