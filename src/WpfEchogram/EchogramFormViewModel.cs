@@ -7,7 +7,6 @@ using Lornevia.CommonAndInterfaces.Interop.EKDefinitions;
 using Lornevia.CommonAndInterfaces.ManagedInterfaces;
 using Lornevia.CommonAndInterfaces.Utility;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
-using Lornevia.CommonAndInterfaces.Utility.Parameter.Persist;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.User;
 using Lornevia.ScreenManagement.WindowManager.FormBase;
 

@@ -95,7 +95,6 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             }
         }
 
-        private System.Windows.Visibility dmVisibility;
 
         public System.Windows.Visibility DmVisibility
         {
@@ -107,7 +106,6 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             }
         }
 
-        private string _timeL;
 
         public string TimeL
         {
@@ -119,7 +117,6 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             }
         }
 
-        private string _timeR;
 
         public string TimeR
         {

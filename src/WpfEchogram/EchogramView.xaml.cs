@@ -72,13 +72,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
     #region private variables
     private WriteableBitmap historyBitmap;
-    private IProcessedDataPublisher processingMgr;
     private IChannelWindowInfo channelWindow;
     IProcessedDataSubscriber scopeView;
     private IPaletteManager paletteManager;
-    private IParameterServerDN parameterServer;
     private ILanguageManager languageManager;
-    private IHistoryStorer historyStorer;
     private IWindowManager windowManager;
     private IOptionsManager optionManager;
     private TrawlInfo trawlInfo;
@@ -160,18 +157,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     private BackgroundLayer backgroundLayer;
     #region selected echogramlayer
     private IParameterProviderDN currentLayer;
-    private IntegrationControlClient _integrationClient;
     #endregion selected echogramlayer
     #region gui
-    private string dmText;
-    private string rangeU;
-    private string rangeL;
-    double screenCurtainOpacity;
-    private string channelTooltip;
-    private string channelLabel2;
 
     #region INotifyPropertyChanged
-    public event PropertyChangedEventHandler PropertyChanged;
     #endregion INotifyPropertyChanged
     #endregion gui
 
@@ -212,45 +201,6 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     private double lastMaxDepth;
 
     #region layout elements
-    internal ToolTip echoTool;
-    internal Canvas echogramCanvas;
-    internal Image image1;
-    internal ScrollLine biomassLine;
-    internal Label channelLabel;
-    internal Label label0;
-    internal Label labelM;
-    internal Label label1;
-    internal Line line1;
-    internal Line line2;
-    internal Line line3;
-    internal Line line4;
-    internal Line line5;
-    internal Line line6;
-    internal Line line7;
-    internal Line line8;
-    internal Line line9;
-    internal Line line10;
-    internal Line line11;
-    internal Line line12;
-    internal Label label2;
-    internal Label label3;
-    internal Label label4;
-    internal Label label5;
-    internal Label label6;
-    internal Label label7;
-    internal Label label8;
-    internal Label label9;
-    internal Label label10;
-    internal Label label11;
-    internal Label label12;
-    internal Label timeLabelL;
-    internal Label timeLabelR;
-    internal Line timeTick;
-    internal ZoomRectangle zoomRectangle;
-    internal Grid dmGrid;
-    internal Label depthMarkerLabel;
-    internal Grid dmGrid2;
-    internal GridSplitter dmGs;
     #endregion layout elements
   }
 }

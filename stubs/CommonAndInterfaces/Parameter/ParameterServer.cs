@@ -1,0 +1,86 @@
+// Stand-in for the application's parameter server, which is part of the host and not here: it
+// holds the providers that the host registers under a path in memory, and routes each call for a
+// full parameter path to the provider registered under the longest matching path.
+using System.Collections.Generic;
+using Lornevia.CommonAndInterfaces.Interop.Parameter2;
+
+namespace Lornevia.CommonAndInterfaces.Interop.Parameter2
+{
+    public class ParameterServer : IParameterServerDN
+    {
+        private readonly Dictionary<string, IParameterProviderDN> providers = new Dictionary<string, IParameterProviderDN>();
+
+        /// <summary>Registers a provider under a path, for instance "WindowManager/ModeControl/1/UpperEchogram".</summary>
+        public void RegisterProvider(string path, IParameterProviderDN provider)
+        {
+            providers[path] = provider;
+        }
+
+        /// <summary>Finds the provider of a full path and the parameter name below its path.</summary>
+        private IParameterProviderDN Route(string parameterPath, out string name)
+        {
+            IParameterProviderDN provider = null;
+            string prefix = null;
+            name = null;
+            foreach (KeyValuePair<string, IParameterProviderDN> p in providers)
+            {
+                if (parameterPath.StartsWith(p.Key + "/") && (prefix == null || p.Key.Length > prefix.Length))
+                {
+                    prefix = p.Key;
+                    provider = p.Value;
+                }
+            }
+            if (provider != null)
+                name = parameterPath.Substring(prefix.Length + 1);
+            return provider;
+        }
+
+        public void GetParameter_r(string parameterPath, object subscriber, ref int cookie, ref int result)
+        {
+            object value;
+            SubscribeEx1_r(parameterPath, subscriber, out cookie, out value, out result);
+            IParameterSubscriber2 s = subscriber as IParameterSubscriber2;
+            if (result >= 0 && s != null)
+                s.NotifyValueChanged(cookie, value, 0, null);
+        }
+
+        public void SetParameterNC_r(string parameterPath, object parameterValue, ref int result)
+        {
+            string name;
+            IParameterProviderDN provider = Route(parameterPath, out name);
+            result = (int)EREPResult.EREP_UNKNOWN;
+            if (provider != null)
+                provider.SetParameter_r(name, parameterValue, out result);
+        }
+
+        public void SubscribeEx1_r(string parameterPath, object notificationCallback, out int cookie, out object parameterValue, out int result)
+        {
+            string name;
+            IParameterProviderDN provider = Route(parameterPath, out name);
+            cookie = 0;
+            parameterValue = null;
+            result = (int)EREPResult.EREP_UNKNOWN;
+            if (provider != null)
+                provider.SubscribeEx1_r(name, notificationCallback, out cookie, out parameterValue, out result);
+        }
+
+        public void CloseSubscriptionEx_r(string parameterPath, int cookie, out int result)
+        {
+            string name;
+            IParameterProviderDN provider = Route(parameterPath, out name);
+            result = (int)EREPResult.EREP_UNKNOWN;
+            if (provider != null)
+                provider.CloseSubscriptionEx_r(name, cookie, out result);
+        }
+
+        public void GetParameterAttribute_r(string parameterPath, string attributeName, out object attribute, out int result)
+        {
+            string name;
+            IParameterProviderDN provider = Route(parameterPath, out name);
+            attribute = null;
+            result = (int)EREPResult.EREP_UNKNOWN;
+            if (provider != null)
+                provider.GetParameterAttribute_r(name, attributeName, out attribute, out result);
+        }
+    }
+}
