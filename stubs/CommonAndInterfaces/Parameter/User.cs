@@ -8,6 +8,12 @@ using Lornevia.CommonAndInterfaces.Interop.Parameter2;
 
 namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
 {
+    /// <summary>Result codes of the parameter server calls.</summary>
+    public static class Constants
+    {
+        public const int S_OK = 0;
+    }
+
     public interface IParameterProxy
     {
         string Path { get; }

@@ -4,11 +4,6 @@ using System;
 
 namespace Lornevia.CommonAndInterfaces.Utility
 {
-    public static class Constants
-    {
-        public const int S_OK = 0;
-    }
-
     /// <summary>A component whose screen opacity the host controls.</summary>
     public interface IScreenOpacity
     {
