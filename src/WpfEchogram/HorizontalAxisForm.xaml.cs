@@ -166,7 +166,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 				echogram.GetParameter_r("AxisLabelRelative", out parameterValue, out res);
 				if (res >= 0)
 				{
-					lastAxisRelative = (int)parameterValue == 1 ? true : false;
+					lastAxisRelative = (bool)parameterValue;
 					radioLabelRelative.IsChecked = lastAxisRelative;
 					radioLabelAbsolute.IsChecked = !lastAxisRelative;
 				}
@@ -253,9 +253,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 				// whenever lastAxisRelative is false.
 				if (lastAxisRelative != radioLabelRelative.IsChecked)
 				{
-					echogram.SetParameter_r("AxisLabelRelative", radioLabelRelative.IsChecked == true ? 1 : 0, out result);
+					echogram.SetParameter_r("AxisLabelRelative", radioLabelRelative.IsChecked == true, out result);
 					if (bottomEchogram != null)
-						bottomEchogram.SetParameter_r("AxisLabelRelative", radioLabelRelative.IsChecked == true ? 1 : 0, out result);
+						bottomEchogram.SetParameter_r("AxisLabelRelative", radioLabelRelative.IsChecked == true, out result);
 					lastAxisRelative = radioLabelRelative.IsChecked == true ? true : false;
 				}
 			}

@@ -234,7 +234,26 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
     public class DoubleParameterProxy : ParameterProxy<double>, IDoubleParameterProxy { }
     public class BoolParameterProxy : ParameterProxy<bool>, IBoolParameterProxy { }
     public class StringParameterProxy : ParameterProxy<string>, IStringParameterProxy { }
-    public class WpfStringParameter : ParameterProxy<string>, IStringParameterProxy { }
+    /// <summary>A string proxy that a WPF control binds to through Value.</summary>
+    public class WpfStringParameter : ParameterProxy<string>, IStringParameterProxy, System.ComponentModel.INotifyPropertyChanged
+    {
+        public WpfStringParameter()
+        {
+            ValueChangeEvent += (s, e) =>
+            {
+                if (PropertyChanged != null)
+                    PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("Value"));
+            };
+        }
+
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        public string Value
+        {
+            get { return GetValue(); }
+            set { SetValue(value); }
+        }
+    }
     public class HyperTextParameterProxy : ParameterProxy<string>, IStringParameterProxy { }
 
     /// <summary>The proxies of one user, subscribed and released together.</summary>
