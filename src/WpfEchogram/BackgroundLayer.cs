@@ -382,6 +382,15 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 }
             }
         }
+
+        /// <summary>
+        /// LayerType values the echogram sets from its own type; a Trawl echogram uses Pelagic.
+        /// </summary>
+        public static class BGLayerType
+        {
+            public const string Bottom = "Bottom";
+            public const string Pelagic = "Pelagic";
+        }
         #endregion
 
         #region IProcessedDataSubscr implemenation

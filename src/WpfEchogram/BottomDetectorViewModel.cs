@@ -29,9 +29,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         /// Depth choices offered by both limit sliders, one table per display unit; AcquireServices
         /// picks the table by the unit's text.
         /// </summary>
-        private readonly double[] RangeSurfaceTableMeter = { 0, 1, 5, 10, 15, 25, 50, 75, 100, 150, 200, 250, 300, 400, 500, 750, 1000, 1500, 2500, 5000, 7500, 10000 };
-        private readonly double[] RangeSurfaceTableFeet = { 0, 5, 10, 15, 25, 50, 75, 100, 150, 250, 400, 600, 800, 1000, 1200, 1500, 2500, 5000, 7500, 10000, 15000, 25000, 50000 };
-        private readonly double[] RangeSurfaceTableFathom = { 0, 1, 2, 5, 7, 10, 15, 25, 50, 75, 100, 125, 150, 200, 250, 500, 750, 1000, 1500, 2500, 5000, 7500 };
+        internal static readonly double[] RangeSurfaceTableMeter = { 0, 1, 5, 10, 15, 25, 50, 75, 100, 150, 200, 250, 300, 400, 500, 750, 1000, 1500, 2500, 5000, 7500, 10000 };
+        internal static readonly double[] RangeSurfaceTableFeet = { 0, 5, 10, 15, 25, 50, 75, 100, 150, 250, 400, 600, 800, 1000, 1200, 1500, 2500, 5000, 7500, 10000, 15000, 25000, 50000 };
+        internal static readonly double[] RangeSurfaceTableFathom = { 0, 1, 2, 5, 7, 10, 15, 25, 50, 75, 100, 125, 150, 200, 250, 500, 750, 1000, 1500, 2500, 5000, 7500 };
         private RangeSlider minimumLimitControl;
         private RangeSlider maximumLimitControl;
 

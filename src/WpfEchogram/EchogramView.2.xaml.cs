@@ -22,23 +22,13 @@ using Lornevia.CommonAndInterfaces.ManagedInterfaces;
 using Lornevia.CommonAndInterfaces.Interop.ScreenManagement;
 using Lornevia.CommonAndInterfaces.Interop.ProcessingManagement;
 using Lornevia.CommonAndInterfaces.Interop.Parameter;
-using Lornevia.CommonAndInterfaces.Interop.Parameter.Attribute;
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
 using Lornevia.CommonAndInterfaces.Interop.PaletteControl;
 using Lornevia.CommonAndInterfaces.Interop.PersistState;
 using Lornevia.CommonAndInterfaces.Interop.RemoteCommandManagement;
 
-using Lornevia.CommonAndInterfaces.Utility.Type;
-using Lornevia.CommonAndInterfaces.Utility.ColorMap;
-using Lornevia.CommonAndInterfaces.Utility.Coordinate;
-using Lornevia.CommonAndInterfaces.Utility.Coordinate.Matrix;
-using Lornevia.CommonAndInterfaces.Utility.Data;
-using Lornevia.CommonAndInterfaces.Utility.History;
-using Lornevia.CommonAndInterfaces.Utility.Log;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.Provider;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.User;
-using Lornevia.CommonAndInterfaces.Utility.VariableData;
-using Lornevia.CommonAndInterfaces.Utility.Gps;
 
 
 using System.Runtime.InteropServices;           // DllImport
@@ -48,10 +38,7 @@ using System.Text.RegularExpressions;           // RegEx string functions
 using System.IO;  // Streams
 using System.Drawing;
 
-using Lornevia.SU.EkDefinesLib.Remote;
 using Lornevia.EchoSounderViews.WpfEchogram.Properties;
-using Lornevia.CommonAndInterfaces.Utility.WpfControlsLib;
-using Lornevia.CommonAndInterfaces.Utility.MenuUtilities;
 
 
 namespace Lornevia.EchoSounderViews.WpfEchogram

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Collections.Concurrent;
 
 using Lornevia.CommonAndInterfaces.Utility;
-using Lornevia.CommonAndInterfaces.Interop.ObjectInterfaces;
 using Lornevia.CommonAndInterfaces.Interop.ProcessingManagement;
 using Lornevia.CommonAndInterfaces.Interop.ScreenManagement;
 using Lornevia.CommonAndInterfaces.Interop.GlobalDisplay;
@@ -23,7 +22,6 @@ using Lornevia.CommonAndInterfaces.Utility.Logging;
 using System.Windows.Threading;
 using System.ComponentModel;
 using Lornevia.CommonAndInterfaces.Interop.RemoteCommandManagement;
-using Lornevia.EKIntegratorAccess.Utility;
 
 #endregion
 

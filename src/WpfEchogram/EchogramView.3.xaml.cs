@@ -11,7 +11,6 @@ using System.Windows.Input;
 using Lornevia.CommonAndInterfaces.Interop;
 using Lornevia.CommonAndInterfaces.Interop.ComponentManagement;
 using Lornevia.CommonAndInterfaces.Interop.GlobalDisplay;
-using Lornevia.CommonAndInterfaces.Interop.ObjectInterfaces;
 using Lornevia.CommonAndInterfaces.Interop.PaletteControl;
 using Lornevia.CommonAndInterfaces.Interop.Parameter;
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
@@ -22,7 +21,6 @@ using Lornevia.CommonAndInterfaces.Interop.ScreenManagement;
 using Lornevia.CommonAndInterfaces.Interop.StatusMessageManagement;
 
 using Lornevia.CommonAndInterfaces.ManagedInterfaces;
-using Lornevia.CommonAndInterfaces.CommonWpfControls;
 using Lornevia.CommonAndInterfaces.Utility;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.Provider;
@@ -546,7 +544,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     }
                     try
                     {
-                        this.processingMgr.OpenSubscription(query, this, out this.echoCookie);
+                        this.processingMgr.OpenSubscription(query, this, ref this.echoCookie);
 
                         if (this.echoCookie == 0) // not opened for some reason
                         {
@@ -588,7 +586,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 ",BottomBackstep=" + ((double)this.bottomBackstep).ToString("F1", ff);
                         }
 
-                        this.processingMgr.OpenSubscription(query, this, out this.bottomCookie);
+                        this.processingMgr.OpenSubscription(query, this, ref this.bottomCookie);
 
                         if (this.bottomCookie == 0) // not opened for some reason
                         {

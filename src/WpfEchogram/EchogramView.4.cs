@@ -14,6 +14,7 @@ using Lornevia.CommonAndInterfaces.Utility.Logging;
 using System.Windows.Ink;
 using System.Windows.Controls.Primitives;
 using System.Runtime.InteropServices;
+using Lornevia.EchoSounderViews.CommonWpfControls3;
 
 namespace Lornevia.EchoSounderViews.WpfEchogram
 {
@@ -499,7 +500,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     }
                     if (((EngineeringUnit)sender).UnitType == "Distance")
                     {
-                        if (axisLabel == Axis.TimeLine || (axisLabel == Axis.Bottom && horizontalAxis == Axis.TimeLine))
+                        if (axisLabel == Tickmarks.dist || (axisLabel == Tickmarks.dual && horizontalAxis == Tickmarks.dist))
                             this.TimeR = ((IEngineeringUnitDisplayValue)distanceUnit).DisplayValueWithUnit(0);
                         // Metres are shown whole, while other distance units are shown with three
                         // decimals.

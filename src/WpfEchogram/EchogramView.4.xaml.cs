@@ -17,7 +17,6 @@ using Lornevia.CommonAndInterfaces.Interop.ProcessingManagement;
 using Lornevia.CommonAndInterfaces.Interop.Parameter;
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
 using Lornevia.CommonAndInterfaces.Interop.PaletteControl;
-using Lornevia.CommonAndInterfaces.Interop.HistoryManagement;
 using Lornevia.CommonAndInterfaces.Interop.PersistState;
 using Lornevia.CommonAndInterfaces.Interop.RemoteCommandManagement;
 
@@ -39,13 +38,11 @@ using System.Timers;
 using System.Xml.Serialization;
 
 
-using Lornevia.CommonAndInterfaces.Utility.DataDistribution;
 
 using BCManFormatter = Lornevia.CommonAndInterfaces.Utility.BottomChaserByteManipulation;
 using Lornevia.CommonAndInterfaces.Utility.BottomChaser;
 
 using RegState = Lornevia.CommonAndInterfaces.Utility.BottomChaser.RegistrationInformation;
-using Lornevia.CommonAndInterfaces.Utility.BottomChaser.CommandStructures;
 
 using LevelType = WindowManager.MsgState.LogLevelType;
 using WindowManager;

@@ -27,8 +27,6 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     using Lornevia.CommonAndInterfaces.Interop.ScreenManagement;
     using Lornevia.CommonAndInterfaces.ManagedInterfaces;
     using Lornevia.CommonAndInterfaces.Utility.EKDefinition;
-    using Lornevia.CommonAndInterfaces.Utility.Event;
-    using Lornevia.CommonAndInterfaces.Utility.LanguageSupport;
     using Lornevia.CommonAndInterfaces.Utility.Logging;
     using Lornevia.CommonAndInterfaces.Utility.Parameter.Provider;
 

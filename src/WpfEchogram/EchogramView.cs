@@ -14,39 +14,22 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     using CommonAndInterfaces.Interop.ScreenManagement;
     using CommonAndInterfaces.Interop.ProcessingManagement;
     using CommonAndInterfaces.Interop.PaletteControl;
-    using CommonAndInterfaces.Interop.ScrollControl;
     using CommonAndInterfaces.Interop.Parameter2;
-    using CommonAndInterfaces.Interop.DataServer4;
-    using CommonAndInterfaces.Interop.RPCEngine;
     using CommonAndInterfaces.Interop.PersistState;
     using CommonAndInterfaces.Interop.RemoteCommandManagement;
     using CommonAndInterfaces.Interop.EKDefinitions;
-    using CommonAndInterfaces.Interop.TransceiverManagement2;
-    using CommonAndInterfaces.Interop.DDS2_0;
     using CommonAndInterfaces.Interop.ComponentManagement;
     using CommonAndInterfaces.Interop.GlobalDisplay;
     using CommonAndInterfaces.Interop.Parameter;
-    using CommonAndInterfaces.Interop.StatusMessageManagementInterfaces;
 
     using CommonAndInterfaces.Utility;
-    using CommonAndInterfaces.Utility.Dds;
-    using CommonAndInterfaces.Utility.Helpers;
     using CommonAndInterfaces.Utility.Logging;
     using CommonAndInterfaces.Utility.Raw;
-    using CommonAndInterfaces.Utility.Time;
     using CommonAndInterfaces.Utility.Parameter.Provider;
     using CommonAndInterfaces.Utility.Parameter.User;
 
     using CommonAndInterfaces.ManagedInterfaces;
-    using CommonAndInterfaces.ManagedProcessCommProtocol;
 
-    using CommonWpfControls;
-
-    using ParameterServerDefinitionsLib2;
-    using MenuManager;
-    using ClusterLib;
-    using PersistStateControllerCSLib;
-    using EchogramColorScales;
     using MenuManagement;
 
     public partial class EchogramView : System.Windows.Controls.UserControl, IComponentInfo,
@@ -474,7 +457,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     px = this.ActualWidth - 100.0;
                 }
 
-                double px2 = Ping2Pixel((double)(minPing + zoomStopPing.Value), 0, out eMatches);
+                double px2 = Ping2Pixel(minPing + zoomStopPing.Value, 0, out eMatches);
                 if (eMatches == 1)
                 {
                     px2 = Math.Min(Math.Max(px2, px + 100.0), this.ActualWidth);
@@ -502,6 +485,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         public void SetWindowInfo(object pUnkWI)
         {
             channelWindow = pUnkWI as IChannelWindowInfo;
+        }
+
+        public void GetWindowInfo(out object ppUnkWI)
+        {
+            ppUnkWI = channelWindow;
         }
 
         #endregion IScreenWindow Members

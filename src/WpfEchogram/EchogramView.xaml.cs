@@ -16,22 +16,12 @@ using Lornevia.CommonAndInterfaces.Interop.ProcessingManagement;
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
 using Lornevia.CommonAndInterfaces.Interop.Parameter;
 using Lornevia.CommonAndInterfaces.ManagedInterfaces;
-using Lornevia.CommonAndInterfaces.Utility.Background;
 using Lornevia.CommonAndInterfaces.Utility;
 using Lornevia.CommonAndInterfaces.Utility.Parameter;
-using Lornevia.CommonAndInterfaces.Utility.Parameter.Common;
-using Lornevia.CommonAndInterfaces.Utility.Parameter.EchogramAppearance;
-using Lornevia.CommonAndInterfaces.Utility.Parameter.Environment;
-using Lornevia.CommonAndInterfaces.Utility.Parameter.LogBook;
-using Lornevia.CommonAndInterfaces.Utility.Parameter.LocalOption;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.User;
-using Lornevia.CommonAndInterfaces.Utility.Parameter.Trawl;
 using Lornevia.CommonAndInterfaces.Interop.PersistState;
 using Lornevia.CommonAndInterfaces.Interop.PaletteControl;
 using Microsoft.Win32;
-using Lornevia.LogBook;
-using Lornevia.GlobalDisplay.Management;
-using Lornevia.GlobalDisplay;
 
 namespace Lornevia.EchoSounderViews.WpfEchogram
 {
@@ -53,6 +43,12 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     /// Kept public so other components share the same value rather than a copy of their own.
     /// </summary>
     public const int DATARESOLUTION = 2000;
+    /// <summary>
+    /// Number of pings held in pingData, and the most that integration may reach back. It covers
+    /// the 3500-ping maximum of the integration interval and matches the 3600 pings of single
+    /// targets that BackgroundLayer keeps.
+    /// </summary>
+    public const int PingBufferLength = 3600;
     /// <summary>
     /// Number of 100-nanosecond ticks in one second, the unit used by Windows FILETIME and .NET
     /// ticks; a time difference in ticks divided by this gives seconds, so 25,000,000 ticks is 2.5
@@ -127,6 +123,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     /// readers never see a half-updated table.
     /// </summary>
     private double[] _currentRangeTable;
+    /// <summary>
+    /// Selectable ranges per display unit; the view uses the bottom detector's tables. The tree
+    /// holds no PassiB ("pb") table, so that unit shares the fathom steps.
+    /// </summary>
+    private static readonly double[] RangeSurfaceTableMeter = BottomDetectorViewModel.RangeSurfaceTableMeter;
+    private static readonly double[] RangeSurfaceTableFeet = BottomDetectorViewModel.RangeSurfaceTableFeet;
+    private static readonly double[] RangeSurfaceTableFathom = BottomDetectorViewModel.RangeSurfaceTableFathom;
+    private static readonly double[] RangeSurfaceTablePassiB = BottomDetectorViewModel.RangeSurfaceTableFathom;
     private double _nextDistanceLine;
     /// <summary>
     /// Time and distance of the next scale mark. Each mark is drawn once when its threshold is

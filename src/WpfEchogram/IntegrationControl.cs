@@ -3,14 +3,10 @@ using System;
 using System.Windows;
 
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
-using Lornevia.CommonAndInterfaces.Interop.remotecommand;
-using Lornevia.CommonAndInterfaces.Interop.displaymgr;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.Provider;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
 
-using Lornevia.ProcessingManagement.ProcessingUnit;
 using Lornevia.FormsAndControls.CommonWpfControls;
-using Lornevia.ScreenManagement.WindowManager.WindowBase;
 using Lornevia.ScreenManagement.WindowManager.FormBase;
 
 using Lornevia.CommonAndInterfaces.Utility;

@@ -83,6 +83,33 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             InitializeParameters();
             return true;
         }
+
+        // The parameters are subscribed in AcquireServices, so starting and stopping have
+        // nothing more to do.
+        public bool Start()
+        {
+            return true;
+        }
+
+        public bool Stop()
+        {
+            return true;
+        }
+
+        public bool ReleaseServices()
+        {
+            integrationAxis.ValueChangeEvent -= new ParameterProxy.ValueChangeEventHandler(integrationAxis_ValueChangeEvent);
+            viewRatio.ValueChangeEvent -= new ParameterProxy.ValueChangeEventHandler(viewRatio_ValueChangeEvent);
+            pingSpan.ValueChangeEvent -= new ParameterProxy.ValueChangeEventHandler(pingSpan_ValueChangeEvent);
+            timeSpan.ValueChangeEvent -= new ParameterProxy.ValueChangeEventHandler(timeSpan_ValueChangeEvent);
+            if (parameterSet != null)
+            {
+                parameterSet.Unsubscribe();
+                parameterSet.Terminate();
+                parameterSet = null;
+            }
+            return true;
+        }
         //End implement IComponentRunControl
 
         private void InitializeParameters()

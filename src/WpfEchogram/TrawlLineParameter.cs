@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using System.Windows.Input;
 
 using COLORREF = Lornevia.CommonAndInterfaces.Interop.Parameter2.COLORREF;
-using WPFUtilities2;
 using Lornevia.CommonAndInterfaces.ManagedInterfaces;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.User;
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
@@ -25,7 +24,6 @@ using HyperTextParameter = Lornevia.CommonAndInterfaces.Utility.Parameter.User.H
 using PatternType = Lornevia.CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChildPatternType;
 using ValueChangeEventArgs = Lornevia.CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ValueChangeEventArgs;
 using AttribChangeEventArgs = Lornevia.CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.AttribChangeEventArgs;
-using PluginContainerHelperLib;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
 
 using Brushes = System.Windows.Media.Brushes;

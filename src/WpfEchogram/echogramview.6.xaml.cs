@@ -12,8 +12,6 @@ using System.ComponentModel;
 using Microsoft.Win32;
 using Lornevia.CommonAndInterfaces.Interop.ProcessingManagement;
 using Lornevia.CommonAndInterfaces.Utility;
-using Lornevia.CommonAndInterfaces.Interop.InstrumentModel;
-using Lornevia.CommonAndInterfaces.ManagedInterfaces.ParameterFilterDefs;
 using Lornevia.CommonAndInterfaces.ManagedInterfaces;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.Provider;
 using Lornevia.CommonAndInterfaces.Interop.Parameter;
@@ -22,19 +20,13 @@ using Lornevia.CommonAndInterfaces.Interop.PersistState;
 using Lornevia.CommonAndInterfaces.Interop.ScreenManagement;
 using Lornevia.CommonAndInterfaces.Interop.PaletteControl;
 using System.Windows.Media;
-using Lornevia.CommonAndInterfaces.Interop.DataDistribution2;
-using DataDistribution2 = Lornevia.CommonAndInterfaces.Interop.DataDistribution2;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Windows.Markup;
 using Lornevia.CommonAndInterfaces.Interop;
 using System.Runtime.ExceptionServices;
 using Lornevia.CommonAndInterfaces.Utility.Constants;
-using Lornevia.CommonAndInterfaces.ManagedInterfaces.DataAnalysisProvider;
-using Utility.StringFormat;
 using Lornevia.CommonAndInterfaces.Interop.RemoteCommandManagement;
-using Lornevia.CommonAndInterfaces.Interop.Object;
-using Lornevia.CommonAndInterfaces.Interop.ParameterNotifyManagement;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
 
 namespace Lornevia.EchoSounderViews.WpfEchogram
@@ -320,7 +312,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             }
             catch (Exception e)
             {
-                Logging.MsgLog.LogDebugMessage("Exception in NewImage. " + e.Message);
+                MsgLog.LogDebugMessage("Exception in NewImage. " + e.Message);
                 historyPixel = 0;
                 firstHistoryPing = currentPingNumber2 + 1;
             }
@@ -360,7 +352,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 NotifyValueChanged(bottomGainCookie, (double)bottomGain, 0, null);
 
                 axisLabel.Set(rootState.GetLongValue(axisLabel.Name, axisLabel));
-                axisLabelRelative.Set(rootState.GetLongValue(axisLabelRelative.Name, axisLabelRelative ? 1 : 0));
+                axisLabelRelative.Set(rootState.GetLongValue(axisLabelRelative.Name, axisLabelRelative ? 1 : 0) != 0);
                 echogramExpansion.Set(rootState.GetStrValue(echogramExpansion.Name, echogramExpansion));
                 echogramCompression.Set(rootState.GetStrValue(echogramCompression.Name, echogramCompression));
                 ping2PingFilter.Set(rootState.GetStrValue(ping2PingFilter.Name, ping2PingFilter));

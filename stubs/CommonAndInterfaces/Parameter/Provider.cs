@@ -294,6 +294,13 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.Provider
     /// <summary>An array parameter: its owner fills the array and calls Update or NotifyChanged.</summary>
     public class ArrayParameter<T> : Parameter<T[]>
     {
+        /// <summary>One element, changed in place; the owner tells of the change with NotifyChanged.</summary>
+        public T this[int index]
+        {
+            get { return value[index]; }
+            set { this.value[index] = value; }
+        }
+
         public void Update(T[] newValue)
         {
             value = newValue;

@@ -33,9 +33,10 @@ namespace Lornevia.CommonAndInterfaces.Utility.Logging
         public static void LogWarningMessage(string message) { Log("Warning", message); }
         public static void LogMaintenanceMessage(string message) { Log("Maintenance", message); }
 
-        public static void LogExMessage(string message, Exception ex)
+        /// <summary>Logs the message with the exception's text, at the given level, or as an alarm.</summary>
+        public static void LogExMessage(string message, Exception ex, MessageType type = MessageType.Error, bool alarm = false)
         {
-            Log("Error", message + ": " + ex.Message);
+            Log(alarm ? "Alarm" : type.ToString(), message + ": " + ex.Message);
         }
 
         public static void LogSystemAlarmMessageByID(string id, string message, string details)

@@ -1,0 +1,18 @@
+// Stand-in for the project's own MyThreadException, which is missing from the tree; written from
+// its callers (EchogramView.5.xaml.cs RedrawEchogram, EchogramView.4.cs NotifyValueChanged).
+using System;
+
+namespace Lornevia.EchoSounderViews.WpfEchogram
+{
+    /// <summary>
+    /// Thrown by RedrawEchogram when the bitmap could not be read from the calling thread; a full
+    /// redraw has then been queued on the UI thread and nothing was drawn in this pass.
+    /// </summary>
+    public class MyThreadException : Exception
+    {
+        public MyThreadException()
+            : base("The echogram is redrawn on the UI thread.")
+        {
+        }
+    }
+}
