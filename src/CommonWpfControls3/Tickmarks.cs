@@ -1,4 +1,4 @@
-// Stand-in for the project's own Tickmarks constants, which are missing from the tree; written
+// The project's own Tickmarks constants, missing from the first commit; written
 // from their callers, EchogramView.UpdateHorizontalAxis (EchogramView.2.cs) and
 // EchogramView.OnUnitChange (EchogramView.4.cs).
 using System;

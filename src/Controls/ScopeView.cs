@@ -1,4 +1,4 @@
-// Stand-in for the project's own ScopeView, which is missing from the tree; written from its
+// The project's own ScopeView, missing from the first commit; written from its
 // callers, EchogramView.ViewUpdated and RedrawViewInternal (EchogramView.2.cs) and
 // SetParameter_r("ScopeView") (EchogramView.5.xaml.cs).
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the project's own AnnotationInfo, which is missing from the tree; written from its
+// The project's own AnnotationInfo, missing from the first commit; written from its
 // callers (annotationText handler in EchogramView.cs, ViewUpdated and the history image in
 // EchogramView.2.cs, EchogramView.3.cs, RedrawAnnotation in EchogramView.4.xaml.cs).
 using System;

@@ -89,7 +89,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             if (parameters != null && parameters.Length > 1)
                 ChannelId = (string)parameters[1];
 
-            // The depth unit text ("ft", "fath", anything else as metres) selects which range
+            // The depth unit text ("ft", "ftm", anything else as metres) selects which range
             // table the sliders use.
             depthUnit = new EngineeringUnit("Depth", serviceProvider, "F0");
 
@@ -103,7 +103,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     maximumLimitControl.SetValues(RangeSurfaceTableFeet, depthUnit);
                     minimumLimitControl.SetValues(RangeSurfaceTableFeet, depthUnit);
                 }
-                else if (depthUnit.Unit == "fath")
+                else if (depthUnit.Unit == "ftm")
                 {
                     maximumLimitControl.SetValues(RangeSurfaceTableFathom, depthUnit);
                     minimumLimitControl.SetValues(RangeSurfaceTableFathom, depthUnit);

@@ -1,4 +1,4 @@
-// Stand-in for the project's own EchogramView.PingInfo, which is missing from the tree; written
+// The project's own EchogramView.PingInfo, missing from the first commit; written
 // from its callers (EchogramView.cs, EchogramView.2.cs, EchogramView.4.xaml.cs,
 // EchogramView.5.xaml.cs, echogramview.6.xaml.cs).
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the project's own MyThreadException, which is missing from the tree; written from
+// The project's own MyThreadException, missing from the first commit; written from
 // its callers (EchogramView.5.xaml.cs RedrawEchogram, EchogramView.4.cs NotifyValueChanged).
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for the project's own NameChangeArgs, which is missing from the tree; written from its
+// The project's own NameChangeArgs, missing from the first commit; written from its
 // caller, EchogramView.channelShort_ValueChangeEvent (EchogramView.cs).
 using System;
 

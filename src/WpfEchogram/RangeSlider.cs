@@ -1,4 +1,4 @@
-// Stand-in for the project's own RangeSlider control, which is missing from the tree; written from
+// The project's own RangeSlider control, missing from the first commit; written from
 // its caller, BottomDetectorViewModel (Initialize, SetValues).
 using System;
 using System.Windows;

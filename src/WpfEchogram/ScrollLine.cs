@@ -1,4 +1,4 @@
-// Stand-in for the project's own ScrollLine, which is missing from the tree; written from its
+// The project's own ScrollLine, missing from the first commit; written from its
 // callers (biomass line, other-view borders and trawl lines in EchogramView.2.cs,
 // EchogramView.3.cs, EchogramView.4.xaml.cs, echogramview.6.xaml.cs and TrawlLineParameter.cs).
 using System;

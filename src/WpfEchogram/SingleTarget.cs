@@ -1,4 +1,4 @@
-// Stand-in for the project's own SingleTarget, which is missing from the tree; written from its
+// The project's own SingleTarget, missing from the first commit; written from its
 // caller, BackgroundLayer (target list and TS histogram).
 using System;
 

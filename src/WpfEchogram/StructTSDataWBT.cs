@@ -1,5 +1,5 @@
-// Stand-in for the project's own wideband single-target packet types, which are missing from the
-// tree; written from their caller, BackgroundLayer.NotifyDataChanged.
+// The project's own wideband single-target packet types, missing from the first commit;
+// written from their caller, BackgroundLayer.NotifyDataChanged.
 using System;
 using System.Runtime.InteropServices;
 

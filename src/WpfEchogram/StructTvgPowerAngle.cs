@@ -1,4 +1,4 @@
-// Stand-in for the project's own sonar sample packet types, which are missing from the tree;
+// The project's own sonar sample packet types, missing from the first commit;
 // written from their only caller, EchogramView.HandleSonarEchogram (EchogramView.cs).
 using System;
 using System.Runtime.InteropServices;

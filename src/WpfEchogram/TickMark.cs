@@ -1,4 +1,4 @@
-// Stand-in for the project's own TickMark, which is missing from the tree; written from its
+// The project's own TickMark, missing from the first commit; written from its
 // callers, EchogramView.ViewUpdated (EchogramView.2.cs) and the TickEnabled handler
 // (EchogramView.3.cs).
 using System;

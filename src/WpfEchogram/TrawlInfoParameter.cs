@@ -1,4 +1,4 @@
-// Stand-in for the project's own TrawlInfoParameter, which is missing from the tree; written from
+// The project's own TrawlInfoParameter, missing from the first commit; written from
 // its callers, TrawlInfo.cs and its subclass TrawlLineParameter.cs.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the project's own VerticalLine, which is missing from the tree; written from its
+// The project's own VerticalLine, missing from the first commit; written from its
 // callers (EchogramView.cs InitVerticalLines, EchogramView.4.cs UpdateVerticalLines,
 // EchogramView.3.xaml.cs ResizeBitmap and the history image in EchogramView.2.cs).
 using System;

@@ -16,9 +16,14 @@ namespace Lornevia.CommonAndInterfaces.Interop.Parameter2
             providers[path] = provider;
         }
 
-        /// <summary>Finds the provider of a full path and the parameter name below its path.</summary>
+        /// <summary>
+        /// Finds the provider of a full path and the parameter name below its path. A path may
+        /// begin with the name of the application, which here is always the local one.
+        /// </summary>
         private IParameterProviderDN Route(string parameterPath, out string name)
         {
+            if (parameterPath.StartsWith("Local/"))
+                parameterPath = parameterPath.Substring("Local/".Length);
             IParameterProviderDN provider = null;
             string prefix = null;
             name = null;
