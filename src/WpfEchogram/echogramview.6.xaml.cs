@@ -130,6 +130,22 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             timeTick = new System.Windows.Shapes.Line();
             zoomRectangle = new ZoomRectangle();
 
+            // The picture sits below the top margin that Depth2Pixel and Pixel2Depth allow for.
+            System.Windows.Controls.Canvas.SetTop(image1, TOPMARGIN);
+            label0.SetBinding(ContentControl.ContentProperty, new Binding("RangeU") { Source = this });
+            System.Windows.Controls.Canvas.SetTop(label0, TOPMARGIN);
+            labelM.SetBinding(ContentControl.ContentProperty, new Binding("RangeL") { Source = this });
+            System.Windows.Controls.Canvas.SetBottom(labelM, 24);
+            timeLabelL.SetBinding(ContentControl.ContentProperty, new Binding("TimeL") { Source = this });
+            System.Windows.Controls.Canvas.SetBottom(timeLabelL, 0);
+            timeLabelR.SetBinding(ContentControl.ContentProperty, new Binding("TimeR") { Source = this });
+            System.Windows.Controls.Canvas.SetBottom(timeLabelR, 0);
+            System.Windows.Controls.Canvas.SetRight(timeLabelR, 0);
+            channelLabel.SetBinding(ContentControl.ContentProperty, new Binding("ChannelLabel") { Source = this });
+            channelLabel.SetBinding(FrameworkElement.ToolTipProperty, new Binding("ChannelTooltip") { Source = this });
+            System.Windows.Controls.Canvas.SetTop(channelLabel, TOPMARGIN);
+            System.Windows.Controls.Canvas.SetRight(channelLabel, 0);
+
             foreach (UIElement element in new UIElement[] {
                 image1, biomassLine, channelLabel, label0, labelM, label1,
                 line1, line2, line3, line4, line5, line6, line7, line8, line9, line10, line11, line12,
@@ -140,6 +156,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             }
 
             dmGrid = new System.Windows.Controls.Grid();
+            dmGrid.SetBinding(UIElement.VisibilityProperty, new Binding("DmVisibility") { Source = this });
+            dmGrid.SetBinding(FrameworkElement.HeightProperty, new Binding("ActualHeight") { Source = echogramCanvas });
             dmGrid.RowDefinitions.Add(new RowDefinition());
             dmGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             dmGrid.RowDefinitions.Add(new RowDefinition());
@@ -162,10 +180,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             System.Windows.Controls.Grid.SetRow(depthMarkerLabel, 2);
             dmGrid.Children.Add(depthMarkerLabel);
 
-            var root = new System.Windows.Controls.Grid();
-            root.Children.Add(echogramCanvas);
-            root.Children.Add(dmGrid);
-            Content = root;
+            // The canvas is the view's content, so that the canvas's children reach the view as
+            // their parent's parent.
+            echogramCanvas.Children.Add(dmGrid);
+            Content = echogramCanvas;
         }
 
         #endregion
