@@ -77,5 +77,22 @@ namespace EchoSounderViews.Tests
             Assert.Equal(7, upperRangeLines.Value);
             Assert.Equal(4, lowerRangeLines.Value);
         }
+
+        [Fact]
+        public void EchogramFormWritesASharedSettingToItsOwnViewOnly()
+        {
+            TestHost host = new TestHost();
+            StringParameter sharedScatter = new StringParameter().Initialize("ScatterType", "", "Sv");
+            StringParameter viewScatter = new StringParameter().Initialize("ScatterType", "", "Sv");
+            host.Provider("WindowManager/ModeControl", sharedScatter);
+            host.Provider(View, viewScatter);
+            EchogramFormViewModel vm = new EchogramFormViewModel();
+            vm.Initialize(host, null, "1", "UpperEchogram");
+
+            vm.Tvg40Sp = true;
+            vm.Apply();
+            Assert.Equal("Fish", viewScatter.Value);
+            Assert.Equal("Sv", sharedScatter.Value);
+        }
     }
 }
