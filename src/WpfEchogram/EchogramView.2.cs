@@ -22,7 +22,6 @@ using Lornevia.CommonAndInterfaces.ManagedInterfaces;
 using Lornevia.CommonAndInterfaces.Utility;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
 using Lornevia.EchoSounderViews.Controls;
-using WindowManager;
 using Lornevia.EchoSounderViews.CommonWpfControls3;
 using PingNumber = System.Int64;
 

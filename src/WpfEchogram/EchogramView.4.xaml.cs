@@ -39,13 +39,8 @@ using System.Xml.Serialization;
 
 
 
-using BCManFormatter = Lornevia.CommonAndInterfaces.Utility.BottomChaserByteManipulation;
-using Lornevia.CommonAndInterfaces.Utility.BottomChaser;
 
-using RegState = Lornevia.CommonAndInterfaces.Utility.BottomChaser.RegistrationInformation;
 
-using LevelType = WindowManager.MsgState.LogLevelType;
-using WindowManager;
 
 
 namespace Lornevia.EchoSounderViews.WpfEchogram

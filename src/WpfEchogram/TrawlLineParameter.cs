@@ -30,7 +30,6 @@ using Brushes = System.Windows.Media.Brushes;
 using Point = System.Windows.Point;
 using Color = System.Windows.Media.Color;
 
-using FormatCultures = Lornevia.CommonAndInterfaces.Utility.Localisation.FormatCultures;
 using System.Diagnostics.CodeAnalysis;
 #endregion
 
