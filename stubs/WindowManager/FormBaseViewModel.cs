@@ -48,17 +48,20 @@ namespace Lornevia.ScreenManagement.WindowManager.FormBase
             }
         }
 
-        /// <summary>The form's entry: services first, then the parameters.</summary>
+        /// <summary>
+        /// The form's entry: the parameter server and an empty parameter set first, so that they
+        /// are there for every view model, then the view model's services and its parameters.
+        /// </summary>
         public void Initialize(IServiceProvider serviceProvider, params object[] parameters)
         {
+            ParameterServer = serviceProvider == null ? null : serviceProvider.GetService(typeof(IParameterServerDN)) as IParameterServerDN;
+            ParameterSet = new ParameterProxySet(ParameterServer);
             AcquireServices(serviceProvider, parameters);
             InitializeParameters();
         }
 
         protected virtual void AcquireServices(IServiceProvider serviceProvider, object[] parameters)
         {
-            ParameterServer = serviceProvider == null ? null : serviceProvider.GetService(typeof(IParameterServerDN)) as IParameterServerDN;
-            ParameterSet = new ParameterProxySet(ParameterServer);
         }
 
         protected virtual void InitializeParameters()
