@@ -97,7 +97,8 @@ namespace EchogramHost
             Register("TransceiverMgr",
                 new DoubleParameter().Initialize("Longitude", "Longitude", 5.32),
                 new DoubleParameter().Initialize("Latitude", "Latitude", 60.39),
-                new DoubleParameter().Initialize("Heave", "Heave", 0.0));
+                new DoubleParameter().Initialize("Heave", "Heave", 0.0),
+                new StringArrayParameter().Initialize("Channels", "Channels", new[] { Channel }));
             Register("TransceiverMgr/" + Channel,
                 new DoubleParameter().Initialize("SoundVelocity", "Sound velocity", 1494.0),
                 new DoubleParameter().Initialize("TransducerDepth", "Transducer depth", 5.0),
@@ -122,25 +123,39 @@ namespace EchogramHost
             Register("AnnotationManager", new StringParameter().Initialize("AnnotationText", "Annotation", ""));
             Register("WindowManager/BottomBar", new BoolParameter().Initialize("UseUTC", "UTC time", false));
             Register("OwnShip", new StringParameter().Initialize("VesselDistanceSource", "Distance source", "GPS"));
-            Register("WindowManager/ModeControl",
+            ParameterProvider modeControl = Register("WindowManager/ModeControl",
                 new IntParameter().Initialize("EchogramTooltipFlag", "Tooltip lines", 127),
                 new StringParameter().Initialize("ScatterType", "TVG", "Sv"),
                 new StringParameter().Initialize("EchogramPingFilterState", "Ping filter", "Off"),
                 new DoubleParameter().Initialize("TVGFunction", "User TVG", 20.0, 0.0, 100.0, 20.0),
                 new StringParameter().Initialize("TVGBottomType", "TVG below bottom", "TS"),
                 new StringParameter().Initialize("ExpansionType", "Expansion", "Interpolation"));
+            // "Apply to all" sets a value at the mode-control level: the host hands it on to its view.
+            modeControl.ParameterChanging += (s, a) =>
+            {
+                int result = a.Result;
+                if (modeControl.Find(a.Name) == null)
+                    view.SetParameter_r(a.Name, a.Value, out result);
+                a.Result = result;
+            };
+            modeControl.ParameterChanged += (s, a) =>
+            {
+                int result;
+                view.SetParameter_r(a.Name, a.Value, out result);
+            };
             Register("WindowManager/ModeControl/FishSpecies",
                 new DoubleParameter().Initialize("CurrentConversion", "TS to length", -71.9),
                 new DoubleParameter().Initialize("CurrentWeightFactor", "Weight factor", 0.01),
                 new DoubleParameter().Initialize("CurrentWeightExponent", "Weight exponent", 3.0));
         }
 
-        private void Register(string path, params ParameterBase[] parameters)
+        private ParameterProvider Register(string path, params ParameterBase[] parameters)
         {
             ParameterProvider provider = new ParameterProvider();
             foreach (ParameterBase p in parameters)
                 provider.Add(p);
             parameterServer.RegisterProvider(path, provider);
+            return provider;
         }
 
         private void SetViewParameter(string name, object value)

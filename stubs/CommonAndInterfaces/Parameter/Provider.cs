@@ -342,6 +342,15 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.Provider
         }
     }
 
+    public class StringArrayParameter : ArrayParameter<string>
+    {
+        public StringArrayParameter Initialize(string name, string description, string[] defaultValue)
+        {
+            Init(name, description, defaultValue);
+            return this;
+        }
+    }
+
     /// <summary>
     /// Holds a component's parameters and answers IParameterProviderDN for them. A name it does
     /// not hold is offered to the ParameterAcquisition (get) and ParameterChanging (set) handlers,
