@@ -94,7 +94,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         {
             echoTool = new System.Windows.Controls.ToolTip();
             echogramCanvas = new System.Windows.Controls.Canvas();
-            echogramCanvas.ToolTip = echoTool;
+            // The tooltip is the view's own, where Start hooks its opening and closing.
+            ToolTip = echoTool;
 
             image1 = new System.Windows.Controls.Image();
             biomassLine = new ScrollLine();

@@ -1,10 +1,10 @@
 // Stand-in for the host's fishing-gear manager, which is part of the host and not here: it holds
 // the settings that the echogram's trawl information reads (the manual distance to the trawl and
 // trawl opening) and one trawl depth sensor, "DepthSensor01", whose value "Depth_D" (about 35 m)
-// and quality it sets once a second. The host registers it with the parameter server under
+// and quality it sets once a second, on the thread that created it. The host registers it with the parameter server under
 // "FishingGearManager", so "FishingGearManager/DepthSensor01/Depth_D/Value" reaches the value.
 using System;
-using System.Threading;
+using System.Windows.Threading;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.Provider;
 
 namespace Lornevia.EchoSounderViews.HostServices
@@ -17,7 +17,7 @@ namespace Lornevia.EchoSounderViews.HostServices
         private readonly DoubleParameter trawlDepth = new DoubleParameter();
         private readonly IntParameter trawlDepthQuality = new IntParameter();
         private readonly DateTime startTime = DateTime.UtcNow;
-        private Timer timer;
+        private readonly DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
 
         public FishingGearManager()
             : base("FishingGearManager", "Fishing gear")
@@ -35,19 +35,18 @@ namespace Lornevia.EchoSounderViews.HostServices
             Add(trawlDepth.Initialize("DepthSensor01/Depth_D/Value", "Trawl depth (m)", 0.0));
             Add(trawlDepthQuality.Initialize("DepthSensor01/Depth_D/Quality", "Quality of the trawl depth (0-100)", 0, 0, 100, 0));
 
-            timer = new Timer(Tick, null, 1000, 1000);
+            timer.Tick += (s, e) => Tick();
+            timer.Start();
         }
 
         /// <summary>Stops the sensor updates.</summary>
         public void Dispose()
         {
-            Timer t = Interlocked.Exchange(ref timer, null);
-            if (t != null)
-                t.Dispose();
+            timer.Stop();
         }
 
         /// <summary>A new trawl depth: the value and then its quality, both with the same time.</summary>
-        private void Tick(object state)
+        private void Tick()
         {
             try
             {

@@ -60,7 +60,8 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.Provider
     public abstract class ParameterBase
     {
         private readonly Dictionary<int, IParameterSubscriber2> subscribers = new Dictionary<int, IParameterSubscriber2>();
-        private static int nextCookie = 1;
+        /// <summary>Cookies handed out here start far above the fixed cookies that owners pass to Subscribe_r.</summary>
+        private static int nextCookie = 1 << 20;
 
         protected ParameterBase()
         {
