@@ -52,7 +52,7 @@ namespace Lornevia.EchoSounderViews.HostServices
             return r | (g << 8) | (b << 16);
         }
 
-        /// <summary>Keeps the observer; it is told of later changes (the caller reads the current table itself).</summary>
+        /// <summary>Keeps the observer; the table does not change, and the caller reads it itself.</summary>
         public void Attach(IPaletteObserver observer)
         {
             if (observer != null && !observers.Contains(observer))
@@ -67,16 +67,6 @@ namespace Lornevia.EchoSounderViews.HostServices
         public void GetColorTable(out int[] colorTable)
         {
             colorTable = (int[])table.Clone();
-        }
-
-        /// <summary>Replaces the colour table (at least 204 entries) and tells every observer.</summary>
-        public void SetColorTable(int[] colorTable)
-        {
-            if (colorTable == null || colorTable.Length <= TextIndex)
-                throw new System.ArgumentException("The colour table needs at least 204 entries.", "colorTable");
-            table = (int[])colorTable.Clone();
-            foreach (IPaletteObserver observer in observers.ToArray())
-                observer.NotifyPaletteChanged((int[])table.Clone());
         }
     }
 }

@@ -40,16 +40,6 @@ namespace Lornevia.EchoSounderViews.HostServices
         /// <summary>Milliseconds between pings.</summary>
         public int PingInterval { get; private set; }
 
-        /// <summary>A copy of the key=value settings of the open subscription, or null.</summary>
-        public IReadOnlyDictionary<string, string> GetSettings(int cookie)
-        {
-            lock (sync)
-            {
-                Subscription s;
-                return subscriptions.TryGetValue(cookie, out s) ? new Dictionary<string, string>(s.Settings) : null;
-            }
-        }
-
         /// <summary>Opens the subscription; the first one starts the ping timer.</summary>
         public void OpenSubscription(string query, IProcessedDataSubscriber subscriber, ref int cookie)
         {
