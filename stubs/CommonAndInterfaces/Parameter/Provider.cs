@@ -69,7 +69,6 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.Provider
         }
 
         public string Name { get; protected set; }
-        public string Description { get; protected set; }
         public ulong Time { get; protected set; }
         public bool IsLocked { get; private set; }
         internal ParameterProvider Owner { get; set; }
@@ -190,7 +189,6 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.Provider
         protected void Init(string name, string description, T defaultValue)
         {
             Name = name;
-            Description = description;
             DefaultValue = defaultValue;
             value = defaultValue;
             Attributes["Description"] = description;
