@@ -127,12 +127,12 @@ namespace Lornevia.EchoSounderViews
         {
             // This forces the bindings to re-read after a drag, showing the value that was
             // actually kept.
-            Notify("TSLowerLimit");
+            Notify("TSLowerLimitUD");
         }
 
         internal void upper_mouseUp(object sender, MouseButtonEventArgs e)
         {
-            Notify("TSUpperLimit");
+            Notify("TSUpperLimitUD");
         }
 
         internal void resolution_mouseUp(object sender, MouseButtonEventArgs e)

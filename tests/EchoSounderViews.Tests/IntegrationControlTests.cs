@@ -30,7 +30,7 @@ namespace EchoSounderViews.Tests
         }
 
         [Fact]
-        public void StateIsSavedAndLoadedThroughParamStg()
+        public void StateIsSavedAndLoadedThroughParamStgAndItsFile()
         {
             IntegrationControl saved = new IntegrationControl();
             int result;
@@ -38,11 +38,16 @@ namespace EchoSounderViews.Tests
             saved.SetParameter_r("PingSpan", 200, out result);
             saved.SetParameter_r("TimeSpan", 900, out result);
             ParamStg storage = new ParamStg(null);
-            saved.SaveState_r(storage, 0, null, out result);
+            saved.SaveState_r(storage.OpenKey("IntegrationControl"), 0, null, out result);
             Assert.Equal(0, result);
+            // Kept between runs in a file, as the host keeps it.
+            string file = System.IO.Path.GetTempFileName();
+            storage.Save(file);
+            storage = ParamStg.Load(file);
+            System.IO.File.Delete(file);
 
             IntegrationControl loaded = new IntegrationControl();
-            loaded.LoadState_r(new ParamStg(storage), 0, null, out result);
+            loaded.LoadState_r(storage.OpenKey("IntegrationControl"), 0, null, out result);
             Assert.Equal(0, result);
             Assert.Equal(5, Get(loaded, "HorizontalAxis"));
             Assert.Equal(200, Get(loaded, "PingSpan"));

@@ -1,9 +1,10 @@
 // Stand-in for the maker's hierarchical parameter storage, which cannot be had: named values and
-// named sub-keys in memory. A storage made from a context that is no storage (null included) starts
-// empty.
+// named sub-keys in memory, kept between runs in the plainest file form (XML, each value with its
+// type). A storage made from a context that is no storage (null included) starts empty.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Xml.Linq;
 
 namespace Lornevia.CommonAndInterfaces.Utility
 {
@@ -45,6 +46,54 @@ namespace Lornevia.CommonAndInterfaces.Utility
             if (!values.TryGetValue(name, out key) || !(key is ParamStg))
                 values[name] = key = new ParamStg(null);
             return key;
+        }
+
+        /// <summary>Writes the values and sub-keys to the file.</summary>
+        public void Save(string fileName)
+        {
+            ToXml("State").Save(fileName);
+        }
+
+        /// <summary>The storage kept in the file; an empty one when the file is missing or unreadable.</summary>
+        public static ParamStg Load(string fileName)
+        {
+            ParamStg storage = new ParamStg(null);
+            try
+            {
+                storage.FromXml(XElement.Load(fileName));
+                return storage;
+            }
+            catch (Exception)
+            {
+                return new ParamStg(null);
+            }
+        }
+
+        private XElement ToXml(string name)
+        {
+            XElement element = new XElement("Key", new XAttribute("Name", name));
+            foreach (KeyValuePair<string, object> v in values)
+            {
+                ParamStg key = v.Value as ParamStg;
+                if (key != null)
+                    element.Add(key.ToXml(v.Key));
+                else if (v.Value != null)
+                    element.Add(new XElement("Value", new XAttribute("Name", v.Key), new XAttribute("Type", v.Value.GetType().FullName),
+                        Convert.ToString(v.Value, CultureInfo.InvariantCulture)));
+            }
+            return element;
+        }
+
+        private void FromXml(XElement element)
+        {
+            foreach (XElement child in element.Elements())
+            {
+                string name = (string)child.Attribute("Name");
+                if (child.Name == "Key")
+                    ((ParamStg)OpenKey(name)).FromXml(child);
+                else
+                    values[name] = Convert.ChangeType(child.Value, Type.GetType((string)child.Attribute("Type"), true), CultureInfo.InvariantCulture);
+            }
         }
 
         public int GetLongValue(string name, int defaultValue) { return GetValue(name, defaultValue); }

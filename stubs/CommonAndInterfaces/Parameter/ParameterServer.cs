@@ -1,6 +1,7 @@
 // Stand-in for the application's parameter server, which is part of the host and not here: it
 // holds the providers that the host registers under a path in memory, and routes each call for a
-// full parameter path to the provider registered under the longest matching path.
+// full parameter path to the provider registered under the longest matching path. A path may begin
+// with the name of a data source ("Local" or one the host adds), which it drops.
 using System.Collections.Generic;
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
 
@@ -9,6 +10,7 @@ namespace Lornevia.CommonAndInterfaces.Interop.Parameter2
     public class ParameterServer : IParameterServerDN
     {
         private readonly Dictionary<string, IParameterProviderDN> providers = new Dictionary<string, IParameterProviderDN>();
+        private readonly List<string> applications = new List<string> { "Local" };
 
         /// <summary>Registers a provider under a path, for instance "WindowManager/ModeControl/1/UpperEchogram".</summary>
         public void RegisterProvider(string path, IParameterProviderDN provider)
@@ -16,14 +18,21 @@ namespace Lornevia.CommonAndInterfaces.Interop.Parameter2
             providers[path] = provider;
         }
 
+        /// <summary>Adds a data source whose name may begin a path, as "Local" does.</summary>
+        public void RegisterApplication(string uniqueName)
+        {
+            applications.Add(uniqueName);
+        }
+
         /// <summary>
         /// Finds the provider of a full path and the parameter name below its path. A path may
-        /// begin with the name of the application, which here is always the local one.
+        /// begin with the name of a data source, which serves the same providers here.
         /// </summary>
         private IParameterProviderDN Route(string parameterPath, out string name)
         {
-            if (parameterPath.StartsWith("Local/"))
-                parameterPath = parameterPath.Substring("Local/".Length);
+            string application = applications.Find(a => parameterPath.StartsWith(a + "/"));
+            if (application != null)
+                parameterPath = parameterPath.Substring(application.Length + 1);
             IParameterProviderDN provider = null;
             string prefix = null;
             name = null;

@@ -86,6 +86,7 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
 
         private readonly Dictionary<string, ParameterAttribute> attributes = new Dictionary<string, ParameterAttribute>();
         private IParameterServerDN server;
+        private string serverPath;
         private int cookie;
         private object serverValue;
         private object value;
@@ -136,7 +137,7 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
             if (server != null)
             {
                 int result = 0;
-                server.SetParameterNC_r(Path, value, ref result);
+                server.SetParameterNC_r(serverPath, value, ref result);
             }
             serverValue = value;
             changed = false;
@@ -148,24 +149,28 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
             changed = false;
         }
 
-        internal void Subscribe(IParameterServerDN parameterServer)
+        /// <summary>Subscribes at the path below the data source named by the prefix.</summary>
+        internal void Subscribe(IParameterServerDN parameterServer, string serverApplicationPrefix)
         {
             server = parameterServer;
             if (server == null)
                 return;
+            serverPath = string.IsNullOrEmpty(serverApplicationPrefix) ? Path : serverApplicationPrefix + "/" + Path;
             object current;
             int result;
-            server.SubscribeEx1_r(Path, this, out cookie, out current, out result);
+            server.SubscribeEx1_r(serverPath, this, out cookie, out current, out result);
             if (result < 0)
                 return;
             foreach (string name in AttributeNames)
             {
                 object attribute;
-                server.GetParameterAttribute_r(Path, name, out attribute, out result);
+                server.GetParameterAttribute_r(serverPath, name, out attribute, out result);
                 if (result >= 0)
                     attributes[name] = new ParameterAttribute(name, attribute);
             }
             serverValue = value = Convert(current);
+            // The value comes without its time: a time kept from an earlier subscription is not its.
+            Time = 0;
             Raise(ChangeType.Attribute);
             Raise(ChangeType.Actual);
         }
@@ -175,7 +180,7 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
             if (server != null && cookie != 0)
             {
                 int result;
-                server.CloseSubscriptionEx_r(Path, cookie, out result);
+                server.CloseSubscriptionEx_r(serverPath, cookie, out result);
             }
             cookie = 0;
         }
@@ -280,12 +285,12 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
             parameters.Add(proxy);
         }
 
-        /// <summary>Subscribes every proxy; the prefix names the server application, here always the local one.</summary>
+        /// <summary>Subscribes every proxy at the data source that the prefix names ("Local" or another).</summary>
         public void Subscribe(string serverApplicationPrefix)
         {
             if (parameters != null)
                 foreach (ParameterProxy p in parameters)
-                    p.Subscribe(server);
+                    p.Subscribe(server, serverApplicationPrefix);
         }
 
         public void Unsubscribe()
