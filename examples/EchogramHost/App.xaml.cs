@@ -10,6 +10,7 @@ using Lornevia.CommonAndInterfaces.Interop.ScreenManagement;
 using Lornevia.CommonAndInterfaces.Interop.StatusMessageManagement;
 using Lornevia.CommonAndInterfaces.ManagedInterfaces;
 using Lornevia.CommonAndInterfaces.Utility;
+using Lornevia.CommonAndInterfaces.Utility.EKDefinition;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.Provider;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.User;
 using Lornevia.EchoSounderViews.Controls;
@@ -30,6 +31,7 @@ namespace EchogramHost
         private const string ChannelPath = "WindowManager/ModeControl/" + Channel + "/";
         private const string ViewPath = ChannelPath + "UpperEchogram";
         private static readonly string StateFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EchogramHost", "State.xml");
+        private static readonly string[] DetectorSettings = { "UpperDetectorLimit", "LowerDetectorLimit", "BottomBackstep" };
         private readonly Integrator integrator = new Integrator();
         private readonly ParameterServer parameterServer = new ParameterServer();
         private readonly ProcessingManager processingManager = new ProcessingManager();
@@ -39,6 +41,7 @@ namespace EchogramHost
         private readonly IntegrationControl integrationControl = new IntegrationControl();
         private ParamStg state;
         private ParameterProvider modeControl;
+        private ParameterProvider channelProcessing;
         private ParameterProxySet modeControlFollower;
         private RemoteApplication localSource;
         private RemoteApplication remoteSource;
@@ -91,7 +94,13 @@ namespace EchogramHost
             menu.Children.Add(MenuButton("Bottom detector", () => Open(new BottomDetectorForm())));
             menu.Children.Add(MenuButton("Horizontal axis", () => OpenAxisForm(view, lowerView)));
             menu.Children.Add(MenuButton("Integration", () => OpenAxisForm(integrationControl, null)));
-            menu.Children.Add(MenuButton("Zoom", () => SetViewParameter("ZoomActive", 1)));
+            menu.Children.Add(MenuButton("Zoom", () =>
+            {
+                object zoomActive;
+                int zoomResult;
+                view.GetParameter_r("ZoomActive", out zoomActive, out zoomResult);
+                SetViewParameter("ZoomActive", (int)zoomActive == 0 ? (int)enumZoomAction.ZoomAction_Create : (int)enumZoomAction.ZoomAction_Close);
+            }));
             menu.Children.Add(MenuButton("Annotation", () =>
             {
                 int annotationResult = 0;
@@ -122,6 +131,9 @@ namespace EchogramHost
             view.SaveState_r(state.OpenKey("UpperEchogram"), 0, null, out result);
             lowerView.SaveState_r(state.OpenKey("LowerEchogram"), 0, null, out result);
             integrationControl.SaveState_r(state.OpenKey("IntegrationControl"), 0, null, out result);
+            ParamStg detector = (ParamStg)state.OpenKey("BottomDetector");
+            foreach (string name in DetectorSettings)
+                detector.SetValue(name, channelProcessing.Find(name).ObjectValue);
             foreach (EchogramView echogram in new[] { view, lowerView })
             {
                 ((IComponentRunControl)echogram).Stop();
@@ -192,7 +204,7 @@ namespace EchogramHost
                 new StringParameter().Initialize("ChannelIdShort", "Channel", "38 kHz"),
                 new DoubleParameter().Initialize("SampleInterval", "Sample interval", 0.000256),
                 new DoubleParameter().Initialize("DirectionX", "Direction", 0.0));
-            Register("ProcessingMgr/" + Channel + "/ChannelProcessingCommon",
+            channelProcessing = Register("ProcessingMgr/" + Channel + "/ChannelProcessingCommon",
                 new DoubleParameter().Initialize("EquivalentBeamAngle", "Equivalent beam angle", -20.6),
                 new DoubleParameter().Initialize("PulseLength", "Pulse length", 0.001024),
                 new DoubleParameter().Initialize("AbsorptionCoefficient", "Absorption", 0.0098),
@@ -205,6 +217,13 @@ namespace EchogramHost
                 new DoubleParameter().Initialize("BottomBackstep", "Bottom backstep", -50.0, -200.0, 0.0, -50.0),
                 new DoubleParameter().Initialize("NoiseEstimate", "Noise estimate", -150.0),
                 new DoubleParameter().Initialize("EquivalentAmbientNoiseEstimate", "Ambient noise", -155.0));
+            // A processing manager keeps its bottom detector settings between runs; the values above are the first run's.
+            ParamStg detector = (ParamStg)state.OpenKey("BottomDetector");
+            foreach (string name in DetectorSettings)
+            {
+                DoubleParameter setting = (DoubleParameter)channelProcessing.Find(name);
+                setting.Set(detector.GetValue(name, setting.Value));
+            }
             Register("AnnotationManager", new StringParameter().Initialize("AnnotationText", "Annotation", ""));
             Register("WindowManager/BottomBar", new BoolParameter().Initialize("UseUTC", "UTC time", false));
             Register("OwnShip", new StringParameter().Initialize("VesselDistanceSource", "Distance source", "GPS"));
