@@ -177,13 +177,21 @@ namespace Lornevia.EchoSounderViews
                 var path = "WindowManager/ModeControl/";
 
                 int objErr = Constants.S_OK;
+                bool failed = false;
                 ParameterServer.SetParameterNC_r(path + "ColorMinNoTVG", colorMinNoTVG.GetValue(), ref objErr);
+                failed |= objErr < 0;
                 ParameterServer.SetParameterNC_r(path + "ColorMinTVG20", colorMinTVG20.GetValue(), ref objErr);
+                failed |= objErr < 0;
                 ParameterServer.SetParameterNC_r(path + "ColorMinTVG40", colorMinTVG40.GetValue(), ref objErr);
+                failed |= objErr < 0;
                 ParameterServer.SetParameterNC_r(path + "ColorMinUser", colorMinUserTVG.GetValue(), ref objErr);
+                failed |= objErr < 0;
                 ParameterServer.SetParameterNC_r(path + "ThresholdIndex", svThreshold.GetValue(), ref objErr);
+                failed |= objErr < 0;
 
-                ApplyIsEnabled = false;
+                // A rejected write leaves Apply on, so the values can be sent again.
+                if (!failed)
+                    ApplyIsEnabled = false;
             }
         }
 

@@ -464,7 +464,7 @@ namespace Lornevia.EchoSounderViews
         {
             int returnValue = 0;
             //First get viewID parameter.
-            if ((parameters != null) && (parameters.Length > 1))
+            if ((parameters != null) && (parameters.Length > 2))
             {
                 // The view ID is built from the second and third parameters. When it is set here,
                 // there is no need to subscribe to the selected view.

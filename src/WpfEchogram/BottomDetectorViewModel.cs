@@ -208,7 +208,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
         /// <summary>
         /// Writes every changed limit and backstep directly to each channel in the list, bypassing
-        /// the form's own Apply, then discards the form's pending changes.
+        /// the form's own Apply, then discards the form's pending changes once every write is taken.
         /// </summary>
         internal void applyToAll_Click(object sender, System.Windows.RoutedEventArgs e)
         {
@@ -238,6 +238,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 }
 
                 int objErr = Constants.S_OK;
+                bool failed = false;
 
                 foreach (string ch in channelList)
                 {
@@ -247,6 +248,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             ServerApplicationPrefix + "/ProcessingMgr/" + ch + "/ChannelProcessingCommon/LowerDetectorLimit",
                             maximumDetectorLimit.GetValue(),
                             ref objErr);
+                        failed |= objErr < 0;
                     }
 
                     if (minimumDetectorLimit.HasChanged())
@@ -255,6 +257,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             ServerApplicationPrefix + "/ProcessingMgr/" + ch + "/ChannelProcessingCommon/UpperDetectorLimit",
                             minimumDetectorLimit.GetValue(),
                             ref objErr);
+                        failed |= objErr < 0;
                     }
 
                     if (bottomBackstep.HasChanged())
@@ -263,6 +266,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             ServerApplicationPrefix + "/ProcessingMgr/" + ch + "/ChannelProcessingCommon/BottomBackstep",
                             bottomBackstep.GetValue(),
                             ref objErr);
+                        failed |= objErr < 0;
                     }
                 }
 
@@ -270,6 +274,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // savedMaxDepth keeps its -1.0 and nothing is restored.
                 if (savedMaxDepth > 1.0)
                     maximumDetectorLimit.SetValue(savedMaxDepth);
+
+                // A rejected write keeps the pending changes and Apply, so they are not lost.
+                if (failed)
+                    return;
 
                 // Changes were already written per channel above, so pending form changes are
                 // dropped instead of applied a second time.

@@ -204,16 +204,16 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 distanceSpan.SetValue(Distance);
             }
-            // The stored time span is whole seconds and fractions are truncated. Unit 2 is hours
-            // (1.5 h gives 5400 s), unit 1 is minutes (2.5 min gives 150 s), and anything else is
-            // treated as seconds.
+            // The stored time span is whole seconds: hours and minutes are rounded to the nearest
+            // second, seconds are truncated. Unit 2 is hours (1.5 h gives 5400 s), unit 1 is
+            // minutes (2.5 min gives 150 s), and anything else is treated as seconds.
             if (TimeUnit == 2)
             {
-                timeSpan.SetValue((int)(TimeInterval * 3600.0));
+                timeSpan.SetValue((int)Math.Round(TimeInterval * 3600.0));
             }
             else if (TimeUnit == 1)
             {
-                timeSpan.SetValue((int)(TimeInterval * 60.0));
+                timeSpan.SetValue((int)Math.Round(TimeInterval * 60.0));
             }
             else
             {
@@ -339,10 +339,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 // Bit layout: 1 is the bottom line, 2 is the white line, 4 is bottom hardness. The
                 // white-line and hardness bits are handled as exclusive alternatives.
-                if (((int)args.parameterValue & 1) == 1)
-                {
-                    BottomLineOn = true;
-                }
+                BottomLineOn = ((int)args.parameterValue & 1) == 1;
 
                 if (((int)args.parameterValue & 2) == 2)
                 {

@@ -115,10 +115,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 				if (res >= 0)
 				{
 					// The echogram's time span is in seconds and the unit combo starts on minutes,
-					// so 600 s shows as 10; integer division drops any remainder, so 90 s shows as
-					// 1.
+					// so 600 s shows as 10 and 90 s as 1.5.
 					lastTimeSpan = (int)parameterValue;
-					udTime.Value = lastTimeSpan/60;
+					udTime.Value = lastTimeSpan/60.0;
 				}
 
 				parameterValue = null;
@@ -211,12 +210,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 					lastDistanceSpan = distSpan;
 				}
 
-				// The cast drops any fraction, so 1.5 minutes is sent as 60 seconds, not 90.
+				// Minutes and hours are turned into seconds before rounding, so 1.5 minutes is sent
+				// as 90 seconds and 0.1 hours as 360.
 				int timeSpan = (int)udTime.Value;
 				if (timeUnit.SelectedIndex == 1)
-					timeSpan = timeSpan * 60;
+					timeSpan = (int)Math.Round(udTime.Value * 60);
 				if (timeUnit.SelectedIndex == 2)
-					timeSpan = timeSpan * 60 * 60;
+					timeSpan = (int)Math.Round(udTime.Value * 60 * 60);
 				if (lastTimeSpan != timeSpan)
 				{
 					echogram.SetParameter_r("TimeSpan", timeSpan, out result);

@@ -55,6 +55,23 @@ namespace EchoSounderViews.Tests
         }
 
         [Fact]
+        public void EchogramFormClearsTheBottomLineWhenItsBitIsCleared()
+        {
+            TestHost host = new TestHost();
+            IntParameter bottomLine = new IntParameter().Initialize("BottomLine", "", 3, 0, 7, 3);
+            host.Provider(View, bottomLine);
+            EchogramFormViewModel vm = new EchogramFormViewModel();
+            vm.Initialize(host, null, "1", "UpperEchogram");
+            Assert.True(vm.BottomLineOn);
+
+            bottomLine.Set(2);
+            Assert.False(vm.BottomLineOn);
+            Assert.True(vm.WhiteLineOn);
+            vm.Apply();
+            Assert.Equal(2, bottomLine.Value);
+        }
+
+        [Fact]
         public void EchogramFormWritesChangedSpanToItsViewAndTheOtherView()
         {
             TestHost host = new TestHost();
@@ -62,7 +79,8 @@ namespace EchoSounderViews.Tests
             IntParameter lowerSpan = new IntParameter().Initialize("PingSpan", "", 1000, 10, 20000, 1000);
             IntParameter upperRangeLines = new IntParameter().Initialize("RangeScaleNumber", "", 4, 1, 10, 4);
             IntParameter lowerRangeLines = new IntParameter().Initialize("RangeScaleNumber", "", 4, 1, 10, 4);
-            host.Provider(View, upperSpan, upperRangeLines);
+            IntParameter timeSpan = new IntParameter().Initialize("TimeSpan", "", 600, 30, 36000, 123);
+            host.Provider(View, upperSpan, upperRangeLines, timeSpan);
             host.Provider("WindowManager/ModeControl/1/LowerEchogram", lowerSpan, lowerRangeLines);
             EchogramFormViewModel vm = new EchogramFormViewModel();
             vm.Initialize(host, null, "1", "UpperEchogram");
@@ -76,6 +94,7 @@ namespace EchoSounderViews.Tests
             Assert.Equal(2500, lowerSpan.Value);
             Assert.Equal(7, upperRangeLines.Value);
             Assert.Equal(4, lowerRangeLines.Value);
+            Assert.Equal(123, timeSpan.Value);
         }
 
         [Fact]
