@@ -184,6 +184,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         {
             CleanupParameters();
             ParameterChanged -= new ParameterChangedEventHandler(ViewLayer_ParameterChanged);
+            if (integrationClient != null)
+            {
+                integrationClient.ReleaseServices();
+                integrationClient.OnNewCalculateStart -= new IntegrationControlClient.NewCalculateStart(integrationClient_OnNewCalculateStart);
+            }
             processingMgr = null;
             _echogram = null;
 
@@ -374,7 +379,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 _layerType = value;
                 // Update subscription
-                if (_singleTargetCookie != 0)
+                if (_singleTargetCookie != 0 || _singleTargetExCookie != 0)
                 {
                     string correction;
                     correction = "LayerType=" + _layerType;
@@ -639,23 +644,26 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         void ReduceDistribution(int start)
         {
             int i = 0;
-            if (targetListIndex < 0)
+            lock (targetList)
             {
-                targetListIndex = 0;
+                if (targetListIndex < 0)
+                {
+                    targetListIndex = 0;
+                }
+                i = targetListIndex;
+                for (; i < targetList.Count; i++)
+                {
+                    if (targetList[i].Ping >= start)
+                        break;
+                    targetCount--;
+                    int index = 200 + (int)(2 * (targetList[i].TSComp + 0.5));
+                    if (index >= 0 && index < 200)
+                        echoDistribution[index]--;
+                }
+                targetListIndex = i;
+                firstPing = start;
+                echoDistribution[200] = targetCount;
             }
-            i = targetListIndex;
-            for (; i < targetList.Count; i++)
-            {
-                if (targetList[i].Ping >= start)
-                    break;
-                targetCount--;
-                int index = 200 + (int)(2 * (targetList[i].TSComp + 0.5));
-                if (index >= 0 && index < 200)
-                    echoDistribution[index]--;
-            }
-            targetListIndex = i;
-            firstPing = start;
-            echoDistribution[200] = targetCount;
             echoDistribution.NotifyChanged();
         }
 
@@ -721,31 +729,31 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 double minVal = minTSValue;
                 minTSValue.Set(cContext.GetDoubleValue(minTSValue.Name, minTSValue));
                 minTSValue.Set((double)lowerLimit);
-                // Detection settings are pushed to the running subscription only when a
-                // subscription is open and the value moved by more than 0.05, to avoid redundant
-                // subscription changes.
-                if (_singleTargetCookie != 0 && Math.Abs(minVal - minTSValue) > 0.05)
+                // Detection settings are pushed to the running subscriptions only when the plain or
+                // the WBT subscription is open and the value moved by more than 0.05, to avoid
+                // redundant subscription changes.
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - minTSValue) > 0.05)
                     InternalParameterChanged(minTSValue.Name, (double)minTSValue);
 
                 minVal = minEchoLength;
                 minEchoLength.Set(cContext.GetDoubleValue(minEchoLength.Name, minEchoLength));
-                if (_singleTargetCookie != 0 && Math.Abs(minVal - minEchoLength) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - minEchoLength) > 0.05)
                     InternalParameterChanged(minEchoLength.Name, (double)minEchoLength);
                 minVal = maxEchoLength;
                 maxEchoLength.Set(cContext.GetDoubleValue(maxEchoLength.Name, maxEchoLength));
-                if (_singleTargetCookie != 0 && Math.Abs(minVal - maxEchoLength) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - maxEchoLength) > 0.05)
                     InternalParameterChanged(maxEchoLength.Name, (double)maxEchoLength);
                 minVal = maxGainCompensation;
                 maxGainCompensation.Set(cContext.GetDoubleValue(maxGainCompensation.Name, maxGainCompensation));
-                if (_singleTargetCookie != 0 && Math.Abs(minVal - maxGainCompensation) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - maxGainCompensation) > 0.05)
                     InternalParameterChanged(maxGainCompensation.Name, (double)maxGainCompensation);
                 minVal = maxPhaseDeviation;
                 maxPhaseDeviation.Set(cContext.GetDoubleValue(maxPhaseDeviation.Name, maxPhaseDeviation));
-                if (_singleTargetCookie != 0 && Math.Abs(minVal - maxPhaseDeviation) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - maxPhaseDeviation) > 0.05)
                     InternalParameterChanged(maxPhaseDeviation.Name, (double)maxPhaseDeviation);
                 minVal = minEchoSpacing;
                 minEchoSpacing.Set(cContext.GetDoubleValue(minEchoSpacing.Name, minEchoSpacing));
-                if (_singleTargetCookie != 0 && Math.Abs(minVal - minEchoSpacing) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - minEchoSpacing) > 0.05)
                     InternalParameterChanged(minEchoSpacing.Name, (double)minEchoSpacing);
 
                 // The lower limit is read a second time here together with the other display

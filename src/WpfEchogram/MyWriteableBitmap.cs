@@ -36,15 +36,19 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         {
             try
             {
-                height = _height;
-                width = _width;
                 PixelFormat pixelFormat = PixelFormats.Indexed8;
                 // Indexed8 uses 1 byte per pixel, so the stride equals the width. For example, a
                 // width of 301 gives (301*8+7)/8 = 301.
-                this.viewStride = (width * pixelFormat.BitsPerPixel + 7) / 8;
-                pixelData = new byte[viewStride * height];
-                BitmapSource newS = BitmapSource.Create(width, height, 96, 96, System.Windows.Media.PixelFormats.Indexed8, palette, pixelData, this.viewStride);
+                int stride = (_width * pixelFormat.BitsPerPixel + 7) / 8;
+                byte[] data = new byte[stride * _height];
+                BitmapSource newS = BitmapSource.Create(_width, _height, 96, 96, System.Windows.Media.PixelFormats.Indexed8, palette, data, stride);
                 writableBitmap = new WriteableBitmap(newS);
+                // The sizes are kept only once the bitmap exists, so a failure leaves them
+                // matching the old bitmap.
+                height = _height;
+                width = _width;
+                this.viewStride = stride;
+                pixelData = data;
                 return writableBitmap;
             }
             catch (Exception)

@@ -95,6 +95,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 				if (result >= 0)
 					sensorListCookie = 0;
 			}
+			parameterSet.Unsubscribe();
 			foreach (TrawlInfoParameter p in parameterList.Values) {
 				p.Close();
 			}
@@ -205,8 +206,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
                 }
                 // Set "one" opening line visible
                 bool foundOpening = false;
-                // If any line already shows an opening, the first line in key order is also made
-                // to show it.
+                // If no line shows an opening yet, the first line in key order is made to show it.
                 foreach (TrawlInfoParameter param in parameterList.Values)
                 {
                     if (param is TrawlLineParameter)
@@ -218,7 +218,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
                         }
                     }
                 }
-                if (foundOpening)
+                if (!foundOpening)
                 {
                     foreach (TrawlInfoParameter param in parameterList.Values)
                     {
@@ -239,15 +239,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 		/// Set new main depth
 		/// </summary>
 		private void SetMain() {
-			// Only the first line in key order is reset, and mainTrawlLine is cleared before the
-			// search.
+			// Every line is reset, and mainTrawlLine is cleared before the search.
 			bool oneMain = false;
 			// Reset any old main-depth
 			foreach (TrawlInfoParameter param in parameterList.Values) {
 				if (param is TrawlLineParameter) {
 					((TrawlLineParameter)param).MainDepth = false;
 					mainTrawlLine = null;
-					break;
 				}
 			}
 			// Search for "main0" or "Height0"

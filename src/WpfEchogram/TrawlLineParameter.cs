@@ -150,14 +150,16 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 					depth2 = depth + parent.TrawlOpening;
 
 					// Add opening depth to history -- if not exist
-					if (!uLineHistory.Keys.Contains(pingNum)) {
-						uLineHistory.Add(pingNum, depth2);
+					lock (uLineHistory) {
+						if (!uLineHistory.Keys.Contains(pingNum)) {
+							uLineHistory.Add(pingNum, depth2);
 
-						// Trimming starts only after 1000 entries and drops the oldest down to
-						// 900. That removes 100 points at a time instead of one per ping.
-						if (uLineHistory.Count > 1000) {
-							while (uLineHistory.Count > 900) {
-								uLineHistory.RemoveAt(0);
+							// Trimming starts only after 1000 entries and drops the oldest down to
+							// 900. That removes 100 points at a time instead of one per ping.
+							if (uLineHistory.Count > 1000) {
+								while (uLineHistory.Count > 900) {
+									uLineHistory.RemoveAt(0);
+								}
 							}
 						}
 					}
@@ -211,8 +213,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 
 				if (DisplayOpening && underTelna != null) {
 					// A pingNumberD of 2 is treated as "ping not visible". The lower point reuses
-					// the x from the upper point, which stays 0 if that calculation was skipped.
-					if (pingNumberD != 2 && depth2 > -15) {
+					// the x from the upper point, so it is drawn only when that calculation ran.
+					if (resultD == 0 && pingNumberD != 2 && depth2 > -15) {
 						double depthU = parentView.Depth2Pixel(depth2, 0, pingNum, out resultD);
 						underTelna.AddPoint(new System.Windows.Point(ping, depthU));
 					}
@@ -254,7 +256,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 				// Pythagoras turns the slant distance into horizontal distance. For example, a
 				// distance of 500 m and a height of 300 gives sqrt(250000 - 90000) = 400 m, which
 				// is about 0.216 nm.
-				if (parent.Distance2Trawl > depth) {
+				if (parent.Distance2Trawl > height) {
 					dist = dist * dist - height * height;
 					dist = Math.Sqrt(dist);
 				}
@@ -287,12 +289,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			// Only points whose ping and depth lookups both succeeded are stored in the history.
 			// Otherwise the two error codes are summed into resultD.
 			if (resultD == 0 && resultN == 0) {
-				if (!lineHistory.Keys.Contains(pingNum)) {
-					lineHistory.Add(pingNum, depth);
+				lock (lineHistory) {
+					if (!lineHistory.Keys.Contains(pingNum)) {
+						lineHistory.Add(pingNum, depth);
 
-					if (lineHistory.Count > 1000) {
-						while (lineHistory.Count > 900) {
-							lineHistory.RemoveAt(0);
+						if (lineHistory.Count > 1000) {
+							while (lineHistory.Count > 900) {
+								lineHistory.RemoveAt(0);
+							}
 						}
 					}
 				}
@@ -311,15 +315,17 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			double uD = -20;
 			// uD carries over from the previous key when a ping has no opening entry, so gaps
 			// repeat the last opening depth.
-			foreach (long key in lineHistory.Keys) {
-				if (DisplayOpening) {
-					if (uLineHistory.Keys.Contains(key)) {
-						uD = uLineHistory[key];
+			lock (lineHistory) lock (uLineHistory) {
+				foreach (long key in lineHistory.Keys) {
+					if (DisplayOpening) {
+						if (uLineHistory.Keys.Contains(key)) {
+							uD = uLineHistory[key];
+						}
 					}
+					// Time 0 and result 0 are passed because the history already holds converted
+					// depths.
+					AddPoint(key, lineHistory[key], uD, 0, 0);
 				}
-				// Time 0 and result 0 are passed because the history already holds converted
-				// depths.
-				AddPoint(key, lineHistory[key], uD, 0, 0);
 			}
 		}
 
@@ -427,17 +433,21 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			bool ok = false;
 			color = count;
 			uLine = new SortedList<long, double>();
-			foreach (KeyValuePair<long, double> history in lineHistory) {
-				if (history.Key >= startPing && history.Key < stopPing) {
-					uLine.Add(history.Key, history.Value);
-					ok = true;
+			lock (lineHistory) {
+				foreach (KeyValuePair<long, double> history in lineHistory) {
+					if (history.Key >= startPing && history.Key < stopPing) {
+						uLine.Add(history.Key, history.Value);
+						ok = true;
+					}
 				}
 			}
 			lLine = new SortedList<long, double>();
-			foreach (KeyValuePair<long, double> history in uLineHistory) {
-				if (history.Key >= startPing && history.Key < stopPing) {
-					lLine.Add(history.Key, history.Value);
-					ok = true;
+			lock (uLineHistory) {
+				foreach (KeyValuePair<long, double> history in uLineHistory) {
+					if (history.Key >= startPing && history.Key < stopPing) {
+						lLine.Add(history.Key, history.Value);
+						ok = true;
+					}
 				}
 			}
 			return ok;

@@ -367,6 +367,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // pinned frames are realigned once to the window relative to the ping.
             if (pingCookie == lCookie)
             {
+                currentPing = (int)vPar;
                 // Below state 3 the frame is still being created, and pings must not move it.
                 if (active < 3)
                 {
@@ -426,10 +427,6 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         }
                     }
                 }
-
-                // The ping number is stored only after positioning, so the placement above uses
-                // the previous ping.
-                currentPing = (int)vPar;
             }
             else if (activeCookie == lCookie)
             {
