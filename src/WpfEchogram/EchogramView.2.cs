@@ -116,7 +116,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     }
                 }
                 else if (accumulatedPingWidth >= pixelWidth)
+                {
                     accumulatedPingWidth = 0;
+                    drawPingNumber = currentPingNumber2;
+                }
 
                 // Scroll the trawl displays
                 if (null != trawlInfo && (bool)showTrawl)
@@ -318,9 +321,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         {
                             // Relative labels: the newest edge is always zero, and the left label
                             // shows how much distance or time has passed since the oldest ping.
-                            TimeR = ((IEngineeringUnitDisplayValue)distanceUnit).DisplayValueWithUnit(0);
                             if (null != distanceUnit)
+                            {
+                                TimeR = ((IEngineeringUnitDisplayValue)distanceUnit).DisplayValueWithUnit(0);
                                 timeOld = ((IEngineeringUnitDisplayValue)distanceUnit).DisplayValueWithUnit(pi.LogDistance - oldPi.LogDistance);
+                            }
                         }
                         else if (axisLabel == Tickmarks.time || axisLabel == Tickmarks.dual)
                         {
@@ -598,9 +603,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     if ((bottomLine.Value & 4) != 0)
                     {
                         // Bit 4: reflectivity is mapped to colour 0-63, from -40 to +10. Example:
-                        // -15 gives 64*25/50 = 32. A byte can't go below 0, so the cast keeps the
-                        // result in range.
-                        byte value = (byte)(64 * (pi.Reflectivity + 40) / 50);
+                        // -15 gives 64*25/50 = 32. Values below -40 are raised to 0 before the
+                        // cast, so they don't wrap round to a high byte.
+                        byte value = (byte)Math.Max(0, 64 * (pi.Reflectivity + 40) / 50);
                         if (value > 63) value = 63;
                         if (value < 0) value = 0;
 
@@ -635,7 +640,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             for (int i = 0; i < lineWidth; i++)
             {
                 if (bottom + 3 + i < max)
-                    surface[(bottom + 2 + i) * stride + offset] = col;
+                    surface[(bottom + 3 + i) * stride + offset] = col;
             }
         }
 

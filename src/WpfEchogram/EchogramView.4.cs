@@ -86,7 +86,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         {
                             Lornevia.CommonAndInterfaces.Utility.Logging.MsgLog.LogWarningMessage("Echogram failed to change subscription : " + subscription + ", " + e.Message);
                         }
-                        RedrawView();
+                        try
+                        {
+                            RedrawView();
+                        }
+                        catch (MyThreadException)
+                        {
+                        }
                     }
                     if (integrationLineCookie != 0 && processingMgr != null)
                     {
@@ -175,7 +181,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         return;
                     if (echoCookie != 0 && processingMgr != null)
                     {
-                        subscription = "TVGFunction=" + ((double)vPar).ToString("F0", formatter);
+                        subscription = "TVGFunction=" + ((double)vPar).ToString("F1", formatter);
                         try
                         {
                             processingMgr.ChangeDataSubscription(echoCookie, subscription);

@@ -338,13 +338,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         }
 
                         // A ping that is not displayed is placed half a pixel after the last
-                        // displayed ping that is not newer than it. Example: pings 10, 12, 14 and
-                        // ping 13 give i = 2 and subPixel 0.5.
+                        // displayed ping that is not newer than it, that is half a pixel before
+                        // the next newer one. Example: pings 10, 12, 14 and ping 13 give i = 2 and
+                        // subPixel -0.5.
                         i = displayedPings.IndexOf(ping);
                         if (i == -1)
                         {
                             i = 0;
-                            subPixel = 0.5;
+                            subPixel = -0.5;
                             foreach (Int64 ping1 in displayedPings)
                             {
                                 if (ping1 > ping)
@@ -367,6 +368,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 else
                 {
                     MsgLog.LogDebugMessage("Failed to enter lock in Ping2Pixel.");
+                    return 0.0;
                 }
 
                 result = 0;
@@ -423,13 +425,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
                 if (time < pingData[pingData.Keys[0]].PingTime)
                 {
-                    result = (int)Defines.EvtRc2ErrorReason.evErrorReasonRightOfRightMostPixel;
+                    result = (int)Defines.EvtRc2ErrorReason.evErrorReasonLeftOfLefMostPixel;
                     return -1L;
                 }
 
                 if (time > pingData[pingData.Keys[pingData.Count - 1]].PingTime)
                 {
-                    result = (int)Defines.EvtRc2ErrorReason.evErrorReasonLeftOfLefMostPixel;
+                    result = (int)Defines.EvtRc2ErrorReason.evErrorReasonRightOfRightMostPixel;
                     return pingData.Keys[pingData.Count - 1];
                 }
 
@@ -503,7 +505,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     {
                         foreach (Int64 ping in displayedPings)
                         {
-                            if (pingData[ping].PingTime >= time)
+                            if (pingData.ContainsKey(ping) && pingData[ping].PingTime >= time)
                             {
                                 n = displayedPings.IndexOf(ping);
                                 break;
@@ -524,12 +526,12 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     MsgLog.LogDebugMessage("Failed to enter lock in Time2Pixel.");
                 }
 
-                if (n > 0)
+                if (n >= 0)
                 {
                     result = 0;
                     // The index of the first displayed ping at or after the time is mapped to a
-                    // pixel counted from the right edge.
-                    return n + ActualWidth - displayedPings.Count;
+                    // pixel counted from the right edge, as in Ping2Pixel.
+                    return n + ActualWidth - displayedPings.Count + 1;
                 }
             }
             catch (System.Exception ex)
@@ -606,10 +608,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     MsgLog.LogDebugMessage("Failed to enter lock in Distance2Pixel.");
                 }
 
-                if (n > 0)
+                if (n >= 0)
                 {
                     result = 0;
-                    return n + ActualWidth - displayedPings.Count;
+                    return n + ActualWidth - displayedPings.Count + 1;
                 }
             }
             catch (System.Exception ex)
@@ -992,8 +994,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 if (lastEventArgs != null)
                 {
                     Point p = lastEventArgs.GetPosition(this);
-                    BuildTooltip(p);
                     tooltipPoint = p;
+                    BuildTooltip(p);
                 }
                 else
                 {
@@ -1025,7 +1027,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     {
                         try
                         {
-                            if (displayedPings.Count > 0)
+                            if (displayedPings.Count > 0 && pingData.ContainsKey(displayedPings[0]))
                             {
                                 // Smoothing starts from the oldest displayed ping so the first
                                 // point is not pulled toward zero.
@@ -1236,6 +1238,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // stopP itself is excluded, so the window covers stopP - startP pings at most.
             for (long ping = startP; ping < stopP; ping++)
             {
+                if (!pingData.ContainsKey(ping))
+                    continue;
                 PingInfo pin = pingData[ping];
 
                 // Pings with a negative quality are skipped and add neither value nor distance.
@@ -1293,9 +1297,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     }
                     else if (Math.Abs(distFromP - distToP - 0.0) < Epsilon)
                     {
-                        return (languageManager.GetString("BiomassError", "MissingLog"));
+                        return (languageManager?.GetString("BiomassError", "MissingLog") ?? "Missing log");
                     }
-                    return (languageManager.GetString("BiomassError", "DistanceShort"));
+                    return (languageManager?.GetString("BiomassError", "DistanceShort") ?? "Distance too short");
                 }
             }
             else
@@ -1310,7 +1314,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // detection, not as zero biomass.
             if (Math.Abs(SaAccu - 0.0) < Epsilon && pingData.Keys.Contains(stopP - 1) && pingData[stopP - 1].Depth < 1.5)
             {
-                return (languageManager.GetString("BiomassError", "NoBottomDetection"));
+                return (languageManager?.GetString("BiomassError", "NoBottomDetection") ?? "No bottom detection");
             }
 
             return SaAccu;

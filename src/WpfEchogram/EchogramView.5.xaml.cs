@@ -138,13 +138,23 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     // A failed pass often means the first displayed ping is older than the oldest
                     // stored ping, which makes the pingData lookup fail. Only one such entry is
                     // dropped per failure, so a longer stale head is trimmed over several redraws.
-                    if ((displayedPings.Count > 0) && (pingData.Count > 0))
+                    if (Monitor.TryEnter(displayedPings, 1000))
                     {
-                        MsgLog.LogDebugMessage("RedrawEchogram: Display=" + displayedPings[0].ToString() + " data=" + pingData.Keys[0].ToString());
-                        // Pings are compared by number, not by position, because displayedPings
-                        // can repeat a ping or skip pings.
-                        if (displayedPings[0] < pingData.Keys[0])
-                            displayedPings.RemoveAt(0);
+                        try
+                        {
+                            if ((displayedPings.Count > 0) && (pingData.Count > 0))
+                            {
+                                MsgLog.LogDebugMessage("RedrawEchogram: Display=" + displayedPings[0].ToString() + " data=" + pingData.Keys[0].ToString());
+                                // Pings are compared by number, not by position, because
+                                // displayedPings can repeat a ping or skip pings.
+                                if (displayedPings[0] < pingData.Keys[0])
+                                    displayedPings.RemoveAt(0);
+                            }
+                        }
+                        finally
+                        {
+                            Monitor.Exit(displayedPings);
+                        }
                     }
 
                 }
@@ -389,6 +399,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             double useDeltaSa = 0.0;
             for (long p = recalcPingStart; p < currentPingNumber; p++)
             {
+                if (!pingData.ContainsKey(p))
+                    continue;
                 PingInfo ping = pingData[p];
                 // Pings with a negative quality keep their old DeltaSa and are left out of every
                 // sum.

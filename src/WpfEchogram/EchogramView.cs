@@ -778,12 +778,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 case enumViewAxis.distance:
                     if (_nextDistanceLine <= distance)
                     {
-                        // The first time this runs the next line is still 0, so it is started one
-                        // interval back from the current distance; this makes the first ping draw
-                        // exactly one column.
+                        // The first time this runs the next line is still 0, so it is started at
+                        // the current distance; this makes the first ping draw exactly one column.
                         if (Math.Abs(_nextDistanceLine - 0.0) < Epsilon)
                         {
-                            _nextDistanceLine = distance - _distanceInterval;
+                            _nextDistanceLine = distance;
                         }
                         while (_nextDistanceLine <= distance)
                         {

@@ -243,7 +243,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // The horizontal axis mode is written as its integer value, followed by the log
                 // distance of the first ping with three decimals in invariant culture so the text
                 // parses the same on every locale.
-                frameMetaData.CameraManufacturer = "Distance " + ((int)horizontalAxis).ToString() + " " + ping.LogDistance.ToString("F3",CultureInfo.InvariantCulture);
+                frameMetaData.CameraManufacturer = "Distance " + ((int)horizontalAxis).ToString() + " " + ping?.LogDistance.ToString("F3",CultureInfo.InvariantCulture);
                 frameMetaData.CameraModel = "Ping " + pingNo.ToString() + " to " + (currentPingNumber-1).ToString();
                 
                 try
@@ -317,6 +317,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 catch (Exception e)
                 {
                     MsgLog.LogDebugMessage("EchogramView:Exception in RedrawHistogram " + e.Message);
+                    throw;
                 }
 
                 // Resetting historyPixel and firstHistoryPing marks the start of the next history
