@@ -65,8 +65,8 @@ namespace Lornevia.EchoSounderViews
     {
         #region Fields
 
-        private double tsUpperLimit;
-        private double tsLowerLimit;
+        private double upperLimitUD;
+        private double lowerLimitUD;
         private double lowerLimitMinimum;
         private double lowerLimitMinOrg;
         private double lowerLimitMaximum;
@@ -200,17 +200,17 @@ namespace Lornevia.EchoSounderViews
 
         public double TSLowerLimitUD
         {
-            get { return tsLowerLimit; }
+            get { return lowerLimitUD; }
             set
             {
                 // During a unit switch, the old upper display value is still in the previous unit,
                 // so the ordering check against it is bypassed.
                 if ((value < TSUpperLimitUD)||(modeChange))
                 {
-                    if (Math.Abs(tsLowerLimit - value) < 0.9)
+                    if (Math.Abs(lowerLimitUD - value) < 0.9)
                         return;
 
-                    tsLowerLimit = value;
+                    lowerLimitUD = value;
                     if (Math.Abs(FromUDValue(value) - TSLowerLimit) > 0.9)
                         TSLowerLimit = FromUDValue(value);
                 }
@@ -282,17 +282,17 @@ namespace Lornevia.EchoSounderViews
 
         public double TSUpperLimitUD
         {
-            get { return tsUpperLimit; }
+            get { return upperLimitUD; }
             set
             {
                 // This compares against the display-unit lower limit. SetHistogramMode converts
                 // the lower limit before the upper one, so both are then in the same unit.
-                if (value > tsLowerLimit)
+                if (value > lowerLimitUD)
                 {
-                    if (Math.Abs(tsUpperLimit - value) < 0.9)
+                    if (Math.Abs(upperLimitUD - value) < 0.9)
                         return;
 
-                    tsUpperLimit = value;
+                    upperLimitUD = value;
 
                     if (Math.Abs(FromUDValue(value) - TSUpperLimit) > 0.9)
                         TSUpperLimit = FromUDValue(value);
@@ -504,22 +504,22 @@ namespace Lornevia.EchoSounderViews
             if (viewID == null || ParameterSet.Parameters != null)
                 return; //Already done it!
 
-            string ID = "WindowManager/ModeControl/" + viewID + "/BackgroundLayer/";
+            string layerPath = "WindowManager/ModeControl/" + viewID + "/BackgroundLayer/";
             // The species conversion parameters are shared across views and are not under the
             // view's background layer.
-            string ID2 = "WindowManager/ModeControl/FishSpecies/";
+            string speciesPath = "WindowManager/ModeControl/FishSpecies/";
 
-            ParameterSet.Add(lowerLimit.Initialize(ID + "TSLowerLimit"));
-            ParameterSet.Add(upperLimit.Initialize(ID + "TSUpperLimit"));
+            ParameterSet.Add(lowerLimit.Initialize(layerPath + "TSLowerLimit"));
+            ParameterSet.Add(upperLimit.Initialize(layerPath + "TSUpperLimit"));
 
-            ParameterSet.Add(resolution.Initialize(ID + "TSHistogramResolution"));
-            ParameterSet.Add(maxPercentage.Initialize(ID + "TSHistogramPercent"));
+            ParameterSet.Add(resolution.Initialize(layerPath + "TSHistogramResolution"));
+            ParameterSet.Add(maxPercentage.Initialize(layerPath + "TSHistogramPercent"));
 
-            ParameterSet.Add(conversionFactor.Initialize(ID2 + "CurrentConversion"));
-            ParameterSet.Add(weightFactor.Initialize(ID2 + "CurrentWeightFactor"));
-            ParameterSet.Add(weightExponent.Initialize(ID2 + "CurrentWeightExponent"));
+            ParameterSet.Add(conversionFactor.Initialize(speciesPath + "CurrentConversion"));
+            ParameterSet.Add(weightFactor.Initialize(speciesPath + "CurrentWeightFactor"));
+            ParameterSet.Add(weightExponent.Initialize(speciesPath + "CurrentWeightExponent"));
 
-            ParameterSet.Add(histogramMode.Initialize(ID + "HistogramMode"));
+            ParameterSet.Add(histogramMode.Initialize(layerPath + "HistogramMode"));
 
 
             lowerLimit.ValueChangeEvent += new CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ValueChangeEventHandler(lowerLimit_ValueChangeEvent);
@@ -636,7 +636,7 @@ namespace Lornevia.EchoSounderViews
             return l;
         }
 
-        private double FromUDValue(double length)
+        private double FromUDValue(double udValue)
         {
             if (currentHistogramMode == 2)
             {
@@ -647,12 +647,12 @@ namespace Lornevia.EchoSounderViews
                 {
                     // This undoes weight = factor · length^exponent to get the length, then
                     // applies the same TS formula as length mode.
-                    double l = Math.Pow(length / weightFactor.GetValue(), 1 / weightExponent.GetValue());
-                    double ts2 = 20 * Math.Log10(l) + conversionFactor.GetValue();
-                    ts2 = (int)(ts2 - 0.5);
-                    return ts2;
+                    double l = Math.Pow(udValue / weightFactor.GetValue(), 1 / weightExponent.GetValue());
+                    double ts = 20 * Math.Log10(l) + conversionFactor.GetValue();
+                    ts = (int)(ts - 0.5);
+                    return ts;
                 }
-                return length;
+                return udValue;
             }
             else if (currentHistogramMode == 1)
             {
@@ -660,12 +660,12 @@ namespace Lornevia.EchoSounderViews
                 // truncated after subtracting 0.5. Continuing the earlier example, 32 with a
                 // conversion of -70 gives about -39.9, and -40.4 truncates toward zero to -40. A
                 // length of zero or less makes Log10 return negative infinity or NaN.
-                double ts = 20 * Math.Log10(length) + conversionFactor.GetValue();
+                double ts = 20 * Math.Log10(udValue) + conversionFactor.GetValue();
                 ts = (int)(ts - 0.5);
                 return ts;
             }
 
-            return length;
+            return udValue;
         }
 
         #region Private Methods
