@@ -781,8 +781,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         {
             string path = p.Path;
             int nameStart = path.LastIndexOf("/") + 1;
-            string parameterName = path.Substring(nameStart, path.Length - nameStart);
-            return parameterName;
+            return path.Substring(nameStart, path.Length - nameStart);
         }
 
         internal void RadioButton_Checked(object sender, RoutedEventArgs e)
@@ -1693,22 +1692,22 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // from an integer in that range are ignored.
                 if (Math.Abs(value) < .1)
                 {
-                    advanceSpeed.SetValue(0); ;
+                    advanceSpeed.SetValue(0);
                     SliderAdvanceFigure = "1";
                 }
                 else if(Math.Abs(value-1.0) < .1)
                 {
-                    advanceSpeed.SetValue(1); ;
+                    advanceSpeed.SetValue(1);
                     SliderAdvanceFigure = "2";
                 }
                 else if (Math.Abs(value - 2.0) < .1)
                 {
-                    advanceSpeed.SetValue(2); ;
+                    advanceSpeed.SetValue(2);
                     SliderAdvanceFigure = "4";
                 }
                 else if (Math.Abs(value - 3.0) < .1)
                 {
-                    advanceSpeed.SetValue(3); ;
+                    advanceSpeed.SetValue(3);
                     SliderAdvanceFigure = "8";
                 }
                 else if (Math.Abs(value + 1.0) < .1)
@@ -1747,8 +1746,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         {
             get
             {
-                var val = (AxisPing && !AxisViewSize);
-                return val;
+                return (AxisPing && !AxisViewSize);
             }
         }
 
