@@ -119,14 +119,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // unnoticed or be written in the wrong units.
             UpdateParameters();
             int status = 0;
-            string newPath = "WindowManager/ModeControl/" + channelId + "/" + viewName + "/";
-            // offPath names the sibling view: the lower view when this is not the lower view,
+            string viewPath = "WindowManager/ModeControl/" + channelId + "/" + viewName + "/";
+            // otherViewPath names the sibling view: the lower view when this is not the lower view,
             // otherwise the upper view. The test is a substring match on the view path, so any
             // view name containing "LowerEchogram" counts as the lower view.
-            string offPath = "WindowManager/ModeControl/" + channelId + "/LowerEchogram/";
-            if (newPath.Contains("LowerEchogram"))
+            string otherViewPath = "WindowManager/ModeControl/" + channelId + "/LowerEchogram/";
+            if (viewPath.Contains("LowerEchogram"))
             {
-                offPath = "WindowManager/ModeControl/" + channelId + "/UpperEchogram/";
+                otherViewPath = "WindowManager/ModeControl/" + channelId + "/UpperEchogram/";
             }
 
             foreach (IParameterProxy p in ParameterSet.Parameters)
@@ -141,7 +141,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         if (p.Path.Contains("HorizontalAxis") || p.Path.Contains("AdvanceSpeed") || p.Path.Contains("AxisLabel") || p.Path.Contains("DistanceSpan") || p.Path.Contains("TimeSpan") || p.Path.Contains("PingSpan"))
                         {
                             string sName = GetParameterName(p);
-                            ParameterServer.SetParameterNC_r(offPath + sName, GetParameterValue(p), ref status);
+                            ParameterServer.SetParameterNC_r(otherViewPath + sName, GetParameterValue(p), ref status);
                         }
 
                         p.AcceptChanges();
@@ -154,7 +154,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             object value = GetParameterValue(p);
                             if (value != null)
                             {
-                                ParameterServer.SetParameterNC_r(newPath + sName, value, ref status);
+                                ParameterServer.SetParameterNC_r(viewPath + sName, value, ref status);
                                 // RejectChanges runs only after a value was written. If the server
                                 // is null or the value type is unknown, the change stays pending.
                                 p.RejectChanges();
