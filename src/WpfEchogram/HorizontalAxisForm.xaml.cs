@@ -197,7 +197,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 					lastPingSpan = (int)udPing.Value;
 				}
 
-				double distSpan = (double)udDistance.Value;
+				double distSpan = udDistance.Value;
 				// Metres are turned back into nautical miles before sending, for example 926 m
 				// becomes 0.5.
 				if (distanceUnit.SelectedIndex == 0)
@@ -256,7 +256,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 					echogram.SetParameter_r("AxisLabelRelative", radioLabelRelative.IsChecked == true, out result);
 					if (bottomEchogram != null)
 						bottomEchogram.SetParameter_r("AxisLabelRelative", radioLabelRelative.IsChecked == true, out result);
-					lastAxisRelative = radioLabelRelative.IsChecked == true ? true : false;
+					lastAxisRelative = radioLabelRelative.IsChecked == true;
 				}
 			}
 			catch (System.Exception e)
