@@ -46,7 +46,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 		/// Codes follow the label radio buttons' CommandParameter values: 0 none, 1 auto, 4 time, 3
 		/// distance.
 		/// </summary>
-		private int axisLabel = 1;
+		private int axisLabel = (int)enumAxisLabel.Auto;
 
 		private bool lastAxisRelative = false;
 
@@ -146,13 +146,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 					lastAxisLabel = (int)parameterValue;
 					switch (lastAxisLabel)
 					{
-						case 0:
+						case (int)enumAxisLabel.None:
 							radioLabelNone.IsChecked = true;
 							break;
-						case 4:
+						case (int)enumAxisLabel.Time:
 							radioLabelTime.IsChecked = true;
 							break;
-						case 3:
+						case (int)enumAxisLabel.Distance:
 							radioLabelDistance.IsChecked = true;
 							break;
 						default:
