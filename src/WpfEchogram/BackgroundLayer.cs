@@ -297,8 +297,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             string subscription = "TSDetection";
             subscription += ",ChannelID=" + channelID;
             subscription += ",LayerType=" + LayerType;
-            subscription += ",Range=" + ((double)_range).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
-            subscription += ",RangeStart=" + ((double)_rangeStart).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+            subscription += ",Range=" + _range.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+            subscription += ",RangeStart=" + _rangeStart.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             subscription += "," + GetTSParameterString();
             try
             {
@@ -340,8 +340,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 string subscription = "TSDetectionWBT";
                 subscription += ",ChannelID=" + channelID;
                 subscription += ",LayerType=" + LayerType;
-                subscription += ",Range=" + ((double)_range).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
-                subscription += ",RangeStart=" + ((double)_rangeStart).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                subscription += ",Range=" + _range.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                subscription += ",RangeStart=" + _rangeStart.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 subscription += "," + GetTSParameterString();
                 try
                 {
@@ -416,7 +416,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     double[] atarget = new double[6 * numberOfTargets + 1];
                     atarget[0] = numberOfTargets;
                     double centerDepth = 0.0;
-                    if (LayerType == "Bottom")
+                    if (LayerType == BGLayerType.Bottom)
                     {
                         // On a Bottom layer the echogram must be an EchogramView; any other
                         // provider makes this cast throw, and the whole ping is then only logged
@@ -491,7 +491,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     double[] atarget = new double[6 * numberOfTargets + 1];
                     atarget[0] = numberOfTargets;
                     double centerDepth = 0.0;
-                    if (LayerType == "Bottom")
+                    if (LayerType == BGLayerType.Bottom)
                     {
                         centerDepth = ((EchogramView)_echogram).CurrentDepth;
                     }
