@@ -101,20 +101,20 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             if (echogram != null)
             {
                 int result = -20;
-                object DnParameter = null;
+                object parameterValue = null;
                 // The current value delivered with each subscription is fed straight into
                 // NotifyValueChanged so the ping numbers are set before the first change
                 // notification arrives.
-                echogram.SubscribeEx1_r("CurrentPingNumber", this, out cpingCookie, out DnParameter, out result);
+                echogram.SubscribeEx1_r("CurrentPingNumber", this, out cpingCookie, out parameterValue, out result);
                 if (result >= Constants.S_OK)
                 {
-                    this.NotifyValueChanged(cpingCookie, DnParameter, 0, null);
+                    this.NotifyValueChanged(cpingCookie, parameterValue, 0, null);
                 }
-                DnParameter = null;
-                echogram.SubscribeEx1_r("FirstPingInView", this, out fpingCookie, out DnParameter, out result);
+                parameterValue = null;
+                echogram.SubscribeEx1_r("FirstPingInView", this, out fpingCookie, out parameterValue, out result);
                 if (result >= Constants.S_OK)
                 {
-                    this.NotifyValueChanged(fpingCookie, DnParameter, 0, null);
+                    this.NotifyValueChanged(fpingCookie, parameterValue, 0, null);
                 }
             }
 
@@ -437,9 +437,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 // -69, so bin 131. Values at or above about 0 dB, or below about
                                 // -100 dB, are dropped from the bins but still counted in
                                 // targetCount.
-                                int indx = 200 + (int)(2 * (tsData.EchoTraceElement[i].TSComp + 0.5));
-                                if (indx >= 0 && indx < 200)
-                                    echoDistribution[indx]++;
+                                int bin = 200 + (int)(2 * (tsData.EchoTraceElement[i].TSComp + 0.5));
+                                if (bin >= 0 && bin < 200)
+                                    echoDistribution[bin]++;
                                 atarget[idx++] = tsData.EchoTraceElement[i].Depth;
                                 atarget[idx++] = tsData.EchoTraceElement[i].TSComp;
                                 atarget[idx++] = tsData.EchoTraceElement[i].TSUncomp;
@@ -507,9 +507,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 // Same binning as the non-WBT path; both paths must stay identical
                                 // because ReduceDistribution and RefreshDistribution recompute the
                                 // bin from the stored TSComp with this formula.
-                                int indx = 200 + (int)(2 * (tsData.EchoTraceElement[i].TSComp + 0.5));
-                                if (indx >= 0 && indx < 200)
-                                    echoDistribution[indx]++;
+                                int bin = 200 + (int)(2 * (tsData.EchoTraceElement[i].TSComp + 0.5));
+                                if (bin >= 0 && bin < 200)
+                                    echoDistribution[bin]++;
                                 atarget[idx++] = tsData.EchoTraceElement[i].Depth;
                                 atarget[idx++] = tsData.EchoTraceElement[i].TSComp;
                                 atarget[idx++] = tsData.EchoTraceElement[i].TSUncomp;
@@ -520,14 +520,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 // The WBT trace is copied field by field into the plain echo trace
                                 // type so that the target list holds one element type for both
                                 // subscription kinds.
-                                StructEchoTrace straw = new StructEchoTrace();
-                                straw.Depth = tsData.EchoTraceElement[i].Depth;
-                                straw.TSComp = tsData.EchoTraceElement[i].TSComp;
-                                straw.TSUncomp = tsData.EchoTraceElement[i].TSUncomp;
-                                straw.AlongshipAngle = tsData.EchoTraceElement[i].AlongshipAngle;
-                                straw.AthwartshipAngle = tsData.EchoTraceElement[i].AthwartshipAngle;
-                                straw.sa = tsData.EchoTraceElement[i].sa;
-                                targetList.Add(new SingleTarget(tsData.Time, currentPing, straw));
+                                StructEchoTrace echoTrace = new StructEchoTrace();
+                                echoTrace.Depth = tsData.EchoTraceElement[i].Depth;
+                                echoTrace.TSComp = tsData.EchoTraceElement[i].TSComp;
+                                echoTrace.TSUncomp = tsData.EchoTraceElement[i].TSUncomp;
+                                echoTrace.AlongshipAngle = tsData.EchoTraceElement[i].AlongshipAngle;
+                                echoTrace.AthwartshipAngle = tsData.EchoTraceElement[i].AthwartshipAngle;
+                                echoTrace.sa = tsData.EchoTraceElement[i].sa;
+                                targetList.Add(new SingleTarget(tsData.Time, currentPing, echoTrace));
                             }
                             echoDistribution[200] = targetCount;
 
@@ -726,34 +726,34 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             if (cContext != null)
             {
                 lowerLimit.Set(cContext.GetDoubleValue(lowerLimit.Name, lowerLimit));
-                double minVal = minTSValue;
+                double oldValue = minTSValue;
                 minTSValue.Set(cContext.GetDoubleValue(minTSValue.Name, minTSValue));
                 minTSValue.Set((double)lowerLimit);
                 // Detection settings are pushed to the running subscriptions only when the plain or
                 // the WBT subscription is open and the value moved by more than 0.05, to avoid
                 // redundant subscription changes.
-                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - minTSValue) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(oldValue - minTSValue) > 0.05)
                     InternalParameterChanged(minTSValue.Name, (double)minTSValue);
 
-                minVal = minEchoLength;
+                oldValue = minEchoLength;
                 minEchoLength.Set(cContext.GetDoubleValue(minEchoLength.Name, minEchoLength));
-                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - minEchoLength) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(oldValue - minEchoLength) > 0.05)
                     InternalParameterChanged(minEchoLength.Name, (double)minEchoLength);
-                minVal = maxEchoLength;
+                oldValue = maxEchoLength;
                 maxEchoLength.Set(cContext.GetDoubleValue(maxEchoLength.Name, maxEchoLength));
-                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - maxEchoLength) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(oldValue - maxEchoLength) > 0.05)
                     InternalParameterChanged(maxEchoLength.Name, (double)maxEchoLength);
-                minVal = maxGainCompensation;
+                oldValue = maxGainCompensation;
                 maxGainCompensation.Set(cContext.GetDoubleValue(maxGainCompensation.Name, maxGainCompensation));
-                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - maxGainCompensation) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(oldValue - maxGainCompensation) > 0.05)
                     InternalParameterChanged(maxGainCompensation.Name, (double)maxGainCompensation);
-                minVal = maxPhaseDeviation;
+                oldValue = maxPhaseDeviation;
                 maxPhaseDeviation.Set(cContext.GetDoubleValue(maxPhaseDeviation.Name, maxPhaseDeviation));
-                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - maxPhaseDeviation) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(oldValue - maxPhaseDeviation) > 0.05)
                     InternalParameterChanged(maxPhaseDeviation.Name, (double)maxPhaseDeviation);
-                minVal = minEchoSpacing;
+                oldValue = minEchoSpacing;
                 minEchoSpacing.Set(cContext.GetDoubleValue(minEchoSpacing.Name, minEchoSpacing));
-                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(minVal - minEchoSpacing) > 0.05)
+                if ((_singleTargetCookie != 0 || _singleTargetExCookie != 0) && Math.Abs(oldValue - minEchoSpacing) > 0.05)
                     InternalParameterChanged(minEchoSpacing.Name, (double)minEchoSpacing);
 
                 // The lower limit is read a second time here together with the other display
