@@ -26,7 +26,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         /// Last start sent to listeners; every new start is compared against it, so listeners are
         /// not told of a start they already have.
         /// </summary>
-        int _startPing = (int)1;       //if LastPing >= startPing then update.
+        int _startPing = 1;       //if LastPing >= startPing then update.
         double _viewRatio = 1.0;
 
         public IntegrationControlClient()
@@ -151,7 +151,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // ViewRatio is stored as an exponent: 0 gives 1.0, 1 gives 0.5, 3 gives 0.125 of the
             // visible pings.
             _viewRatio = Math.Pow(2.0, -1.0 * Convert.ToInt32(args.parameterValue));
-            if ((int)enumViewAxis.enumViewAxis_ViewRatio == (int)integrationAxis.GetValue())
+            if ((int)enumViewAxis.enumViewAxis_ViewRatio == integrationAxis.GetValue())
             {
                 NewFirstViewRatio();
             }
@@ -159,7 +159,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
         private void pingSpan_ValueChangeEvent(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            if ((int)enumViewAxis.enumViewAxis_Ping == (int)integrationAxis.GetValue())
+            if ((int)enumViewAxis.enumViewAxis_Ping == integrationAxis.GetValue())
             {
                 NewCurrentPing();
             }
@@ -167,7 +167,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
         private void timeSpan_ValueChangeEvent(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            if ((int)enumViewAxis.enumViewAxis_Time == (int)integrationAxis.GetValue())
+            if ((int)enumViewAxis.enumViewAxis_Time == integrationAxis.GetValue())
             {
                 NewCurrentTime();
             }
@@ -191,7 +191,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 int retval = 0;
                 // Without an echogram nothing can be converted, so time mode does nothing until
                 // AddEchogram has run.
-                UInt64 msTime = _echogram.Ping2Time(_currentPing, 0, out retval);
+                UInt64 time = _echogram.Ping2Time(_currentPing, 0, out retval);
                 if (retval < 0)
                 {
                     MsgLog.LogDebugMessage("Failed to find time of cuttent ping " + _currentPing.ToString());
@@ -201,10 +201,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // Subtracts the time span in seconds scaled by 10,000,000, so the ping time is in
                 // 100 ns units; e.g. a span of 30 gives 300,000,000. The subtraction is unsigned,
                 // so a span longer than the ping time wraps.
-                msTime -= (UInt64)timeSpan.GetValue() * 10000000;  //convert to windos time units here.	
+                time -= (UInt64)timeSpan.GetValue() * EchogramView.FTSECOND;  //convert to windos time units here.	
                 // The start is never more than PingBufferLength pings behind the current ping,
                 // even when the span reaches further back.
-                int start = Math.Max(_currentPing - EchogramView.PingBufferLength, (int)_echogram.Time2Ping(msTime, 0, out retval));
+                int start = Math.Max(_currentPing - EchogramView.PingBufferLength, (int)_echogram.Time2Ping(time, 0, out retval));
                 if (start == _startPing)
                     return;
                 NewCalculate(start);
