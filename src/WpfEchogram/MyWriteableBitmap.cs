@@ -41,8 +41,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // width of 301 gives (301*8+7)/8 = 301.
                 int stride = (_width * pixelFormat.BitsPerPixel + 7) / 8;
                 byte[] data = new byte[stride * _height];
-                BitmapSource newS = BitmapSource.Create(_width, _height, 96, 96, System.Windows.Media.PixelFormats.Indexed8, palette, data, stride);
-                writableBitmap = new WriteableBitmap(newS);
+                BitmapSource source = BitmapSource.Create(_width, _height, 96, 96, System.Windows.Media.PixelFormats.Indexed8, palette, data, stride);
+                writableBitmap = new WriteableBitmap(source);
                 // The sizes are kept only once the bitmap exists, so a failure leaves them
                 // matching the old bitmap.
                 height = _height;
@@ -71,8 +71,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 pixelData = new byte[w * h];
             writableBitmap.CopyPixels(new System.Windows.Int32Rect(0, 0, w, h), pixelData, this.viewStride, 0);
 
-            BitmapSource newS = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Indexed8, palette, pixelData, this.viewStride);
-            writableBitmap = new WriteableBitmap(newS);
+            BitmapSource source = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Indexed8, palette, pixelData, this.viewStride);
+            writableBitmap = new WriteableBitmap(source);
             return writableBitmap;
         }
 
@@ -125,8 +125,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             c.G = 0;
             c.B = 0;
             colors.Add(c);
-            BitmapPalette mypalette = new System.Windows.Media.Imaging.BitmapPalette(colors);
-            palette = mypalette;
+            palette = new System.Windows.Media.Imaging.BitmapPalette(colors);
         }
 
         internal void ClearBitmap()

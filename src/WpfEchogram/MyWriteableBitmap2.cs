@@ -97,9 +97,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
         public unsafe void Write(Int32Rect rect, Array arr, int stride, int offset)
         {
-            uint sourceLenght = (uint)(viewStride * height);
+            uint sectionLength = (uint)(viewStride * height);
             // The whole section is mapped on every call and unmapped again at the end.
-            IntPtr viewPtr = MapViewOfFile(this.section, FILE_MAP_ALL_ACCESS, 0, 0, sourceLenght);
+            IntPtr viewPtr = MapViewOfFile(this.section, FILE_MAP_ALL_ACCESS, 0, 0, sectionLength);
             Int32* dstPtr = (Int32*)viewPtr.ToPointer();
             // A null view means the mapping failed, and nothing is written.
             if (dstPtr == null)
