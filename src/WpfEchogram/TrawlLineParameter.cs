@@ -262,7 +262,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 				}
 				dist /= 1852;
 
-				pingNum = (long)(parentView.PingRelativeDistance(newPNum, dist, out resultN));
+				pingNum = parentView.PingRelativeDistance(newPNum, dist, out resultN);
 			} else {
 				pingNum = parentView.Time2Ping(time, 0, out resultN);
 			}
