@@ -44,7 +44,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 		/// </summary>
 		private TrawlInfo parent;
 		private ScrollLine myLine;		// Line in Echogram
-		private ScrollLine underTelna;	// Bottom Gear line
+		private ScrollLine openingLine;	// Bottom Gear line
 		/// <summary>
 		/// Ping number to depth of the main line, kept sorted by ping. It is cut back to 900
 		/// entries once it passes 1000, so Redraw and GetTrawlSegments only reach back that far.
@@ -54,9 +54,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 		/// Ping number to depth of the opening (bottom gear) line, with the same 1000/900 trimming
 		/// as lineHistory.
 		/// </summary>
-		private System.Collections.Generic.SortedList<long, double> uLineHistory = new System.Collections.Generic.SortedList<long, double>();
+		private System.Collections.Generic.SortedList<long, double> openingLineHistory = new System.Collections.Generic.SortedList<long, double>();
 		private string displayName;
-		private int count = 1;
+		private int lineNumber = 1;
 		private bool heightType;
 		private bool bottomEchogram;
 
@@ -70,8 +70,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 		/// <param name="component">Sensor ComponentInfo</param>
 		/// <param name="srv">Parameter Server</param>
 		/// <param name="_displayName">Display name of Sensor</param>
-		/// <param name="_count">Number of trawlInformation - gives color.</param>
-		internal TrawlLineParameter(string id, IComponentInfo component, IParameterServerDN srv, string _displayName, int _count, TrawlInfo _parent)
+		/// <param name="_lineNumber">Number of trawlInformation - gives color.</param>
+		internal TrawlLineParameter(string id, IComponentInfo component, IParameterServerDN srv, string _displayName, int _lineNumber, TrawlInfo _parent)
 		  : base(id, component, srv) {
 			// Set name
 			displayName = _displayName;
@@ -79,7 +79,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			// sensor always shows the opening line.
 			if (displayName != null && displayName.Contains("Height")) heightType = true;
 			// Set color count
-			count = _count;
+			lineNumber = _lineNumber;
 			parent = _parent;
 			if (heightType) DisplayOpening = true;
 		}
@@ -146,19 +146,19 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			if (DisplayOpening) {
 				// Once any opening point has been stored, later points keep being added even if
 				// the opening falls to zero, so the lower line does not break.
-				if (parent.TrawlOpening > 0 || uLineHistory.Count > 0) {
+				if (parent.TrawlOpening > 0 || openingLineHistory.Count > 0) {
 					depth2 = depth + parent.TrawlOpening;
 
 					// Add opening depth to history -- if not exist
-					lock (uLineHistory) {
-						if (!uLineHistory.Keys.Contains(pingNum)) {
-							uLineHistory.Add(pingNum, depth2);
+					lock (openingLineHistory) {
+						if (!openingLineHistory.Keys.Contains(pingNum)) {
+							openingLineHistory.Add(pingNum, depth2);
 
 							// Trimming starts only after 1000 entries and drops the oldest down to
 							// 900. That removes 100 points at a time instead of one per ping.
-							if (uLineHistory.Count > 1000) {
-								while (uLineHistory.Count > 900) {
-									uLineHistory.RemoveAt(0);
+							if (openingLineHistory.Count > 1000) {
+								while (openingLineHistory.Count > 900) {
+									openingLineHistory.RemoveAt(0);
 								}
 							}
 						}
@@ -202,21 +202,21 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 				// point is drawn.
 				if (resultD == 0)
 					depthD = parentView.Depth2Pixel(depth, 0, pingNum, out resultD);
-				double ping = 0;
-				int pingNumberD = 0;
+				double pingX = 0;
+				int pingResult = 0;
 				if (resultD == 0) {
-					ping = parentView.Ping2Pixel(pingNum, 0, out pingNumberD);
+					pingX = parentView.Ping2Pixel(pingNum, 0, out pingResult);
 
 					// Don't use ping if not visible;
-					if (pingNumberD != 2) myLine.AddPoint( new System.Windows.Point(ping, depthD) );
+					if (pingResult != 2) myLine.AddPoint( new System.Windows.Point(pingX, depthD) );
 				}
 
-				if (DisplayOpening && underTelna != null) {
-					// A pingNumberD of 2 is treated as "ping not visible". The lower point reuses
+				if (DisplayOpening && openingLine != null) {
+					// A pingResult of 2 is treated as "ping not visible". The lower point reuses
 					// the x from the upper point, so it is drawn only when that calculation ran.
-					if (resultD == 0 && pingNumberD != 2 && depth2 > -15) {
+					if (resultD == 0 && pingResult != 2 && depth2 > -15) {
 						double depthU = parentView.Depth2Pixel(depth2, 0, pingNum, out resultD);
-						underTelna.AddPoint(new System.Windows.Point(ping, depthU));
+						openingLine.AddPoint(new System.Windows.Point(pingX, depthU));
 					}
 				}
 			} catch (Exception err) {
@@ -315,11 +315,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			double uD = -20;
 			// uD carries over from the previous key when a ping has no opening entry, so gaps
 			// repeat the last opening depth.
-			lock (lineHistory) lock (uLineHistory) {
+			lock (lineHistory) lock (openingLineHistory) {
 				foreach (long key in lineHistory.Keys) {
 					if (DisplayOpening) {
-						if (uLineHistory.Keys.Contains(key)) {
-							uD = uLineHistory[key];
+						if (openingLineHistory.Keys.Contains(key)) {
+							uD = openingLineHistory[key];
 						}
 					}
 					// Time 0 and result 0 are passed because the history already holds converted
@@ -336,8 +336,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 		internal override void Scroll(double scrollWidth) {
 			if (myLine != null)
 				myLine.Scroll(0, scrollWidth);
-			if (underTelna != null)
-				underTelna.Scroll(0, scrollWidth);
+			if (openingLine != null)
+				openingLine.Scroll(0, scrollWidth);
 		}
 
 		private void CreateClearLines() {
@@ -350,8 +350,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			bottomEchogram = ((string)val) == "Bottom";
 			if (myLine == null) {
 				myLine = new ScrollLine();
-				// Set color from count.
-				string colorName = "TrendColor" + count.ToString("D02", System.Globalization.CultureInfo.InvariantCulture);
+				// Set color from line number.
+				string colorName = "TrendColor" + lineNumber.ToString("D02", System.Globalization.CultureInfo.InvariantCulture);
 				myLine.SetColor(colorName);
 				// Set tooltip from sensor displayname
 				myLine.SetTooltip(displayName);
@@ -360,17 +360,17 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			} else
 				myLine.ClearPoints();
 			if (DisplayOpening) {
-				if (underTelna == null) {
-					underTelna = new ScrollLine();
-					// Set color from count.
-					string colorName = "TrendColor" + count.ToString("D02", System.Globalization.CultureInfo.InvariantCulture);
-					underTelna.SetColor(colorName);
+				if (openingLine == null) {
+					openingLine = new ScrollLine();
+					// Set color from line number.
+					string colorName = "TrendColor" + lineNumber.ToString("D02", System.Globalization.CultureInfo.InvariantCulture);
+					openingLine.SetColor(colorName);
 					// Set tooltip from sensor displayname
-					underTelna.SetTooltip(displayName + " Bottom Gear");
+					openingLine.SetTooltip(displayName + " Bottom Gear");
 					// Add "to view"
-					parentView.echogramCanvas.Children.Add(underTelna);
+					parentView.echogramCanvas.Children.Add(openingLine);
 				} else
-					underTelna.ClearPoints();
+					openingLine.ClearPoints();
 			}
 		}
 
@@ -393,10 +393,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 				parentView.echogramCanvas.Children.Remove(myLine);
 				myLine = null;
 			}
-			if (underTelna != null) {
-				underTelna.ClearPoints();
-				parentView.echogramCanvas.Children.Remove(underTelna);
-				underTelna = null;
+			if (openingLine != null) {
+				openingLine.ClearPoints();
+				parentView.echogramCanvas.Children.Remove(openingLine);
+				openingLine = null;
 			}
 		}
 
@@ -427,11 +427,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 		}
 		/// <summary>
 		/// Returns the history points with startPing &lt;= ping &lt; stopPing. The result is true
-		/// if either line has at least one point; color is the line's count number.
+		/// if either line has at least one point; color is the line's number.
 		/// </summary>
 		internal override bool GetTrawlSegments(long startPing, long stopPing, out int color, out SortedList<long, double> uLine, out SortedList<long, double> lLine) {
 			bool ok = false;
-			color = count;
+			color = lineNumber;
 			uLine = new SortedList<long, double>();
 			lock (lineHistory) {
 				foreach (KeyValuePair<long, double> history in lineHistory) {
@@ -442,8 +442,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 				}
 			}
 			lLine = new SortedList<long, double>();
-			lock (uLineHistory) {
-				foreach (KeyValuePair<long, double> history in uLineHistory) {
+			lock (openingLineHistory) {
+				foreach (KeyValuePair<long, double> history in openingLineHistory) {
 					if (history.Key >= startPing && history.Key < stopPing) {
 						lLine.Add(history.Key, history.Value);
 						ok = true;
