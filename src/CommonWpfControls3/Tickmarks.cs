@@ -1,6 +1,6 @@
 // The project's own Tickmarks constants, missing from the first commit; written
-// from their callers, EchogramView.UpdateHorizontalAxis (EchogramView.2.cs) and
-// EchogramView.OnUnitChange (EchogramView.4.cs).
+// from their callers, EchogramView.UpdateHorizontalAxis (EchogramView.PingDrawing.cs) and
+// EchogramView.OnUnitChange (EchogramView.ValueChanges.cs).
 using System;
 
 namespace Lornevia.EchoSounderViews.CommonWpfControls3

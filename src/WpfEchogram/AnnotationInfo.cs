@@ -1,6 +1,6 @@
 // The project's own AnnotationInfo, missing from the first commit; written from its
-// callers (annotationText handler in EchogramView.cs, ViewUpdated and the history image in
-// EchogramView.2.cs, EchogramView.3.cs, RedrawAnnotation in EchogramView.4.xaml.cs).
+// callers (annotationText handler in EchogramView.ProcessedData.cs, ViewUpdated and the history image in
+// EchogramView.PingDrawing.cs, EchogramView.InternalParameters.cs, RedrawAnnotation in EchogramView.Coordinates.cs).
 using System;
 using System.Windows;
 using System.Windows.Controls;

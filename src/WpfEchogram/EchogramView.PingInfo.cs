@@ -1,6 +1,6 @@
 // The project's own EchogramView.PingInfo, missing from the first commit; written
-// from its callers (EchogramView.cs, EchogramView.2.cs, EchogramView.4.xaml.cs,
-// EchogramView.5.xaml.cs, echogramview.6.xaml.cs).
+// from its callers (EchogramView.ProcessedData.cs, EchogramView.PingDrawing.cs, EchogramView.Coordinates.cs,
+// EchogramView.Redraw.cs, EchogramView.Layout.cs).
 using System;
 using System.Globalization;
 

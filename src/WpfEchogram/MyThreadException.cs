@@ -1,5 +1,5 @@
 // The project's own MyThreadException, missing from the first commit; written from
-// its callers (EchogramView.5.xaml.cs RedrawEchogram, EchogramView.4.cs NotifyValueChanged).
+// its callers (EchogramView.Redraw.cs RedrawEchogram, EchogramView.ValueChanges.cs NotifyValueChanged).
 using System;
 
 namespace Lornevia.EchoSounderViews.WpfEchogram

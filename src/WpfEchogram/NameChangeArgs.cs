@@ -1,5 +1,5 @@
 // The project's own NameChangeArgs, missing from the first commit; written from its
-// caller, EchogramView.channelShort_ValueChangeEvent (EchogramView.cs).
+// caller, EchogramView.channelShort_ValueChangeEvent (EchogramView.ProcessedData.cs).
 using System;
 
 namespace Lornevia.EchoSounderViews.WpfEchogram

@@ -1,6 +1,6 @@
 // The project's own ScrollLine, missing from the first commit; written from its
-// callers (biomass line, other-view borders and trawl lines in EchogramView.2.cs,
-// EchogramView.3.cs, EchogramView.4.xaml.cs, echogramview.6.xaml.cs and TrawlLineParameter.cs).
+// callers (biomass line, other-view borders and trawl lines in EchogramView.PingDrawing.cs,
+// EchogramView.InternalParameters.cs, EchogramView.Coordinates.cs, EchogramView.Layout.cs and TrawlLineParameter.cs).
 using System;
 using System.Collections.Generic;
 using System.Windows;

@@ -1,5 +1,5 @@
 // The project's own sonar sample packet types, missing from the first commit;
-// written from their only caller, EchogramView.HandleSonarEchogram (EchogramView.cs).
+// written from their only caller, EchogramView.HandleSonarEchogram (EchogramView.ProcessedData.cs).
 using System;
 using System.Runtime.InteropServices;
 

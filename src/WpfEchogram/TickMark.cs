@@ -1,6 +1,6 @@
 // The project's own TickMark, missing from the first commit; written from its
-// callers, EchogramView.ViewUpdated (EchogramView.2.cs) and the TickEnabled handler
-// (EchogramView.3.cs).
+// callers, EchogramView.ViewUpdated (EchogramView.PingDrawing.cs) and the TickEnabled handler
+// (EchogramView.InternalParameters.cs).
 using System;
 using System.Windows;
 using System.Windows.Shapes;

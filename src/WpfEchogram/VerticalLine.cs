@@ -1,6 +1,6 @@
 // The project's own VerticalLine, missing from the first commit; written from its
-// callers (EchogramView.cs InitVerticalLines, EchogramView.4.cs UpdateVerticalLines,
-// EchogramView.3.xaml.cs ResizeBitmap and the history image in EchogramView.2.cs).
+// callers (EchogramView.ProcessedData.cs InitVerticalLines, EchogramView.ValueChanges.cs UpdateVerticalLines,
+// EchogramView.Component.cs ResizeBitmap and the history image in EchogramView.PingDrawing.cs).
 using System;
 using System.Windows;
 using System.Windows.Controls;
