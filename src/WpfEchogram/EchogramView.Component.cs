@@ -404,7 +404,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // high view gives a 400 pixel bitmap.
             int height = (int)(e.NewSize.Height - 8.0f);
 
-            this.inputInt = null;
+            this.pingColumn = null;
 
             // A view less than 9 pixels high or 1 pixel wide keeps its previous bitmap. The height
             // test applies after the 8 pixel deduction and truncation.

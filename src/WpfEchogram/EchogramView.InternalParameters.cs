@@ -450,22 +450,22 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 {
                     if ((int)zoomStartPing > 0)
                     {
-                        zoomStartPing.Set((int)zoomStartPing - (int)currentPingNumber2);
+                        zoomStartPing.Set((int)zoomStartPing - (int)queuedPingNumber);
                     }
                     if ((int)zoomStopPing > 0)
                     {
-                        zoomStopPing.Set((int)zoomStopPing - (int)currentPingNumber2);
+                        zoomStopPing.Set((int)zoomStopPing - (int)queuedPingNumber);
                     }
                 }
                 else
                 {
                     if ((int)zoomStartPing < 0)
                     {
-                        zoomStartPing.Set((int)zoomStartPing + (int)currentPingNumber2);
+                        zoomStartPing.Set((int)zoomStartPing + (int)queuedPingNumber);
                     }
                     if ((int)zoomStopPing <= 0)
                     {
-                        zoomStopPing.Set((int)zoomStopPing + (int)currentPingNumber2);
+                        zoomStopPing.Set((int)zoomStopPing + (int)queuedPingNumber);
                     }
                 }
 

@@ -326,7 +326,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
                 var rtb = AddAnnotation(historyBitmap);
 
-                firstHistoryPing = currentPingNumber2 + 1;
+                firstHistoryPing = queuedPingNumber + 1;
 
                 return BitmapFrame.Create(rtb, null, frameMetaData, null);
             }
@@ -334,7 +334,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 MsgLog.LogDebugMessage("Exception in NewImage. " + e.Message);
                 historyPixel = 0;
-                firstHistoryPing = currentPingNumber2 + 1;
+                firstHistoryPing = queuedPingNumber + 1;
             }
             return null;
         }

@@ -55,13 +55,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // Nothing to do until at least one ping has given width, a data subscription is
                 // active and some ping data is held.
                 if (accumulatedPingWidth == 0) return;
-                if (echoCookie == (uint)0) return;
+                if (echoCookie == 0) return;
                 if (pingData.Count == 0) return;
                 int pixelWidth = writableBitmap.PixelWidth;
                 int pixelHeight = writableBitmap.PixelHeight;
                 // One column buffer with a byte for every pixel row, allocated once. It keeps the
                 // first height it sees, so a bitmap with a different height needs this reset.
-                if (null == inputInt) inputInt = new byte[pixelHeight];
+                if (null == pingColumn) pingColumn = new byte[pixelHeight];
                 // The lower colour-scale limit is changed into the internal unit with its sign
                 // flipped, which is the form GetPixelValue expects.
                 int colorMin = -(int)((double)colorScaleMin / EK2DBWCONVERSION);
@@ -82,16 +82,16 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         // before any new columns go in, so the new pings fill the space that has
                         // just been cleared on the right.
                         writableBitmap.Scroll(accumulatedPingWidth);
-                        for (PingNumber n = drawPingNumber + 1; n <= currentPingNumber2; n++)
+                        for (PingNumber n = drawPingNumber + 1; n <= queuedPingNumber; n++)
                         {
                             pi = pingData[n];
                             if (pi.PingWidth > 0)
                             {
                                 accumulatedPingWidth -= pi.PingWidth;
                                 if ((bool)upwardLooking)
-                                    DrawPing(inputInt, pi, -1, writableBitmap.PixelHeight - 1, writableBitmap.PixelHeight, colorMin, (int)thresholdIndex);
+                                    DrawPing(pingColumn, pi, -1, writableBitmap.PixelHeight - 1, writableBitmap.PixelHeight, colorMin, (int)thresholdIndex);
                                 else
-                                    DrawPing(inputInt, pi, 1, 0, writableBitmap.PixelHeight, colorMin, (int)thresholdIndex);
+                                    DrawPing(pingColumn, pi, 1, 0, writableBitmap.PixelHeight, colorMin, (int)thresholdIndex);
                                 // Each ping is written as PingWidth one-pixel columns counting in
                                 // from the right edge; accumulatedPingWidth has already been
                                 // reduced by this ping, so the columns land left of the pings
@@ -99,26 +99,26 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 // ping after the decrement leaves 2, writes x = 800-2-2 = 796 and
                                 // 797.
                                 for (int i = pi.PingWidth; i > 0; i--)
-                                    writableBitmap.Write(new Int32Rect(pixelWidth - i - accumulatedPingWidth, 0, 1, pixelHeight), inputInt, 1, 0);
+                                    writableBitmap.Write(new Int32Rect(pixelWidth - i - accumulatedPingWidth, 0, 1, pixelHeight), pingColumn, 1, 0);
                             }
                         }
                         // Reset the backlog and move the drawn position up to the newest ping,
                         // even if some pings had no width. The catch below does the same, so one
                         // bad ping can't stall the view or make it redraw the same range again.
                         accumulatedPingWidth = 0;
-                        drawPingNumber = currentPingNumber2;
+                        drawPingNumber = queuedPingNumber;
                     }
                     catch (Exception e)
                     {
-                        MsgLog.LogDebugMessage("Exception in echogram scrolling, ping " + drawPingNumber.ToString() + " to " + currentPingNumber2.ToString() + ". :" + e.Message);
+                        MsgLog.LogDebugMessage("Exception in echogram scrolling, ping " + drawPingNumber.ToString() + " to " + queuedPingNumber.ToString() + ". :" + e.Message);
                         accumulatedPingWidth = 0;
-                        drawPingNumber = currentPingNumber2;
+                        drawPingNumber = queuedPingNumber;
                     }
                 }
                 else if (accumulatedPingWidth >= pixelWidth)
                 {
                     accumulatedPingWidth = 0;
-                    drawPingNumber = currentPingNumber2;
+                    drawPingNumber = queuedPingNumber;
                 }
 
                 // Scroll the trawl displays
@@ -198,7 +198,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         // samples per metre of the ping divided by displayed pixels per metre.
                         // Otherwise 0 is passed.
                         if (sonarEchogram) r = (double)range * (pi.PingData.Length - 1) / (writableBitmap.PixelHeight * pi.Range);
-                        ((ScopeView)(object)scopeView).ViewUpdated(pi.PingData, r);
+                        ((ScopeView)scopeView).ViewUpdated(pi.PingData, r);
                     }
                 }
 
@@ -208,7 +208,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         tick.Scroll(this);
                     // Only the oldest tick is removed on each update, once it is more than 2000
                     // pings behind, so the list trims itself a little at a time.
-                    if (minuteMarkers.Count > 0 && minuteMarkers[0].PingNum < currentPingNumber2 - 2000)
+                    if (minuteMarkers.Count > 0 && minuteMarkers[0].PingNum < queuedPingNumber - 2000)
                     {
                         minuteMarkers[0].Destroy(this);
                         minuteMarkers.RemoveAt(0);
@@ -220,9 +220,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         // more than a minute has passed since the last one and the remainder in
                         // the minute has wrapped between the oldest shown ping and the current
                         // one, which means a whole minute boundary was crossed.
-                        if (pingOldestDisplayed >= pingData.Keys[0] && pingData[currentPingNumber2].PingTime > lastTickmark + 600000000 && pingData[currentPingNumber2].PingTime % 600000000 < pingData[pingOldestDisplayed].PingTime % 600000000)
+                        if (pingOldestDisplayed >= pingData.Keys[0] && pingData[queuedPingNumber].PingTime > lastTickmark + 600000000 && pingData[queuedPingNumber].PingTime % 600000000 < pingData[pingOldestDisplayed].PingTime % 600000000)
                         {
-                            TickMark newTick = new TickMark(pingData[currentPingNumber2].PingTime, currentPingNumber2);
+                            TickMark newTick = new TickMark(pingData[queuedPingNumber].PingTime, queuedPingNumber);
                             newTick.Create(this);
                             minuteMarkers.Add(newTick);
                             lastTickmark = pingData[pingOldestDisplayed].PingTime;
@@ -230,14 +230,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     }
                     else if ((int)tickEnabled == 2)
                     {
-                        if (pingOldestDisplayed > 0 && pingData[currentPingNumber2].LogDistance > lastTickDistance + 0.1 &&
+                        if (pingOldestDisplayed > 0 && pingData[queuedPingNumber].LogDistance > lastTickDistance + 0.1 &&
                             pingData.Count > 2)
                         {
                             // Same wrap test as the time ticks, but on 0.1 units of log distance:
                             // a tick goes in when the distance crosses a multiple of 0.1.
-                            if (pingData[currentPingNumber2].LogDistance % 0.1 < pingData[pingOldestDisplayed].LogDistance %0.1)
+                            if (pingData[queuedPingNumber].LogDistance % 0.1 < pingData[pingOldestDisplayed].LogDistance %0.1)
                             {
-                                TickMark newTick = new TickMark(pingData[currentPingNumber2].PingTime, currentPingNumber2);
+                                TickMark newTick = new TickMark(pingData[queuedPingNumber].PingTime, queuedPingNumber);
                                 newTick.Create(this);
                                 minuteMarkers.Add(newTick);
                                 lastTickDistance = pingData[pingOldestDisplayed].LogDistance;
@@ -499,7 +499,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // A wide semi-transparent stroke lies under the styled line so the trend stands
                 // out from the echogram behind it.
                 Polyline biomassLine = new Polyline() { StrokeThickness = 5, Stroke = Application.Current.Resources["SemitransBackground"] as Brush };
-                Polyline biomassLine1 = new Polyline() { Style = Application.Current.Resources["BiomassLineView"] as Style };
+                Polyline styledBiomassLine = new Polyline() { Style = Application.Current.Resources["BiomassLineView"] as Style };
                 try
                 {
                     if (displayedPings.Count > 0)
@@ -513,7 +513,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             lastBioValue = (lastBioValue * 3 + pingData[x].DeltaSa) / 4;
                             Point pt1 = new Point(x - firstHistoryPing, Math.Max(0, (writableBitmap.PixelHeight - 15) * (1 - lastBioValue / (double)biomassScaleFactor)));
                                 biomassLine.Points.Add(pt1);
-                                biomassLine1.Points.Add(pt1);
+                                styledBiomassLine.Points.Add(pt1);
                             }
                     }
                 }
@@ -522,7 +522,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     MsgLog.LogDebugMessage("Exception in lock drawing biomass in history. " + e1.Message);
                 }
                 fullview.Children.Add(biomassLine);
-                fullview.Children.Add(biomassLine1);
+                fullview.Children.Add(styledBiomassLine);
             }
 
             RotateTransform rt = new RotateTransform(-90);
@@ -566,18 +566,18 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         {
             try
             {
-                int offset1;
-                double tsp = (double)rangeStart; ;
+                int pixelResult;
+                double sampleDepth = (double)rangeStart;
                 // Each output pixel covers range/max units of depth, starting at rangeStart.
                 // stride and offset let the same code fill top-down (1, 0) or bottom-up (-1,
                 // max-1).
                 double stepsize = (double)range / max;
                 for (int i = 0; i < max; i++)
                 {
-                    byte value = pi.GetPixelValue(tsp, colorMin, threshold);
+                    byte value = pi.GetPixelValue(sampleDepth, colorMin, threshold);
                     surface[stride * i + offset] = value;
 
-                    tsp += stepsize;
+                    sampleDepth += stepsize;
                 }
                 if (bottomLine.Value > 0)
                 {
@@ -589,12 +589,12 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
                     // The bottom line sits 8 pixels above the mapped depth. In trawl mode the
                     // depth is measured from the trawl.
-                    int bottom = (int)(Depth2Pixel(bottomDepth, 16, 0, max, out offset1) - 8);
+                    int bottom = (int)(Depth2Pixel(bottomDepth, 16, 0, max, out pixelResult) - 8);
                     if ((bottomLine.Value & 1) != 0 && bottom > 0 && bottom + 2 < max)
                     {
                         // Bit 1: draws a two-pixel mark with colour index 65 at the bottom.
-                        surface[bottom * stride + offset] = (byte)65;
-                        surface[(bottom + 1) * stride + offset] = (byte)65;
+                        surface[bottom * stride + offset] = 65;
+                        surface[(bottom + 1) * stride + offset] = 65;
                     }
 
                     if ((bottomLine.Value & 2) != 0 && bottom > 0 && bottom + 3 < max)
@@ -671,16 +671,16 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             if (null != trawlInfo && (bool)showTrawl)
                 trawlInfo.RedrawTrawl(this);
 
-            if (null != scopeView && pingData.Keys.Contains(currentPingNumber2))
+            if (null != scopeView && pingData.Keys.Contains(queuedPingNumber))
             {
-                PingInfo pi = pingData[currentPingNumber2];
+                PingInfo pi = pingData[queuedPingNumber];
                 if (null != pi)
                 {
                     // Here the scope scale is always computed, unlike the live path in
                     // ViewUpdated, which uses 0 for non-sonar echograms.
                     double r = (double)range * (pi.PingData.Length - 1) / (writableBitmap.PixelHeight * pi.Range);
 
-                    ((ScopeView)(object)scopeView).ViewUpdated(pi.PingData, r);
+                    ((ScopeView)scopeView).ViewUpdated(pi.PingData, r);
                 }
             }
             SetDepthMarker(dmGrid2.ActualHeight);

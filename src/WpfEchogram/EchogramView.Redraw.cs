@@ -215,9 +215,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 // first gets two columns.
                                 foreach (long key in pingData.Keys)
                                 {
-                                    // Pings newer than currentPingNumber2 are left out, so the
+                                    // Pings newer than queuedPingNumber are left out, so the
                                     // picture ends at that ping.
-                                    if (key <= currentPingNumber2)
+                                    if (key <= queuedPingNumber)
                                     {
                                         _nextCompressPing += 1.00;
                                         while (_nextCompressPing >= 0)
@@ -253,7 +253,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 _nextDistanceLine = pingData.Values[0].LogDistance;
                                 foreach (KeyValuePair<long, PingInfo> list in pingData)
                                 {
-                                    if (list.Key <= currentPingNumber2)
+                                    if (list.Key <= queuedPingNumber)
                                     {
                                         // A ping is repeated for every distance line it reaches or
                                         // passes. A long jump in log distance therefore widens
@@ -283,7 +283,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 _nextNewLine = pingData.Values[0].PingTime;
                                 foreach (KeyValuePair<long, PingInfo> list in pingData)
                                 {
-                                    if (list.Key <= currentPingNumber2)
+                                    if (list.Key <= queuedPingNumber)
                                     {
                                         // The same as the distance axis: a ping covers every time
                                         // line up to its PingTime.
@@ -308,7 +308,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 // Searching starts at the ping number that would be the oldest if
                                 // the stored pings were contiguous, but never below 1. It then
                                 // advances up to 3000 numbers to the first stored key.
-                                int checkPoint = Math.Max((int)(currentPingNumber2 - pingData.Count), 1);
+                                int checkPoint = Math.Max((int)(queuedPingNumber - pingData.Count), 1);
                                 int counter = 0;
                                 while (!pingData.ContainsKey(checkPoint) && counter++ < 3000)
                                 {
@@ -317,15 +317,15 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 }
                                 // The start is limited to one ping per pixel column behind the
                                 // current ping.
-                                if (currentPingNumber2 - checkPoint > writableBitmap.PixelWidth)
-                                    checkPoint = (int)(currentPingNumber2 - writableBitmap.PixelWidth);
+                                if (queuedPingNumber - checkPoint > writableBitmap.PixelWidth)
+                                    checkPoint = (int)(queuedPingNumber - writableBitmap.PixelWidth);
 
                                 startPing.Set(checkPoint);
                                 displayedPings.Clear();
                                 // Ping-count mode lists every number from startPing up to
-                                // currentPingNumber2, without currentPingNumber2 itself, whether
+                                // queuedPingNumber, without queuedPingNumber itself, whether
                                 // or not the ping is stored.
-                                for (long pn = (int)startPing; pn < currentPingNumber2; pn++)
+                                for (long pn = (int)startPing; pn < queuedPingNumber; pn++)
                                 {
                                     displayedPings.Add(pn);
                                 }

@@ -735,7 +735,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 if (newDepth > lastMaxDepth)
                 {
                     lastMaxDepth = newDepth;
-                    maxDepthIndex = currentPingNumber2;
+                    maxDepthIndex = queuedPingNumber;
                 }
                 if (newDepth - s >= 0.85 * r)
                 {

@@ -100,9 +100,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     /// two must not be merged.
     /// </summary>
     private long currentPingNumber;
-    private long currentPingNumber2;
+    private long queuedPingNumber;
     private long drawPingNumber;
-    private byte[] inputInt;
+    private byte[] pingColumn;
     /// <summary>
     /// Width, in pixels, of pings that are collected but not yet drawn.
     /// </summary>
