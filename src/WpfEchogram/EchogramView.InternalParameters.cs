@@ -428,7 +428,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // Guarding against a near-zero width avoids a division by zero. For example, 1000
                 // over 500 px gives 2 per pixel.
                 if (this.ActualWidth > 0.5)
-                    _distanceInterval = (double)((double)distanceSpan / this.ActualWidth);
+                    _distanceInterval = (double)distanceSpan / this.ActualWidth;
                 if ((int)horizontalAxis == 3)
                     RedrawView();
                 return;
@@ -436,7 +436,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             if (parameterName == timeSpan.Name)
             {
                 if (this.ActualWidth > 0.5)
-                    _timeInterval = (UInt64)((UInt64)(10000000L * (int)timeSpan) / this.ActualWidth);
+                    _timeInterval = (UInt64)((UInt64)((long)FTSECOND * (int)timeSpan) / this.ActualWidth);
                 if ((int)horizontalAxis == 4)
                     RedrawView();
                 return;
@@ -545,7 +545,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 return false;
             }
             int unused;
-            UInt32 tmp = typeMixFlag;
+            UInt32 oldTypeMixFlag = typeMixFlag;
 
             object obj;
             otherView.GetParameter_r("EchogramType", out obj, out unused);
@@ -578,7 +578,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 typeMixFlag = 136;
             }
 
-            return (tmp != typeMixFlag);
+            return (oldTypeMixFlag != typeMixFlag);
         }
 
         private void RedrawOtherViewBorders()
@@ -621,8 +621,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
             try
             {
-                int unused;
-                double x = Ping2Pixel(displayedPings[0], 0, out unused);
+                int result;
+                double x = Ping2Pixel(displayedPings[0], 0, out result);
                 // For a listed type mix, the border depth is mapped per ping, so one point is
                 // added per ping at consecutive x from the first ping's pixel. A point is added
                 // only when Depth2Pixel reports 0.
@@ -630,11 +630,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 {
                     foreach (Int64 ping in displayedPings)
                     {
-                        Point upperPixelPoint = new Point(x, Depth2Pixel(upBorder, typeMixFlag, ping, out unused));
-                        if (unused == 0)
+                        Point upperPixelPoint = new Point(x, Depth2Pixel(upBorder, typeMixFlag, ping, out result));
+                        if (result == 0)
                             upperBorder.AddPoint(upperPixelPoint);
-                        Point lowerPixelPoint = new Point(x, Depth2Pixel(loBorder, typeMixFlag, ping, out unused));
-                        if (unused == 0)
+                        Point lowerPixelPoint = new Point(x, Depth2Pixel(loBorder, typeMixFlag, ping, out result));
+                        if (result == 0)
                             lowerBorder.AddPoint(lowerPixelPoint);
 
                         x++;
@@ -644,14 +644,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 {
                     // For matching types, each border is a straight horizontal line from the first
                     // ping's pixel to the view's right edge.
-                    Point upperPixelPoint = new Point(x, Depth2Pixel(upBorder, 0, 0, out unused));
+                    Point upperPixelPoint = new Point(x, Depth2Pixel(upBorder, 0, 0, out result));
                     upperBorder.AddPoint(upperPixelPoint);
-                    Point lowerPixelPoint = new Point(x, Depth2Pixel(loBorder, 0, 0, out unused));
+                    Point lowerPixelPoint = new Point(x, Depth2Pixel(loBorder, 0, 0, out result));
                     lowerBorder.AddPoint(lowerPixelPoint);
 
-                    upperPixelPoint = new Point(this.ActualWidth, Depth2Pixel(upBorder, 0, 0, out unused));
+                    upperPixelPoint = new Point(this.ActualWidth, Depth2Pixel(upBorder, 0, 0, out result));
                     upperBorder.AddPoint(upperPixelPoint);
-                    lowerPixelPoint = new Point(this.ActualWidth, Depth2Pixel(loBorder, 0, 0, out unused));
+                    lowerPixelPoint = new Point(this.ActualWidth, Depth2Pixel(loBorder, 0, 0, out result));
                     lowerBorder.AddPoint(lowerPixelPoint);
                 }
             }

@@ -43,13 +43,11 @@ using Lornevia.EchoSounderViews.WpfEchogram.Properties;
 
 namespace Lornevia.EchoSounderViews.WpfEchogram
 {
-  using T1 = String;
-
   public partial class EchogramView : UserControl, IEchogramView
   {
 
-    private T1 rangeRelativeSurface = Properties.Resources.RangeRelativeSurface;
-    private T1 rangeRelativeBottom = Properties.Resources.RangeRelativeBottom;
+    private string rangeRelativeSurface = Properties.Resources.RangeRelativeSurface;
+    private string rangeRelativeBottom = Properties.Resources.RangeRelativeBottom;
 
     private Cursor cursorCross = Cursors.Cross;
 
@@ -267,8 +265,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
       paramProv.Add(echogramType.Initialize("EchogramType", "Surface, Bottom, Pelagic or Trawl", "Surface"));
       // This semicolon list matches the text in the description. The default "Surface" must stay
       // one of its entries.
-      var attr = "Surface;Bottom;Pelagic;Trawl";
-      echogramType.SetAttribute("ValueList", attr);
+      echogramType.SetAttribute("ValueList", "Surface;Bottom;Pelagic;Trawl");
       echogramType.SetAttribute("Namespace", "EchogramType");
       // The upper and lower limits both allow 0 to 10000. Nothing here makes the upper limit
       // (default 2) stay below the lower one (default 1000).
