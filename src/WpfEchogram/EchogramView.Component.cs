@@ -150,14 +150,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             }
         }
 
-        private string channelLabel2;
+        private string channelLabelText;
 
         public string ChannelLabel
         {
-            get { return channelLabel2; }
+            get { return channelLabelText; }
             set
             {
-                channelLabel2 = value;
+                channelLabelText = value;
                 Notify("ChannelLabel");
             }
         }
@@ -254,10 +254,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // IComponentInfo are skipped, and null means no match.
             foreach (var obj in ((IComponentInfo)this).Children)
             {
-                var child2 = obj as IComponentInfo;
-                if (child2 != null)
+                var childInfo = obj as IComponentInfo;
+                if (childInfo != null)
                 {
-                    if (child2.Name == child)
+                    if (childInfo.Name == child)
                     {
                         return obj;
                     }
@@ -454,7 +454,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // this gives ticks per pixel column. For example, 60 s over 600 pixels gives
             // 600,000,000 / 600 = 1,000,000 ticks, which is 0.1 s per column. The quotient is a
             // double, and the cast truncates it.
-            this._timeInterval = (ulong)((ulong)(10000000L * (int)this.timeSpan) / this.ActualWidth);
+            this._timeInterval = (ulong)((ulong)((long)FTSECOND * (int)this.timeSpan) / this.ActualWidth);
             // Distance covered by one pixel column. For example, a span of 1.5 over 600 pixels
             // gives 0.0025 per column.
             this._distanceInterval = this.distanceSpan / this.ActualWidth;
@@ -507,7 +507,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         {
             if (this.channelWindow.ChannelId != null && this.processingMgr != null)
             {
-                IFormatProvider ff = CultureInfo.InvariantCulture;
+                IFormatProvider culture = CultureInfo.InvariantCulture;
 
                 // A nonzero cookie marks an open subscription, so a repeated call leaves an open
                 // echo subscription alone. A failed open leaves the cookie at 0, and a later call
@@ -529,15 +529,15 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     // range of 50 becomes "Range=50.00" and a user TVG of 20 becomes
                     // "TVGFunction=20.0".
                     string query = "Echogram,ChannelID=" + this.channelWindow.ChannelId + ","
-                        + "Range=" + ((double)this.range).ToString("F2", ff) +
+                        + "Range=" + ((double)this.range).ToString("F2", culture) +
                         ",PixelCount=" + DATARESOLUTION +
                         ",ScatterType=" + this.scatterSubscription +
-                        ",RangeStart=" + ((double)this.rangeStart).ToString("F2", ff) +
+                        ",RangeStart=" + ((double)this.rangeStart).ToString("F2", culture) +
                         "," + GetPingFilterStateString((string)this.ping2PingFilter) +
-                        ",BottomGain=" + ((double)this.bottomGain).ToString("F0", ff) +
+                        ",BottomGain=" + ((double)this.bottomGain).ToString("F0", culture) +
                         ",CompressionType=" + (string)this.echogramCompression + ",ExpansionType=" + (string)this.echogramExpansion +
                         ",TVGBottomType=" + bottomTVGstring +
-                        ",TVGFunction=" + ((double)this.userTVG).ToString("F1",ff);
+                        ",TVGFunction=" + ((double)this.userTVG).ToString("F1",culture);
                     if ((string)this.echogramType == "Bottom")
                     {
                         query += ",EchogramType=Bottom";
@@ -581,9 +581,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 upperBottomDetectorLimit = 0.0;
                                 lowerBottomDetectorLimit = 0.0;
                             }
-                            query += ",UpperDetectorLimit=" + upperBottomDetectorLimit.ToString("F2", ff) +
-                                ",LowerDetectorLimit=" + lowerBottomDetectorLimit.ToString("F2", ff) +
-                                ",BottomBackstep=" + ((double)this.bottomBackstep).ToString("F1", ff);
+                            query += ",UpperDetectorLimit=" + upperBottomDetectorLimit.ToString("F2", culture) +
+                                ",LowerDetectorLimit=" + lowerBottomDetectorLimit.ToString("F2", culture) +
+                                ",BottomBackstep=" + ((double)this.bottomBackstep).ToString("F1", culture);
                         }
 
                         this.processingMgr.OpenSubscription(query, this, ref this.bottomCookie);
@@ -738,13 +738,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         this.languageManager.Advice(this);
                     }
 
-                    skinMgr = (ISkinManager)this.LocateService<ISkinManager>();
+                    skinMgr = this.LocateService<ISkinManager>();
                     if (skinMgr != null)
                     {
                         skinMgr.Advice(this);
                     }
 
-                    this.parameterServer = (IParameterServerDN)this.LocateService<IParameterServerDN>();
+                    this.parameterServer = this.LocateService<IParameterServerDN>();
 
                     // With no IProcessingManager available, the sonar processing manager is used
                     // instead and the view switches to sonar mode, the same as SonarEchogram=1 in
@@ -757,7 +757,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         this.sonarEchogram = true;
                     }
 
-                    IDataSourceManager sourceMgr = (IDataSourceManager)this.LocateService<IDataSourceManager>();
+                    IDataSourceManager sourceMgr = this.LocateService<IDataSourceManager>();
                     if (sourceMgr != null)
                     {
                         sourceMgr.AddDataSourceObserver(this);
@@ -781,7 +781,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         this.paletteManager.Attach(this);
                         // The color table is read once and applied at once, so the first picture
                         // uses the current palette without waiting for a change notification.
-                        int[] palette = new int[256];
+                        int[] palette;
                         this.paletteManager.GetColorTable(out palette);
                         this.NotifyPaletteChanged(palette);
                         this.depthUnit = new EngineeringUnit("Depth", integrator, "F1");
@@ -806,11 +806,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             // as "0.675" otherwise.
                             if (this.distanceUnit.Unit == "m")
                             {
-                                ((EngineeringUnit)(object)this.distanceUnit).Format = "F0";
+                                ((EngineeringUnit)this.distanceUnit).Format = "F0";
                             }
                             else
                             {
-                                ((EngineeringUnit)(object)this.distanceUnit).Format = "F3";
+                                ((EngineeringUnit)this.distanceUnit).Format = "F3";
                             }
                         }
                     }
