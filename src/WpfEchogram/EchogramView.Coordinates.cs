@@ -254,7 +254,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // The image has an 8-pixel top margin. Example: rangeStart 0, range 100, height 400
             // and depth 50 give 50*400/100+8 = 208. Upward-looking, depth 25 gives 400-100+8 =
             // 308.
-            pixel += sign * (depth - rangeStart) * actHeight / range + 8;
+            pixel += sign * (depth - rangeStart) * actHeight / range + TOPMARGIN;
             return pixel;
         }
         // Transformation from pixel to m.
@@ -267,7 +267,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 pixel = writableBitmap.PixelHeight - pixel + 16;
             }
-            double depth = rangeStart + range * (pixel - 8) / writableBitmap.PixelHeight;
+            double depth = rangeStart + range * (pixel - TOPMARGIN) / writableBitmap.PixelHeight;
             return depth;
         }
         // Transform from pixel to ping.
@@ -732,9 +732,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             double distance = pingData[inPing].LogDistance - distanceComp;
 
             // Find a ping relative to this distance:
-            Int64 ret = Distance2Ping(distance, 0, out result);
-
-            return ret;
+            return Distance2Ping(distance, 0, out result);
         }
         /// <summary> Distance between first and last display ping </summary>
         /// <returns>Return 0 if data not valid</returns>
@@ -824,15 +822,15 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
                 double dpth = Pixel2Depth(p.Y, 0, out result);
 
-                string sc = (string)echogramType;
+                string typeName = (string)echogramType;
 
                 // In Surface and Pelagic views the cursor depth is from the surface. In Bottom
                 // views it is negative above the bottom and is shown with its sign flipped.
-                if (sc == "Surface" || sc == "Pelagic")
+                if (typeName == "Surface" || typeName == "Pelagic")
                 {
                     AddTooltipLine((int)Defines.dcTooltipFormat.Depth, rangeRelativeSurface + ": " + depthUnit.DisplayValueWithUnit(dpth));  
                 }
-                else if (sc == "Bottom")
+                else if (typeName == "Bottom")
                 {
                     AddTooltipLine((int)Defines.dcTooltipFormat.DepthBottom, rangeRelativeBottom + ": " + depthUnit.DisplayValueWithUnit(-dpth));
                 }
@@ -845,8 +843,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
                 if (result == 0)
                 {
-                    PingInfo pinfLoc = null;
-                    bool ok = pingData.TryGetValue(ping, out pinfLoc);
+                    PingInfo pingInfo = null;
+                    bool ok = pingData.TryGetValue(ping, out pingInfo);
 
                     if (!ok)
                     {
@@ -854,23 +852,23 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         return;   // We cannot get any information. The interval is not covered.
                     }
 
-                    if (sc == "Surface" || sc == "Pelagic")
+                    if (typeName == "Surface" || typeName == "Pelagic")
                     {
-                        AddTooltipLine((int)Defines.dcTooltipFormat.DepthBottom, rangeRelativeBottom + ": " + depthUnit.DisplayValueWithUnit(-(dpth - pinfLoc.Depth)));
+                        AddTooltipLine((int)Defines.dcTooltipFormat.DepthBottom, rangeRelativeBottom + ": " + depthUnit.DisplayValueWithUnit(-(dpth - pingInfo.Depth)));
                     }
-                    else if (sc == "Trawl")
+                    else if (typeName == "Trawl")
                     {
                         // Trawl and Bottom views restart the content, so the depth lines are
                         // rebuilt with ping data in both references.
                         echoTool.Content = null;
-                        AddTooltipLine((int)Defines.dcTooltipFormat.Depth, rangeRelativeSurface + ": " + depthUnit.DisplayValueWithUnit(pinfLoc.TrawlDepth + dpth));
+                        AddTooltipLine((int)Defines.dcTooltipFormat.Depth, rangeRelativeSurface + ": " + depthUnit.DisplayValueWithUnit(pingInfo.TrawlDepth + dpth));
                         AddTooltipLine((int)Defines.dcTooltipFormat.DepthBottom, "Depth Relative Trawl: " + depthUnit.DisplayValueWithUnit(dpth));
 
                     }
                     else
                     {
                         echoTool.Content = null;
-                        AddTooltipLine((int)Defines.dcTooltipFormat.Depth, rangeRelativeSurface + ": " + depthUnit.DisplayValueWithUnit(pinfLoc.Depth + dpth));
+                        AddTooltipLine((int)Defines.dcTooltipFormat.Depth, rangeRelativeSurface + ": " + depthUnit.DisplayValueWithUnit(pingInfo.Depth + dpth));
                         AddTooltipLine((int)Defines.dcTooltipFormat.DepthBottom, rangeRelativeBottom + ": " + depthUnit.DisplayValueWithUnit(-dpth));
 
 
@@ -880,30 +878,30 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     // PingTime is a FILETIME. The setting chooses UTC or local display.
                     if (useUTC.GetValue())
                     {
-                       pingt = DateTime.FromFileTimeUtc((long)pinfLoc.PingTime);
+                       pingt = DateTime.FromFileTimeUtc((long)pingInfo.PingTime);
                     }
                     else
                     {
-                       pingt = DateTime.FromFileTime((long)pinfLoc.PingTime);
+                       pingt = DateTime.FromFileTime((long)pingInfo.PingTime);
                     }
     
                     AddTooltipLine((int)Defines.dcTooltipFormat.Time, "Time: " + pingt.ToLongTimeString());
                     AddTooltipLine((int)Defines.dcTooltipFormat.PingNumber, "PingNo: " + ping.ToString());
                     if (distanceUnit != null)
                     {
-                        AddTooltipLine((int)Defines.dcTooltipFormat.Distance, "Distance: " + distanceUnit.DisplayValueWithUnit(pinfLoc.LogDistance));
+                        AddTooltipLine((int)Defines.dcTooltipFormat.Distance, "Distance: " + distanceUnit.DisplayValueWithUnit(pingInfo.LogDistance));
                     }
                     // Distance behind the ship is the newest ping's log minus this ping's log.
                     if (distanceUnit != null && pingData.ContainsKey(currentPingNumber))
                     {
                         PingInfo pingDataCurrent = pingData[currentPingNumber];
-                        AddTooltipLine((int)Defines.dcTooltipFormat.AstArtItem11, "Distance behind Ship: " + distanceUnit.DisplayValueWithUnit(pingDataCurrent.LogDistance - pinfLoc.LogDistance));
+                        AddTooltipLine((int)Defines.dcTooltipFormat.AstArtItem11, "Distance behind Ship: " + distanceUnit.DisplayValueWithUnit(pingDataCurrent.LogDistance - pingInfo.LogDistance));
                     }
 
-                    double importVal = pinfLoc.GetValue(dpth);
-                    AddTooltipLine((int)Defines.dcTooltipFormat.Value, "Value: " + importVal.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " dB");
+                    double sampleValue = pingInfo.GetValue(dpth);
+                    AddTooltipLine((int)Defines.dcTooltipFormat.Value, "Value: " + sampleValue.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " dB");
 
-                     AddTooltipLine((int)Defines.dcTooltipFormat.Position, "Position: " + pinfLoc.GetPositionAsString());
+                     AddTooltipLine((int)Defines.dcTooltipFormat.Position, "Position: " + pingInfo.GetPositionAsString());
 
                     // The beam diameter uses the half-angle: bw*PI/360 is (bw/2) in radians, and
                     // the range counts from the transducer, not the surface. Example: 7 degrees
@@ -935,13 +933,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     
                     // PulseLength is in seconds. Above 1 ms it is shown in ms, otherwise in us.
                     // Example: 0.000256 s shows as 256 us.
-                    if (pinfLoc.PulseLength * 1000 > 1)
+                    if (pingInfo.PulseLength * 1000 > 1)
                     {
-                        AddTooltipLine((int)Defines.dcTooltipFormat.PulseLength, "Pulse Length: " + (pinfLoc.PulseLength * 1000).ToString("F0", System.Globalization.CultureInfo.InvariantCulture)+ " ms");
+                        AddTooltipLine((int)Defines.dcTooltipFormat.PulseLength, "Pulse Length: " + (pingInfo.PulseLength * 1000).ToString("F0", System.Globalization.CultureInfo.InvariantCulture)+ " ms");
                     }
                     else
                     {
-                        AddTooltipLine((int)Defines.dcTooltipFormat.PulseLength, "Pulse Length: " + (pinfLoc.PulseLength * 1000000).ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + " us");
+                        AddTooltipLine((int)Defines.dcTooltipFormat.PulseLength, "Pulse Length: " + (pingInfo.PulseLength * 1000000).ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + " us");
                     }
 
                     // The shown gain is the negated lower end of the colour scale.

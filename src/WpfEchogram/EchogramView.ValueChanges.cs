@@ -808,7 +808,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             double r = range.Value;
             double s = rangeStart.Value;
             int limit = (int)(0.5 * r);
-            double minRStart = 10000.0;
+            double maxRangeStart = 10000.0;
             double maxDepth = 10000.0;
             if (depth < 0.0 || depth > maxDepth || s < 0.0 || r <= 0.0)
             {
@@ -842,8 +842,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // needless notifications.
             if (rs < 0.0)
                 rs = 0.0;
-            else if (rs > minRStart)
-                rs = minRStart;
+            else if (rs > maxRangeStart)
+                rs = maxRangeStart;
             if (rs != s)
                 rangeStart.Set(rs);
             return true;
