@@ -251,18 +251,18 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 // pingData is empty, this throws, and the exception is logged
                                 // below.
                                 _nextDistanceLine = pingData.Values[0].LogDistance;
-                                foreach (KeyValuePair<long, PingInfo> list in pingData)
+                                foreach (KeyValuePair<long, PingInfo> entry in pingData)
                                 {
-                                    if (list.Key <= queuedPingNumber)
+                                    if (entry.Key <= queuedPingNumber)
                                     {
                                         // A ping is repeated for every distance line it reaches or
                                         // passes. A long jump in log distance therefore widens
                                         // that ping, and pings closer together than one interval
                                         // share a column.
-                                        while (_nextDistanceLine <= list.Value.LogDistance)
+                                        while (_nextDistanceLine <= entry.Value.LogDistance)
                                         {
                                             _nextDistanceLine += _distanceInterval;
-                                            displayedPings.Add(list.Key);
+                                            displayedPings.Add(entry.Key);
                                             if (displayedPings.Count > writableBitmap.PixelWidth)
                                                 displayedPings.RemoveAt(0);
                                         }
@@ -279,18 +279,18 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             case enumViewAxis.VIEW_AXIS_LOG_TIME:
                                 displayedPings.Clear();
                                 if (ActualWidth > 0.5)
-                                    _timeInterval = (UInt64)((UInt64)(10000000L * (int)timeSpan) / ActualWidth);
+                                    _timeInterval = (UInt64)((UInt64)((long)FTSECOND * (int)timeSpan) / ActualWidth);
                                 _nextNewLine = pingData.Values[0].PingTime;
-                                foreach (KeyValuePair<long, PingInfo> list in pingData)
+                                foreach (KeyValuePair<long, PingInfo> entry in pingData)
                                 {
-                                    if (list.Key <= queuedPingNumber)
+                                    if (entry.Key <= queuedPingNumber)
                                     {
                                         // The same as the distance axis: a ping covers every time
                                         // line up to its PingTime.
-                                        while (_nextNewLine <= list.Value.PingTime)
+                                        while (_nextNewLine <= entry.Value.PingTime)
                                         {
                                             _nextNewLine += _timeInterval;
-                                            displayedPings.Add(list.Key);
+                                            displayedPings.Add(entry.Key);
                                             if (displayedPings.Count > writableBitmap.PixelWidth)
                                                 displayedPings.RemoveAt(0);
                                         }
@@ -368,12 +368,12 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 return;
             int targetThreshold = (int)colorScaleMinTVG20;
 
-            double logRange;
-            double tvgSlope;
+            double gainTerm;
+            double absorptionTerm;
 
             // find TVG parameters.
 
-            CalcGainParameters(out logRange, out tvgSlope);
+            CalcGainParameters(out gainTerm, out absorptionTerm);
 
             double old = viewBiomass.Value;
 
@@ -394,9 +394,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             if ((string)echogramType == "Bottom")
                 useRange = Math.Min(integrateEnd, -0.5);
 
-            int nolooks = 0;
-            double hazardbioAccu = 0.0;
-            double useDeltaSa = 0.0;
+            int integratedPings = 0;
+            double distanceBioAccu = 0.0;
+            double pingBioAccu = 0.0;
             for (long p = recalcPingStart; p < currentPingNumber; p++)
             {
                 if (!pingData.ContainsKey(p))
@@ -414,7 +414,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 if ((string)echogramType == "Surface")
                     useRange = Math.Min(integrateEnd, ping.Depth - 0.5);
                 double newValue = ping.Integrate(integrateStart, useRange, targetThreshold, selectedTVG,
-                                              logRange, tvgSlope);
+                                              gainTerm, absorptionTerm);
                 // The integrated value is scaled by nmiFactor into the per-square-nautical-mile
                 // value that is stored on the ping.
                 ping.DeltaSa = newValue * nmiFactor;
@@ -423,9 +423,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // pings are still re-integrated.
                 if (p >= _integrationStart)
                 {
-                    useDeltaSa += ping.DeltaSa;
-                    hazardbioAccu += ping.DeltaSa * ping.DeltaDistance;
-                    nolooks++;
+                    pingBioAccu += ping.DeltaSa;
+                    distanceBioAccu += ping.DeltaSa * ping.DeltaDistance;
+                    integratedPings++;
                     if ((int)debugFlag == 5)
                     {
                         // At debug level 5, any ping whose value falls below 80% of its old value,
@@ -445,15 +445,15 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 // Below 0.001 of view distance, the biomass stays 0.
                 if (ViewDistance > 0.001)
-                    biom = hazardbioAccu / ViewDistance;
+                    biom = distanceBioAccu / ViewDistance;
             }
-            else if (nolooks > 0)
+            else if (integratedPings > 0)
             {
-                biom = useDeltaSa / nolooks;
+                biom = pingBioAccu / integratedPings;
             }
-            _integrationPoints = nolooks;
-            bioDistanceAccu = hazardbioAccu;
-            bioPingAccu = useDeltaSa;
+            _integrationPoints = integratedPings;
+            bioDistanceAccu = distanceBioAccu;
+            bioPingAccu = pingBioAccu;
 
             viewBiomass.Set(biom);
             if ((int)debugFlag == 5)
@@ -785,16 +785,16 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
             try
             {
-                List<System.Windows.Media.Color> com = new System.Collections.Generic.List<System.Windows.Media.Color>(66);
+                List<System.Windows.Media.Color> colors = new System.Collections.Generic.List<System.Windows.Media.Color>(66);
 
-                System.Windows.Media.Color temp = new System.Windows.Media.Color();
+                System.Windows.Media.Color backgroundColor = new System.Windows.Media.Color();
                 // Each table value holds red in the low byte, green in the next byte and blue in
                 // the third byte. Alpha is always set opaque.
-                temp.R = ((byte)(saColorTable[202] & 0xFF));
-                temp.G = ((byte)((saColorTable[202] & 0xFF00) / 0x100));
-                temp.B = ((byte)((saColorTable[202] & 0xFF0000) / 0x10000));
-                temp.A = (byte)255;
-                com.Add(temp);
+                backgroundColor.R = ((byte)(saColorTable[202] & 0xFF));
+                backgroundColor.G = ((byte)((saColorTable[202] & 0xFF00) / 0x100));
+                backgroundColor.B = ((byte)((saColorTable[202] & 0xFF0000) / 0x10000));
+                backgroundColor.A = 255;
+                colors.Add(backgroundColor);
                 for (int k = 0; k < 64; k++)
                 {
                     System.Windows.Media.Color col = new System.Windows.Media.Color();
@@ -802,18 +802,18 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     col.R = ((byte)(saColorTable[k + 1] & 0xFF));
                     col.G = ((byte)((saColorTable[k + 1] & 0xFF00) / 0x100));
                     col.B = ((byte)((saColorTable[k + 1] & 0xFF0000) / 0x10000));
-                    col.A = (byte)255;
-                    com.Add(col);
+                    col.A = 255;
+                    colors.Add(col);
                 }
                 // textcolor
                 textColor = new System.Windows.Media.Color();
                 textColor.R = ((byte)(saColorTable[203] & 0xFF));
                 textColor.G = ((byte)((saColorTable[203] & 0xFF00) / 0x100));
                 textColor.B = ((byte)((saColorTable[203] & 0xFF0000) / 0x10000));
-                textColor.A = (byte)255;
-                com.Add(textColor);
+                textColor.A = 255;
+                colors.Add(textColor);
 
-                BitmapPalette palette = new BitmapPalette(com);
+                BitmapPalette palette = new BitmapPalette(colors);
 
                 // The bitmap is rebuilt with the new palette. The history bitmap is dropped
                 // because its colours belong to the old palette.
