@@ -449,54 +449,54 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 writeState.SetLongValue("DebugFlag", debugFlag);
 
-                writeState.SetDoubleValue(((ParameterBase)range).Name, range);
-                writeState.SetDoubleValue(((ParameterBase)rangeStart).Name, rangeStart);
-                writeState.SetDoubleValue(((ParameterBase)colorScaleMinNoTVG).Name, colorScaleMinNoTVG);
-                writeState.SetDoubleValue(((ParameterBase)colorScaleMinTVG20).Name, colorScaleMinTVG20);
-                writeState.SetDoubleValue(((ParameterBase)colorScaleMinTVG40).Name, colorScaleMinTVG40);
-                writeState.SetDoubleValue(((ParameterBase)colorScaleMinUser).Name, colorScaleMinUser);
-                writeState.SetLongValue(((ParameterBase)thresholdIndex).Name, thresholdIndex);
-                writeState.SetDoubleValue(((ParameterBase)biomassScaleFactor).Name, biomassScaleFactor);
-                writeState.SetDoubleValue(((ParameterBase)userTVG).Name, userTVG);
+                writeState.SetDoubleValue(range.Name, range);
+                writeState.SetDoubleValue(rangeStart.Name, rangeStart);
+                writeState.SetDoubleValue(colorScaleMinNoTVG.Name, colorScaleMinNoTVG);
+                writeState.SetDoubleValue(colorScaleMinTVG20.Name, colorScaleMinTVG20);
+                writeState.SetDoubleValue(colorScaleMinTVG40.Name, colorScaleMinTVG40);
+                writeState.SetDoubleValue(colorScaleMinUser.Name, colorScaleMinUser);
+                writeState.SetLongValue(thresholdIndex.Name, thresholdIndex);
+                writeState.SetDoubleValue(biomassScaleFactor.Name, biomassScaleFactor);
+                writeState.SetDoubleValue(userTVG.Name, userTVG);
                 writeState.SetStrValue(echogramType.Name, echogramType);
-                writeState.SetStrValue(((ParameterBase)selectedTVG).Name, selectedTVG);
-                writeState.SetStrValue(((ParameterBase)bottomTVG).Name, bottomTVG);
-                writeState.SetDoubleValue(((ParameterBase)bottomGain).Name, bottomGain);
+                writeState.SetStrValue(selectedTVG.Name, selectedTVG);
+                writeState.SetStrValue(bottomTVG.Name, bottomTVG);
+                writeState.SetDoubleValue(bottomGain.Name, bottomGain);
 
-                writeState.SetLongValue(((ParameterBase)axisLabel).Name, axisLabel);
+                writeState.SetLongValue(axisLabel.Name, axisLabel);
                 // The relative axis label flag is stored as a long of 0 or 1 to match how it is
                 // read back.
-                writeState.SetLongValue(((ParameterBase)axisLabelRelative).Name, axisLabelRelative ? 1 : 0);
-                writeState.SetStrValue(((ParameterBase)echogramExpansion).Name, echogramExpansion);
-                writeState.SetStrValue(((ParameterBase)echogramCompression).Name, echogramCompression);
-                writeState.SetStrValue(((ParameterBase)ping2PingFilter).Name, ping2PingFilter);
-                writeState.SetLongValue(((ParameterBase)advanceSpeed).Name, advanceSpeed);
-                writeState.SetLongValue(((ParameterBase)pingSpan).Name, pingSpan);
-                writeState.SetLongValue(((ParameterBase)timeSpan).Name, timeSpan);
-                writeState.SetDoubleValue(((ParameterBase)distanceSpan).Name, distanceSpan);
+                writeState.SetLongValue(axisLabelRelative.Name, axisLabelRelative ? 1 : 0);
+                writeState.SetStrValue(echogramExpansion.Name, echogramExpansion);
+                writeState.SetStrValue(echogramCompression.Name, echogramCompression);
+                writeState.SetStrValue(ping2PingFilter.Name, ping2PingFilter);
+                writeState.SetLongValue(advanceSpeed.Name, advanceSpeed);
+                writeState.SetLongValue(pingSpan.Name, pingSpan);
+                writeState.SetLongValue(timeSpan.Name, timeSpan);
+                writeState.SetDoubleValue(distanceSpan.Name, distanceSpan);
 
                 writeState.SetLongValue(horizontalAxis.Name, horizontalAxis);
-                writeState.SetLongValue(((ParameterBase)bottomLine).Name, bottomLine);
-                writeState.SetDoubleValue(((ParameterBase)lowerBottomDetectorLimit).Name, lowerBottomDetectorLimit);
-                writeState.SetDoubleValue(((ParameterBase)upperBottomDetectorLimit).Name, upperBottomDetectorLimit);
-                writeState.SetDoubleValue(((ParameterBase)bottomBackstep).Name, bottomBackstep);
-                writeState.SetLongValue(((ParameterBase)bottomDetectorActive).Name, bottomDetectorActive);
-                writeState.SetBoolValue(((ParameterBase)showBiomass).Name, showBiomass);
-                writeState.SetBoolValue(((ParameterBase)showTrawl).Name, showTrawl);
-                writeState.SetLongValue(((ParameterBase)showAnnotation).Name, showAnnotation);
-                writeState.SetBoolValue(((ParameterBase)autoRange).Name, autoRange);
-                writeState.SetBoolValue(((ParameterBase)autoRangeStart).Name, autoRangeStart);
-                writeState.SetBoolValue(((ParameterBase)depthMarkerEnabled).Name, depthMarkerEnabled);
-                writeState.SetLongValue(((ParameterBase)tickEnabled).Name, tickEnabled);
-                writeState.SetBoolValue(((ParameterBase)otherViewDisplay).Name, otherViewDisplay);
+                writeState.SetLongValue(bottomLine.Name, bottomLine);
+                writeState.SetDoubleValue(lowerBottomDetectorLimit.Name, lowerBottomDetectorLimit);
+                writeState.SetDoubleValue(upperBottomDetectorLimit.Name, upperBottomDetectorLimit);
+                writeState.SetDoubleValue(bottomBackstep.Name, bottomBackstep);
+                writeState.SetLongValue(bottomDetectorActive.Name, bottomDetectorActive);
+                writeState.SetBoolValue(showBiomass.Name, showBiomass);
+                writeState.SetBoolValue(showTrawl.Name, showTrawl);
+                writeState.SetLongValue(showAnnotation.Name, showAnnotation);
+                writeState.SetBoolValue(autoRange.Name, autoRange);
+                writeState.SetBoolValue(autoRangeStart.Name, autoRangeStart);
+                writeState.SetBoolValue(depthMarkerEnabled.Name, depthMarkerEnabled);
+                writeState.SetLongValue(tickEnabled.Name, tickEnabled);
+                writeState.SetBoolValue(otherViewDisplay.Name, otherViewDisplay);
 
                 writeState.SetBoolValue(rangeScaleActive.Name, rangeScaleActive);
                 writeState.SetLongValue(rangeScaleNumber.Name, rangeScaleNumber);
 
-                writeState.SetBoolValue(((ParameterBase)upwardLooking).Name, upwardLooking);
+                writeState.SetBoolValue(upwardLooking.Name, upwardLooking);
                 // Background layer settings go under the same key name that LoadState_r opens.
                 if (null != backgroundLayer)
-                    backgroundLayer.SaveState_r((object)writeState.OpenKey("BackgroundLayer"), persistStateFlag, pIUnkClientsEnum, out result);
+                    backgroundLayer.SaveState_r(writeState.OpenKey("BackgroundLayer"), persistStateFlag, pIUnkClientsEnum, out result);
             }
         }
     #endregion
@@ -517,17 +517,17 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             rangeRelativeBottom = Properties.Resources.RangeRelativeBottom;
             if (null != windowManager)
             {
-                var suff = ChannelNameRemoveReplayString();
-                if (!String.IsNullOrEmpty(suff))
+                var shortName = ChannelNameRemoveReplayString();
+                if (!String.IsNullOrEmpty(shortName))
                 {
-                    var regName = "Depth " + suff;
+                    var regName = "Depth " + shortName;
                     // The top bar item is found by its untranslated registration name, so renaming
                     // only changes the shown title, never the key.
                     if (windowManager.TopBar.TopBarValues.RegisteredItems.ContainsKey(regName))
                     {
                         var tbValueDepth = windowManager.TopBar.TopBarValues.RegisteredItems[regName];
 
-                        tbValueDepth.ForceTitleTranslate = languageManager.GetString("Channel", "Depth") + " " + suff;
+                        tbValueDepth.ForceTitleTranslate = languageManager.GetString("Channel", "Depth") + " " + shortName;
                         // The second readout mirrors the translated title so both stay in step.
                         if (null != tvi)
                             tvi.ForceTitleTranslate = tbValueDepth.ForceTitleTranslate;
@@ -551,9 +551,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // maps to a valid pixel.
             if (depthMarkerEnabled)
             {
-                int pixel;
-                double dmDepth = Pixel2Depth(height, 0,out pixel);
-                if (null != depthUnit && pixel >= 0)
+                int result;
+                double dmDepth = Pixel2Depth(height, 0,out result);
+                if (null != depthUnit && result >= 0)
                     DmText = ((IEngineeringUnitDisplayValue)depthUnit).DisplayValueWithUnit(dmDepth);
             }            
         }
