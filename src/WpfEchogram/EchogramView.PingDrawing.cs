@@ -125,7 +125,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 if (null != trawlInfo && (bool)showTrawl)
                     trawlInfo.ScrollTrawl(accWidth);
 
-                int i1 = 0;
+                int pixelResult = 0;
                 int itest = 0;
                 Point pt;
                 try
@@ -156,7 +156,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 }
                 catch (KeyNotFoundException)
                 {
-                    MsgLog.LogDebugMessage("KeyNotFound in BiomassLine. Count=" + biomassLine.Count.ToString() + " i=" + i1.ToString() + " CurrentPing= " + currentPingNumber.ToString() + " iTest=" + itest.ToString());
+                    MsgLog.LogDebugMessage("KeyNotFound in BiomassLine. Count=" + biomassLine.Count.ToString() + " i=" + pixelResult.ToString() + " CurrentPing= " + currentPingNumber.ToString() + " iTest=" + itest.ToString());
                 }
 
 
@@ -253,24 +253,24 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         if (null != upperBorder)
                         {
                             upperBorder.Scroll(pixelWidth, accWidth);
-                            // i1 comes back non-zero when the depth can't be mapped to a pixel;
+                            // pixelResult comes back non-zero when the depth can't be mapped to a pixel;
                             // then the point is left out instead of being drawn at a wrong place.
-                            Point pt1 = new Point(pixelWidth - 1, Depth2Pixel(upBorder, typeMixFlag, (long)currentPing, out i1));
-                            if (i1 == 0) upperBorder.AddPoint(pt1);
+                            Point pt1 = new Point(pixelWidth - 1, Depth2Pixel(upBorder, typeMixFlag, (long)currentPing, out pixelResult));
+                            if (pixelResult == 0) upperBorder.AddPoint(pt1);
                         }
                         if (null != lowerBorder)
                         {
                             lowerBorder.Scroll(pixelWidth, accWidth);
-                            Point pt1 = new Point(pixelWidth - 1, Depth2Pixel(loBorder, typeMixFlag, (long)currentPing, out i1));
-                            if (i1 == 0) lowerBorder.AddPoint(pt1);
+                            Point pt1 = new Point(pixelWidth - 1, Depth2Pixel(loBorder, typeMixFlag, (long)currentPing, out pixelResult));
+                            if (pixelResult == 0) lowerBorder.AddPoint(pt1);
                         }
                     }
                     else
                     {
                         // With typeMixFlag 0 the borders are not scrolled. They are stretched to
                         // the pixel position of the oldest shown ping.
-                        double sb = Ping2Pixel(displayedPings[0], 0, out i1);
-                        if (i1 == 0) { upperBorder.Stretch(sb); lowerBorder.Stretch(sb); }
+                        double sb = Ping2Pixel(displayedPings[0], 0, out pixelResult);
+                        if (pixelResult == 0) { upperBorder.Stretch(sb); lowerBorder.Stretch(sb); }
                     }
                 }
 
