@@ -402,7 +402,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             int width = (int)e.NewSize.Width;
             // 8 pixels of the view height are left out of the bitmap. For example, a 408 pixel
             // high view gives a 400 pixel bitmap.
-            int height = (int)(e.NewSize.Height - 8.0f);
+            int height = (int)(e.NewSize.Height - TOPMARGIN);
 
             this.pingColumn = null;
 
