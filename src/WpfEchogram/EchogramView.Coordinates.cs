@@ -1183,9 +1183,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
 
             double SaAccu = 0.0;
-            // distanceStart is the lower depth edge of the zoom (start plus height). The name
-            // refers to depth, not sailed distance.
-            double distanceStart = zoomRangeStart.GetValue() + zoomRange.GetValue();
+            // zoomEndLimit is the lower depth edge of the zoom (start plus height), before the
+            // bottom limits below.
+            double zoomEndLimit = zoomRangeStart.GetValue() + zoomRange.GetValue();
             bool distInit = true;
             double distToP = 0.0;
             double distFromP = 0.0;
@@ -1203,11 +1203,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
             int tvgOffset = (int)colorScaleMinTVG20;
 
-            double tvg_term1, tvg_term2;
-            CalcGainParameters(out tvg_term1, out tvg_term2);
+            double gainTerm, absorptionTerm;
+            CalcGainParameters(out gainTerm, out absorptionTerm);
 
             double zoomStart = zoomRangeStart.GetValue();
-            double zoomEnd = distanceStart;
+            double zoomEnd = zoomEndLimit;
 
             // For upward-looking sounders the depth edges are swapped so the integration still
             // runs from the shallow to the deep limit.
@@ -1216,7 +1216,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 double dtmp = zoomEnd;
                 zoomEnd = zoomStart;
                 zoomStart = dtmp;
-                distanceStart = zoomEnd;
+                zoomEndLimit = zoomEnd;
             }
 
             if ((string)echogramType != "Bottom")
@@ -1228,7 +1228,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 // In Bottom views depths are negative above the bottom, and the deep edge is kept
                 // at least 0.5 m above it.
-                zoomEnd = Math.Min(distanceStart, -0.5);
+                zoomEnd = Math.Min(zoomEndLimit, -0.5);
             }
 
             long validPings = 0;
@@ -1257,10 +1257,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 {
                     // Surface views stop 0.5 m above each ping's own bottom so the bottom echo is
                     // not integrated.
-                    zoomEnd = Math.Min(distanceStart, pin.Depth - 0.5);
+                    zoomEnd = Math.Min(zoomEndLimit, pin.Depth - 0.5);
                 }
 
-                double val = pin.Integrate(zoomStart, zoomEnd, tvgOffset, selectedTVG, tvg_term1, tvg_term2);
+                double val = pin.Integrate(zoomStart, zoomEnd, tvgOffset, selectedTVG, gainTerm, absorptionTerm);
 
                 // In distance mode each ping is weighted by the log distance sailed since the
                 // previous one. Otherwise all valid pings count equally.

@@ -33,10 +33,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     public partial class EchogramView : UserControl, IComponentInfo, IComponentRunControl, IScreenWindow, IProcessedDataSubscriber, IParameterProviderDN, IPaletteObserver, IParameterSubscriber2, IEchogramView, IParameterProvider, INotifyPropertyChanged, IHistoryProvider, IPersistStateDN, ILanguageUser, ISkinUser, IScreenOpacity, IOptionProvider, IDataSourceObserver2
     {
 
-        private void CalcGainParameters(out double beamAngleEtc, out double absoptionTerm)
+        private void CalcGainParameters(out double beamAngleEtc, out double absorptionTerm)
         {
             beamAngleEtc = 0;
-            absoptionTerm = 0;
+            absorptionTerm = 0;
             if ((string)selectedTVG == "Fish" || (string)selectedTVG == "Sp")
             {
                 beamAngleEtc = equivalentBeamAngle.GetValue() + 2 * saCorrection.GetValue() + 10 * Math.Log10(soundVelocity.GetValue() * pulseLength.GetValue() / 2);
@@ -44,7 +44,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             else if ((string)selectedTVG == "No" || (string)selectedTVG == "Pr")
             {
                 beamAngleEtc = equivalentBeamAngle.GetValue() + 2 * gain.GetValue() + 10 * Math.Log10(power.GetValue() * (soundVelocity.GetValue() * pulseLength.GetValue() / 2.0) * Math.Pow(soundVelocity.GetValue() / (4.0 * Math.PI * frequency.GetValue()), 2.0));
-                absoptionTerm = absorption.GetValue() * 2.0;
+                absorptionTerm = absorption.GetValue() * 2.0;
             }
         }
 
