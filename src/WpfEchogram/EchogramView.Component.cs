@@ -874,10 +874,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     object o = null;
                     Guid guid = typeof(IParameterProviderDN).GUID;
                     ((IComponentIntegrator2)integrator).QueryComponentService("FishingGearManager", ref guid, out o);
-                    IParameterProviderDN vertRopeParameterProvider = (IParameterProviderDN)o;
-                    if (vertRopeParameterProvider != null)
+                    IParameterProviderDN fishingGearMgr = (IParameterProviderDN)o;
+                    if (fishingGearMgr != null)
                     {
-                        this.trawlInfo = new TrawlInfo(vertRopeParameterProvider, this.parameterServer, this);
+                        this.trawlInfo = new TrawlInfo(fishingGearMgr, this.parameterServer, this);
                         if (this.trawlInfo != null)
                         {
                             this.trawlInfo.OnNewMainDepth += this.trawlInfo_OnNewMainDepth;
