@@ -346,9 +346,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         {
                             i = 0;
                             subPixel = -0.5;
-                            foreach (Int64 ping1 in displayedPings)
+                            foreach (Int64 displayedPing in displayedPings)
                             {
-                                if (ping1 > ping)
+                                if (displayedPing > ping)
                                 {
                                     break;
                                 }
@@ -438,11 +438,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 long ret = -1L;
                 // Returns the first ping whose time is at or after the requested time. This relies
                 // on ping times rising with ping number.
-                foreach (Int64 ping1 in pingData.Keys)
+                foreach (Int64 ping in pingData.Keys)
                 {
-                    if (pingData[ping1].PingTime >= time)
+                    if (pingData[ping].PingTime >= time)
                     {
-                        ret = ping1;
+                        ret = ping;
                         break;
                     }
                 }
@@ -1115,7 +1115,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         private object CalculateZoomBiomass()
         {
             // The zoom window only exists from zoom state 2 onward. Below that, 0.0 is returned.
-            if ((int)zoomActive.GetValue() < 2)
+            if (zoomActive.GetValue() < 2)
             {
                 return 0.0;
             }
@@ -1195,8 +1195,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // own share of the distance. Otherwise the first held ping supplies it.
             if (pingData.Keys.Contains(startP - 1)) // Pick out the distance of the ping prior to the start
             {
-                PingInfo tp = pingData[startP - 1];
-                distToP = tp.LogDistance;
+                distToP = pingData[startP - 1].LogDistance;
                 distFromP = distToP;
                 distInit = false;
             }
