@@ -613,18 +613,18 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     if (echogramType == "Surface")
                     {
                         // Expect 0.5 meter or deeper detection error
-                        stopRange = Math.Min(stopRange, pingData[currentPingNumber].Depth - 0.5);
+                        stopRange = Math.Min(stopRange, pingData[(int)currentPingNumber].Depth - 0.5);
                     }
 
                     // Only pings with quality 0 are integrated; any other quality gives a DeltaSa
                     // of 0, so bad pings add nothing to the biomass sums.
-                    if (pingData[currentPingNumber].Quality == 0)
+                    if (pingData[(int)currentPingNumber].Quality == 0)
                     {
-                        pingData[currentPingNumber].DeltaSa = nmiFactor * pingData[currentPingNumber].Integrate(startRange, stopRange, tvgState, selectedTVG, gain, tvgAlfa);
+                        pingData[(int)currentPingNumber].DeltaSa = nmiFactor * pingData[(int)currentPingNumber].Integrate(startRange, stopRange, tvgState, selectedTVG, gain, tvgAlfa);
                     }
                     else
                     {
-                        pingData[currentPingNumber].DeltaSa = 0.0;
+                        pingData[(int)currentPingNumber].DeltaSa = 0.0;
                     }
 
                     UpdateBiomass();
@@ -706,18 +706,18 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         // A nonzero DeltaDistance or DeltaSa means this ping was already
                         // integrated; returning here keeps a repeated packet from adding its
                         // distance to lastIntDistance a second time.
-                        if (pingData[currentPingNumber].DeltaDistance > 0.0 || pingData[currentPingNumber].DeltaSa > 0.0)
+                        if (pingData[(int)currentPingNumber].DeltaDistance > 0.0 || pingData[(int)currentPingNumber].DeltaSa > 0.0)
                         {
                             // we already have Sa and distance for this ping from a previous integration.
                             if (debugFlag.Value > 0)
                             {
-                                MsgLog.LogDebugMessage("Ping received again: PingNo:" + currentPingNumber.ToString() + " old Sa =" + pingData[currentPingNumber].DeltaSa.ToString("F1") + " new = " + si.Sa.ToString() + "(" + si.Distance.ToString("F3") + ", " + pingData[currentPingNumber].DeltaDistance.ToString("F3") + ")");
+                                MsgLog.LogDebugMessage("Ping received again: PingNo:" + currentPingNumber.ToString() + " old Sa =" + pingData[(int)currentPingNumber].DeltaSa.ToString("F1") + " new = " + si.Sa.ToString() + "(" + si.Distance.ToString("F3") + ", " + pingData[(int)currentPingNumber].DeltaDistance.ToString("F3") + ")");
                             }
                             return;
                         }
-                        pingData[currentPingNumber].DeltaDistance = si.Distance;
+                        pingData[(int)currentPingNumber].DeltaDistance = si.Distance;
                         lastIntDistance = lastIntDistance + si.Distance;
-                        pingData[currentPingNumber].IntDistance = lastIntDistance;
+                        pingData[(int)currentPingNumber].IntDistance = lastIntDistance;
 
                         // Distance integration is switched off only after more than six pings past
                         // startPing with under 0.01 of sailed distance in view, so a short pause
@@ -905,16 +905,16 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         /// </summary>
         private void UpdateBiomass()
         {
-            if (pingData[currentPingNumber].Quality == 0)
+            if (pingData[(int)currentPingNumber].Quality == 0)
             {
-                pingBiomass.SetValue(pingData[currentPingNumber].DeltaSa, pingData[currentPingNumber].PingTime);
-                bioDistanceAccu = bioDistanceAccu + (pingData[currentPingNumber].DeltaDistance * pingData[currentPingNumber].DeltaSa);
-                bioPingAccu = bioPingAccu + pingData[currentPingNumber].DeltaSa;
+                pingBiomass.SetValue(pingData[(int)currentPingNumber].DeltaSa, pingData[(int)currentPingNumber].PingTime);
+                bioDistanceAccu = bioDistanceAccu + (pingData[(int)currentPingNumber].DeltaDistance * pingData[(int)currentPingNumber].DeltaSa);
+                bioPingAccu = bioPingAccu + pingData[(int)currentPingNumber].DeltaSa;
                 _integrationPoints = _integrationPoints + 1;
             }
             else
             {
-                pingBiomass.SetValue(0.0, pingData[currentPingNumber].PingTime);
+                pingBiomass.SetValue(0.0, pingData[(int)currentPingNumber].PingTime);
             }
 
             if (distanceIntegration)
