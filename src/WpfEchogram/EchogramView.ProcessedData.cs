@@ -501,7 +501,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             byte[] dbgbuffer;
             PingInfo pingInfo;
             StructEchogram structEcho;
-            int newPings;
+            int pingWidth;
             try
             {
                 if (lCookie == echoCookie)
@@ -559,11 +559,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     // FindScroll returns how many screen columns this ping takes up; this can be 0
                     // when the time or distance axis has not yet reached its next column, and then
                     // no redraw is posted.
-                    newPings = FindScroll(pingInfo.LogDistance, pingInfo.PingTime);
-                    pingInfo.PingWidth = newPings;
-                    accumulatedPingWidth += newPings;
+                    pingWidth = FindScroll(pingInfo.LogDistance, pingInfo.PingTime);
+                    pingInfo.PingWidth = pingWidth;
+                    accumulatedPingWidth += pingWidth;
                     queuedPingNumber = currentPingNumber;
-                    if (newPings > 0)
+                    if (pingWidth > 0)
                     {
                         // The view update is queued on the UI thread at Input priority, and this
                         // thread waits at most one second for it, so a busy UI slows data handling
@@ -586,7 +586,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     //Draw one line in the layers
                     historyPixel++;
 
-                    int tvgState = (int)colorScaleMinTVG20.Value;
+                    int targetThreshold = (int)colorScaleMinTVG20.Value;
                     double gain, tvgAlfa;
                     CalcGainParameters(out gain, out tvgAlfa);
 
@@ -620,7 +620,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     // of 0, so bad pings add nothing to the biomass sums.
                     if (pingData[(int)currentPingNumber].Quality == 0)
                     {
-                        pingData[(int)currentPingNumber].DeltaSa = nmiFactor * pingData[(int)currentPingNumber].Integrate(startRange, stopRange, tvgState, selectedTVG, gain, tvgAlfa);
+                        pingData[(int)currentPingNumber].DeltaSa = nmiFactor * pingData[(int)currentPingNumber].Integrate(startRange, stopRange, targetThreshold, selectedTVG, gain, tvgAlfa);
                     }
                     else
                     {
