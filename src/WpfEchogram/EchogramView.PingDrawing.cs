@@ -126,17 +126,17 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     trawlInfo.ScrollTrawl(accWidth);
 
                 int pixelResult = 0;
-                int itest = 0;
+                int step = 0;
                 Point pt;
                 try
                 {
-                    // itest records how far the step got, so a KeyNotFoundException logged below
+                    // step records how far the code got, so a KeyNotFoundException logged below
                     // shows which lookup failed.
-                    itest = 10; if ((bool)showBiomass)
+                    step = 10; if ((bool)showBiomass)
                     {
-                        itest = 20;
+                        step = 20;
                         biomassLine.Scroll(pixelWidth, accWidth);
-                        itest = 70;
+                        step = 70;
                         if (drawPingNumber > 2 && pingData.ContainsKey(drawPingNumber - 1) && pingData[drawPingNumber - 1].Quality == 0)
                         {
                             // Running average with weight 3/4 on the old value and 1/4 on the new.
@@ -149,14 +149,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             // at the top. Example: height 415, value at half scale gives 400*0.5 =
                             // 200.
                             pt = new Point(pixelWidth - 1 - accWidth, Math.Max(0, (pixelHeight - 15) * (1 - lastBioValue/ (double)biomassScaleFactor)));
-                            itest = 80;
+                            step = 80;
                             biomassLine.AddPoint(pt);
                         }
                     }
                 }
                 catch (KeyNotFoundException)
                 {
-                    MsgLog.LogDebugMessage("KeyNotFound in BiomassLine. Count=" + biomassLine.Count.ToString() + " i=" + pixelResult.ToString() + " CurrentPing= " + currentPingNumber.ToString() + " iTest=" + itest.ToString());
+                    MsgLog.LogDebugMessage("KeyNotFound in BiomassLine. Count=" + biomassLine.Count.ToString() + " i=" + pixelResult.ToString() + " CurrentPing= " + currentPingNumber.ToString() + " iTest=" + step.ToString());
                 }
 
 
@@ -269,8 +269,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     {
                         // With typeMixFlag 0 the borders are not scrolled. They are stretched to
                         // the pixel position of the oldest shown ping.
-                        double sb = Ping2Pixel(displayedPings[0], 0, out pixelResult);
-                        if (pixelResult == 0) { upperBorder.Stretch(sb); lowerBorder.Stretch(sb); }
+                        double oldestPingPixel = Ping2Pixel(displayedPings[0], 0, out pixelResult);
+                        if (pixelResult == 0) { upperBorder.Stretch(oldestPingPixel); lowerBorder.Stretch(oldestPingPixel); }
                     }
                 }
 
@@ -448,7 +448,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 trawlInfo.GetTrawlSegments(firstHistoryPing, currentPingNumber, out trawlLines);
                 if (trawlLines.Count > 0)
                 {
-                    int irr;
+                    int unused;
                     Pen solidPen;
                     foreach (TrawlLineSegment line in trawlLines)
                     {
@@ -460,31 +460,31 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             // A segment with one point is drawn as a flat line across the whole
                             // image. A segment with more points follows its ping keys, moved so
                             // firstHistoryPing is at x=0.
-                            double yy = Depth2Pixel(line.UpperLine.Values[0], 0, 0, historyBitmap.PixelHeight, out irr);
+                            double yy = Depth2Pixel(line.UpperLine.Values[0], 0, 0, historyBitmap.PixelHeight, out unused);
                             if (yy > 10 && historyBitmap.Height - yy > 10)
                                 dc.DrawLine(solidPen, new Point(50, yy), new Point(historyBitmap.Width - 5, yy));
                             if (line.DisplayOpening)
                             {
-                                yy = Depth2Pixel(line.LowerLine.Values[0], 0, 0, historyBitmap.PixelHeight, out irr);
+                                yy = Depth2Pixel(line.LowerLine.Values[0], 0, 0, historyBitmap.PixelHeight, out unused);
                                 if (yy > 10 && historyBitmap.Height - yy > 10)
                                     dc.DrawLine(solidPen, new Point(50, yy), new Point(historyBitmap.Width - 5, yy));
                             }
                         }
                         else
                         {
-                            double y1 = Depth2Pixel(line.UpperLine.Values[0], 0, 0, historyBitmap.PixelHeight, out irr);
+                            double y1 = Depth2Pixel(line.UpperLine.Values[0], 0, 0, historyBitmap.PixelHeight, out unused);
                             for (int i = 1; i < line.UpperLine.Count; i++)
                             {
-                                double y2 = Depth2Pixel(line.UpperLine.Values[i], 0, 0, historyBitmap.PixelHeight, out irr);
+                                double y2 = Depth2Pixel(line.UpperLine.Values[i], 0, 0, historyBitmap.PixelHeight, out unused);
                                 dc.DrawLine(solidPen, new Point(line.UpperLine.Keys[i - 1] - firstHistoryPing, y1), new Point(line.UpperLine.Keys[i] - firstHistoryPing, y2));
                                 y1 = y2;
                             }
                             if (line.DisplayOpening)
                             {
-                                y1 = Depth2Pixel(line.LowerLine.Values[0], 0, 0, historyBitmap.PixelHeight, out irr);
+                                y1 = Depth2Pixel(line.LowerLine.Values[0], 0, 0, historyBitmap.PixelHeight, out unused);
                                 for (int i = 1; i < line.LowerLine.Count; i++)
                                 {
-                                    double y2 = Depth2Pixel(line.LowerLine.Values[i], 0, 0, historyBitmap.PixelHeight, out irr);
+                                    double y2 = Depth2Pixel(line.LowerLine.Values[i], 0, 0, historyBitmap.PixelHeight, out unused);
                                     dc.DrawLine(solidPen, new Point(line.LowerLine.Keys[i - 1] - firstHistoryPing, y1), new Point(line.LowerLine.Keys[i] - firstHistoryPing, y2));
                                     y1 = y2;
                                 }
