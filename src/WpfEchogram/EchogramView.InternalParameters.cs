@@ -150,23 +150,23 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 if (echoCookie != 0 && processingMgr != null)
                 {
                     // Trawl and Pelagic views subscribe to echogram data as Surface.
-                    string s1 = "EchogramType=";
+                    string s = "EchogramType=";
                     if ((string)echogramType == "Trawl" || (string)echogramType == "Pelagic")
                     {
-                        s1 += "Surface";
+                        s += "Surface";
                     }
                     else
                     {
-                        s1 += (string)echogramType;
+                        s += (string)echogramType;
                     }
 
                     try
                     {
-                        processingMgr.ChangeDataSubscription(echoCookie, s1);
+                        processingMgr.ChangeDataSubscription(echoCookie, s);
                     }
                     catch (Exception e)
                     {
-                        MsgLog.LogWarningMessage("Echogram failed to change subscription : " + s1 + ", " + e.Message);
+                        MsgLog.LogWarningMessage("Echogram failed to change subscription : " + s + ", " + e.Message);
                     }
                 }
 
