@@ -587,8 +587,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     historyPixel++;
 
                     int targetThreshold = (int)colorScaleMinTVG20.Value;
-                    double gain, tvgAlfa;
-                    CalcGainParameters(out gain, out tvgAlfa);
+                    double gainTerm, absorptionTerm;
+                    CalcGainParameters(out gainTerm, out absorptionTerm);
 
                     double startRange = rangeStart;
 
@@ -620,7 +620,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     // of 0, so bad pings add nothing to the biomass sums.
                     if (pingData[(int)currentPingNumber].Quality == 0)
                     {
-                        pingData[(int)currentPingNumber].DeltaSa = nmiFactor * pingData[(int)currentPingNumber].Integrate(startRange, stopRange, targetThreshold, selectedTVG, gain, tvgAlfa);
+                        pingData[(int)currentPingNumber].DeltaSa = nmiFactor * pingData[(int)currentPingNumber].Integrate(startRange, stopRange, targetThreshold, selectedTVG, gainTerm, absorptionTerm);
                     }
                     else
                     {
