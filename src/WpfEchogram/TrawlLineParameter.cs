@@ -139,20 +139,20 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			// Check user depth (if 0, don't use any value)
 			if (result == -10)
 				return;
-			// -20 is the "no opening point" marker. AddPoint only draws the lower line when depth2
-			// is above -15.
-			double depth2 = -20;
+			// -20 is the "no opening point" marker. AddPoint only draws the lower line when
+			// openingDepth is above -15.
+			double openingDepth = -20;
 			// If trawl opening
 			if (DisplayOpening) {
 				// Once any opening point has been stored, later points keep being added even if
 				// the opening falls to zero, so the lower line does not break.
 				if (parent.TrawlOpening > 0 || openingLineHistory.Count > 0) {
-					depth2 = depth + parent.TrawlOpening;
+					openingDepth = depth + parent.TrawlOpening;
 
 					// Add opening depth to history -- if not exist
 					lock (openingLineHistory) {
 						if (!openingLineHistory.Keys.Contains(pingNum)) {
-							openingLineHistory.Add(pingNum, depth2);
+							openingLineHistory.Add(pingNum, openingDepth);
 
 							// Trimming starts only after 1000 entries and drops the oldest down to
 							// 900. That removes 100 points at a time instead of one per ping.
@@ -176,7 +176,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 				// through the view's dispatcher.
 				parentView.Dispatcher.BeginInvoke(DispatcherPriority.Input,
 			  (DispatcherOperationCallback)delegate(object state) {
-				  AddPoint(pingNum, depth, depth2, result, time);
+				  AddPoint(pingNum, depth, openingDepth, result, time);
 				  return null;
 			  }, null);
 			}
@@ -188,9 +188,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 		/// </summary>
 		/// <param name="pingNum"></param>
 		/// <param name="depth"></param>
-		/// <param name="depth2"></param>
+		/// <param name="openingDepth"></param>
 		/// <param name="resultD"></param>
-		private void AddPoint(long pingNum, double depth, double depth2, int resultD, ulong time) {
+		private void AddPoint(long pingNum, double depth, double openingDepth, int resultD, ulong time) {
 			try {
 				// The lines are created lazily here, because points can arrive before ShowTrawl or
 				// Redraw has created them.
@@ -214,9 +214,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 				if (DisplayOpening && openingLine != null) {
 					// A pingResult of 2 is treated as "ping not visible". The lower point reuses
 					// the x from the upper point, so it is drawn only when that calculation ran.
-					if (resultD == 0 && pingResult != 2 && depth2 > -15) {
-						double depthU = parentView.Depth2Pixel(depth2, 0, pingNum, out resultD);
-						openingLine.AddPoint(new System.Windows.Point(pingX, depthU));
+					if (resultD == 0 && pingResult != 2 && openingDepth > -15) {
+						double openingY = parentView.Depth2Pixel(openingDepth, 0, pingNum, out resultD);
+						openingLine.AddPoint(new System.Windows.Point(pingX, openingY));
 					}
 				}
 			} catch (Exception err) {
@@ -312,19 +312,19 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 		internal override void Redraw(EchogramView echogramView) {
 			parentView = echogramView;
 			CreateClearLines();
-			double uD = -20;
-			// uD carries over from the previous key when a ping has no opening entry, so gaps
-			// repeat the last opening depth.
+			double openingDepth = -20;
+			// openingDepth carries over from the previous key when a ping has no opening entry,
+			// so gaps repeat the last opening depth.
 			lock (lineHistory) lock (openingLineHistory) {
 				foreach (long key in lineHistory.Keys) {
 					if (DisplayOpening) {
 						if (openingLineHistory.Keys.Contains(key)) {
-							uD = openingLineHistory[key];
+							openingDepth = openingLineHistory[key];
 						}
 					}
 					// Time 0 and result 0 are passed because the history already holds converted
 					// depths.
-					AddPoint(key, lineHistory[key], uD, 0, 0);
+					AddPoint(key, lineHistory[key], openingDepth, 0, 0);
 				}
 			}
 		}
