@@ -317,7 +317,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         public void ParentResized(double rangeStart, double range)
         {
             int hr = 0;
-            int hr2 =0;
+            int hrRight =0;
             if (world2View != null)
             {
                 int currPing = 0;
@@ -325,29 +325,29 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 {
                     currPing = currentPing;
                 }
-                double r = world2View.Ping2Pixel(this.stopPing + currPing, 0, out hr2);
-                if (hr2 == 0 && parent != null)
+                double right = world2View.Ping2Pixel(this.stopPing + currPing, 0, out hrRight);
+                if (hrRight == 0 && parent != null)
                 {
-                    Canvas.SetRight(this, ((FrameworkElement)parent).ActualWidth - r);
+                    Canvas.SetRight(this, ((FrameworkElement)parent).ActualWidth - right);
                 }
 
-                double l = world2View.Ping2Pixel(this.startPing + currPing, 0, out hr);
-                // hr + hr2 equals 0 only when both are 0, assuming the error codes are never
+                double left = world2View.Ping2Pixel(this.startPing + currPing, 0, out hr);
+                // hr + hrRight equals 0 only when both are 0, assuming the error codes are never
                 // negative.
-                if (hr + hr2 == 0)
+                if (hr + hrRight == 0)
                 {
-                    this.Width = r - l;
+                    this.Width = right - left;
                 }
 
-                double t = world2View.Depth2Pixel(rangeStart, 0, 0, out hr);
+                double top = world2View.Depth2Pixel(rangeStart, 0, 0, out hr);
                 if (hr == 0)
                 {
-                    Canvas.SetTop(this, t);
+                    Canvas.SetTop(this, top);
                 }
-                double b = world2View.Depth2Pixel((range + rangeStart), 0, 0, out hr);
+                double bottom = world2View.Depth2Pixel((range + rangeStart), 0, 0, out hr);
                 if (hr == 0)
                 {
-                    this.Height = b - t;
+                    this.Height = bottom - top;
                 }
             }
         }
