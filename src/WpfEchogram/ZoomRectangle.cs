@@ -776,11 +776,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
             // Change the size by the amount the user drags the mouse, as long as it's larger  
             // than the width or height of an adorner, respectively. 
-            double width = Math.Max(adornedElement.Width + args.HorizontalChange, hitThumb.DesiredSize.Width) - adornedElement.Width;
+            double widthChange = Math.Max(adornedElement.Width + args.HorizontalChange, hitThumb.DesiredSize.Width) - adornedElement.Width;
             // The Canvas.Right change uses the same clamped delta as the width, so the left edge
             // stays put even when the thumb size limits the width.
-            Canvas.SetRight(adornedElement, Canvas.GetRight(adornedElement) - width);
-            adornedElement.Width = adornedElement.Width + width;
+            Canvas.SetRight(adornedElement, Canvas.GetRight(adornedElement) - widthChange);
+            adornedElement.Width = adornedElement.Width + widthChange;
             adornedElement.Height = Math.Max(args.VerticalChange + adornedElement.Height, hitThumb.DesiredSize.Height);
         }
 
@@ -816,15 +816,15 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
             // Change the size by the amount the user drags the mouse, as long as it's larger  
             // than the width or height of an adorner, respectively. 
-            double width = Math.Max(adornedElement.Width + args.HorizontalChange, hitThumb.DesiredSize.Width) - adornedElement.Width;
-            Canvas.SetRight(adornedElement, Canvas.GetRight(adornedElement) - width);
-            adornedElement.Width = adornedElement.Width + width;
+            double widthChange = Math.Max(adornedElement.Width + args.HorizontalChange, hitThumb.DesiredSize.Width) - adornedElement.Width;
+            Canvas.SetRight(adornedElement, Canvas.GetRight(adornedElement) - widthChange);
+            adornedElement.Width = adornedElement.Width + widthChange;
 
-            // height is how much the top moves down, after clamping. Height 100 and VerticalChange
-            // +30 give 30, so Top goes up by 30 and Height becomes 70.
-            double height = -(Math.Max(adornedElement.Height - args.VerticalChange, hitThumb.DesiredSize.Height) - adornedElement.Height);
-            Canvas.SetTop(adornedElement, Canvas.GetTop(adornedElement) + height);
-            adornedElement.Height = adornedElement.Height - height;
+            // topShift is how much the top moves down, after clamping. Height 100 and
+            // VerticalChange +30 give 30, so Top goes up by 30 and Height becomes 70.
+            double topShift = -(Math.Max(adornedElement.Height - args.VerticalChange, hitThumb.DesiredSize.Height) - adornedElement.Height);
+            Canvas.SetTop(adornedElement, Canvas.GetTop(adornedElement) + topShift);
+            adornedElement.Height = adornedElement.Height - topShift;
         }
 
         // Event Handler for HandleTopLeft Corner 
@@ -842,9 +842,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // Change the size by the amount the user drags the mouse, as long as it's larger  
             // than the width or height of an adorner, respectively. 
             adornedElement.Width = Math.Max(adornedElement.Width - args.HorizontalChange, hitThumb.DesiredSize.Width);
-            double height = -(Math.Max(adornedElement.Height - args.VerticalChange, hitThumb.DesiredSize.Height) - adornedElement.Height);
-            Canvas.SetTop(adornedElement, Canvas.GetTop(adornedElement) + height);
-            adornedElement.Height = adornedElement.Height - height;
+            double topShift = -(Math.Max(adornedElement.Height - args.VerticalChange, hitThumb.DesiredSize.Height) - adornedElement.Height);
+            Canvas.SetTop(adornedElement, Canvas.GetTop(adornedElement) + topShift);
+            adornedElement.Height = adornedElement.Height - topShift;
         }
 
         /// <summary> 
