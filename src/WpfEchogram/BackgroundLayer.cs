@@ -413,8 +413,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     // alongship angle, athwartship angle, sa. With 2 targets the array has 13
                     // elements. It is published even with zero targets, so subscribers see an
                     // empty ping as a one-element array holding 0.
-                    double[] atarget = new double[6 * numberOfTargets + 1];
-                    atarget[0] = numberOfTargets;
+                    double[] targetValues = new double[6 * numberOfTargets + 1];
+                    targetValues[0] = numberOfTargets;
                     double centerDepth = 0.0;
                     if (LayerType == BGLayerType.Bottom)
                     {
@@ -440,13 +440,13 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 int bin = 200 + (int)(2 * (tsData.EchoTraceElement[i].TSComp + 0.5));
                                 if (bin >= 0 && bin < 200)
                                     echoDistribution[bin]++;
-                                atarget[idx++] = tsData.EchoTraceElement[i].Depth;
-                                atarget[idx++] = tsData.EchoTraceElement[i].TSComp;
-                                atarget[idx++] = tsData.EchoTraceElement[i].TSUncomp;
-                                atarget[idx++] = tsData.EchoTraceElement[i].AlongshipAngle;
-                                atarget[idx++] = tsData.EchoTraceElement[i].AthwartshipAngle;
-                                atarget[idx++] = tsData.EchoTraceElement[i].sa;
-                                // Depth is shifted after the raw depth has gone into atarget, so
+                                targetValues[idx++] = tsData.EchoTraceElement[i].Depth;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].TSComp;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].TSUncomp;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].AlongshipAngle;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].AthwartshipAngle;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].sa;
+                                // Depth is shifted after the raw depth has gone into targetValues, so
                                 // the published SingleTargets array keeps the unshifted depth
                                 // while the stored list holds depth relative to the current bottom
                                 // depth on a Bottom layer.
@@ -475,7 +475,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         }
                         echoDistribution.NotifyChanged();
                     }
-                    currentTargets.Update(atarget);
+                    currentTargets.Update(targetValues);
                 }
                 catch (Exception e)
                 {
@@ -488,8 +488,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 {
                     StructTSDataWBT tsData = (StructTSDataWBT)Deserialize(pBuf, typeof(StructTSDataWBT));
                     int numberOfTargets = tsData.NoOfEchoTraces;
-                    double[] atarget = new double[6 * numberOfTargets + 1];
-                    atarget[0] = numberOfTargets;
+                    double[] targetValues = new double[6 * numberOfTargets + 1];
+                    targetValues[0] = numberOfTargets;
                     double centerDepth = 0.0;
                     if (LayerType == BGLayerType.Bottom)
                     {
@@ -510,12 +510,12 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 int bin = 200 + (int)(2 * (tsData.EchoTraceElement[i].TSComp + 0.5));
                                 if (bin >= 0 && bin < 200)
                                     echoDistribution[bin]++;
-                                atarget[idx++] = tsData.EchoTraceElement[i].Depth;
-                                atarget[idx++] = tsData.EchoTraceElement[i].TSComp;
-                                atarget[idx++] = tsData.EchoTraceElement[i].TSUncomp;
-                                atarget[idx++] = tsData.EchoTraceElement[i].AlongshipAngle;
-                                atarget[idx++] = tsData.EchoTraceElement[i].AthwartshipAngle;
-                                atarget[idx++] = tsData.EchoTraceElement[i].sa;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].Depth;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].TSComp;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].TSUncomp;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].AlongshipAngle;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].AthwartshipAngle;
+                                targetValues[idx++] = tsData.EchoTraceElement[i].sa;
                                 tsData.EchoTraceElement[i].Depth -= centerDepth;
                                 // The WBT trace is copied field by field into the plain echo trace
                                 // type so that the target list holds one element type for both
@@ -543,7 +543,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         }
                         echoDistribution.NotifyChanged();
                     }
-                    currentTargets.Update(atarget);
+                    currentTargets.Update(targetValues);
                 }
                 catch (Exception e)
                 {
