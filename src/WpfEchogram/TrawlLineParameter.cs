@@ -78,7 +78,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram {
 			// Any display name containing "Height" marks a height-above-bottom sensor. Such a
 			// sensor always shows the opening line.
 			if (displayName != null && displayName.Contains("Height")) heightType = true;
-			// Set color count
+			// Set line number, which gives the color
 			lineNumber = _lineNumber;
 			parent = _parent;
 			if (heightType) DisplayOpening = true;
