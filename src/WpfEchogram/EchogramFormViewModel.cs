@@ -562,7 +562,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
             if (args.changeType == IntParameterProxy.ChangeType.Actual)
             {
-                // Local-ID mode also records that view size is off, and view-size mode records
+                // Ping-number mode also records that view size is off, and view-size mode records
                 // that it is on. Both share the AxisPing radio button, which keeps PingSpanEnabled
                 // correct.
                 enumViewAxis viewaxis = (enumViewAxis)(int)args.parameterValue;
@@ -576,12 +576,12 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         AxisTime = true;
                         break;
                     
-                    case enumViewAxis.LocalID:
+                    case enumViewAxis.axisPingNumber:
                         AxisPing = true;
                         AxisViewSize = false;
                         break;
                                     
-                    case enumViewAxis.LocalID2:
+                    case enumViewAxis.axisDistanceTravelled:
                         AxisPing2 = true;
                         break;
 
@@ -1365,14 +1365,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     AxisDistance = false;
                     AxisPing2 = false;
                     // Ping mode has two variants. The stored axis depends on AxisViewSize, and
-                    // ping span can be edited only in local-ID mode.
+                    // ping span can be edited only in ping-number mode.
                     if (AxisViewSize == true)
                     {
                         horizontalAxis.SetValue((int)enumViewAxis.ViewSize);
                     }
                     else
                     {
-                        horizontalAxis.SetValue((int)enumViewAxis.LocalID);
+                        horizontalAxis.SetValue((int)enumViewAxis.axisPingNumber);
                     }
                 }
                 Notify("AxisPing");
@@ -1418,7 +1418,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     AxisTime = false;
                     AxisPing = false;
                     AxisDistance = false;
-                    horizontalAxis.SetValue((int)enumViewAxis.LocalID2);
+                    horizontalAxis.SetValue((int)enumViewAxis.axisDistanceTravelled);
                 }
                 Notify("AxisPing2");
             }
@@ -1442,7 +1442,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 }
                 else
                 {
-                    horizontalAxis.SetValue((int)enumViewAxis.LocalID);
+                    horizontalAxis.SetValue((int)enumViewAxis.axisPingNumber);
                 }
                 Notify("AxisViewSize");
                 Notify("PingSpanEnabled");
