@@ -1068,8 +1068,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 {
                     try
                     {
-                        double newVal = double.Parse(value, CultureInfo.InvariantCulture);
-                        biomassScale.SetValue(newVal);
+                        biomassScale.SetValue(double.Parse(value, CultureInfo.InvariantCulture));
                         biomassScaleStr = value;
                     }
                     catch(Exception exception)
