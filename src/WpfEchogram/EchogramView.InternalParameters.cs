@@ -261,11 +261,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             {
                 // Toggling tick marks discards every existing marker, and resetting lastTickmark
                 // to 0 starts marker placement afresh.
-                foreach (TickMark tm in minuteMarkers)
+                foreach (TickMark tm in tickMarks)
                 {
                     tm.Destroy(this);
                 }
-                minuteMarkers.Clear();
+                tickMarks.Clear();
                 lastTickmark = 0;
 
                 return;

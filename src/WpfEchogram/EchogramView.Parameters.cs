@@ -122,7 +122,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     private SortedDictionary<ulong, AnnotationInfo> annotationList = new SortedDictionary<ulong, AnnotationInfo>() { };
 
     // Create Tickmark list
-    private List<TickMark> minuteMarkers = new List<TickMark>() { };
+    private List<TickMark> tickMarks = new List<TickMark>() { };
 
     private string serverApplicationPrefix = "Local";    // Debug support
     private string _marketSegment = "Fishery";        // MarketSegment

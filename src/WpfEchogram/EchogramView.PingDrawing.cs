@@ -204,14 +204,14 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
                 if ((int)tickEnabled > 0)
                 {
-                    foreach (TickMark tick in minuteMarkers)
+                    foreach (TickMark tick in tickMarks)
                         tick.Scroll(this);
                     // Only the oldest tick is removed on each update, once it is more than 2000
                     // pings behind, so the list trims itself a little at a time.
-                    if (minuteMarkers.Count > 0 && minuteMarkers[0].PingNum < queuedPingNumber - 2000)
+                    if (tickMarks.Count > 0 && tickMarks[0].PingNum < queuedPingNumber - 2000)
                     {
-                        minuteMarkers[0].Destroy(this);
-                        minuteMarkers.RemoveAt(0);
+                        tickMarks[0].Destroy(this);
+                        tickMarks.RemoveAt(0);
                     }
 
                     if ((int)tickEnabled == 1)
@@ -224,7 +224,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         {
                             TickMark newTick = new TickMark(pingData[queuedPingNumber].PingTime, queuedPingNumber);
                             newTick.Create(this);
-                            minuteMarkers.Add(newTick);
+                            tickMarks.Add(newTick);
                             lastTickmark = pingData[pingOldestDisplayed].PingTime;
                         }
                     }
@@ -239,7 +239,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                             {
                                 TickMark newTick = new TickMark(pingData[queuedPingNumber].PingTime, queuedPingNumber);
                                 newTick.Create(this);
-                                minuteMarkers.Add(newTick);
+                                tickMarks.Add(newTick);
                                 lastTickDistance = pingData[pingOldestDisplayed].LogDistance;
                             }
                         }

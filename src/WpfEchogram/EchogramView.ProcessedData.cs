@@ -805,18 +805,18 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     }
                     break;
                 case enumViewAxis.time:
-                    if (_nextNewLine <= time)
+                    if (_nextTimeLine <= time)
                     {
-                        if (_nextNewLine == 0)
+                        if (_nextTimeLine == 0)
                         {
                             // The first time line is rounded down to a whole FTSECOND, so later
                             // columns fall on even multiples of the interval from that second.
-                            _nextNewLine = (time / FTSECOND) * FTSECOND;
+                            _nextTimeLine = (time / FTSECOND) * FTSECOND;
                         }
-                        while (_nextNewLine <= time)
+                        while (_nextTimeLine <= time)
                         {
                             SetPing(currentPingNumber);
-                            _nextNewLine = _nextNewLine + _timeInterval;
+                            _nextTimeLine = _nextTimeLine + _timeInterval;
                             count++;
                         }
                     }
@@ -825,9 +825,9 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         // A clock jump back of more than five intervals starts the columns again
                         // at the current whole second plus one interval, so the view keeps
                         // scrolling instead of stalling.
-                        if (_nextNewLine > time + 5 * _timeInterval)
+                        if (_nextTimeLine > time + 5 * _timeInterval)
                         {
-                            _nextNewLine = (time / FTSECOND) * FTSECOND + _timeInterval;
+                            _nextTimeLine = (time / FTSECOND) * FTSECOND + _timeInterval;
                             SetPing(currentPingNumber);
                             count++;
                         }

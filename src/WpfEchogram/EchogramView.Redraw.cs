@@ -280,16 +280,16 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 displayedPings.Clear();
                                 if (ActualWidth > 0.5)
                                     _timeInterval = (UInt64)((UInt64)((long)FTSECOND * (int)timeSpan) / ActualWidth);
-                                _nextNewLine = pingData.Values[0].PingTime;
+                                _nextTimeLine = pingData.Values[0].PingTime;
                                 foreach (KeyValuePair<long, PingInfo> entry in pingData)
                                 {
                                     if (entry.Key <= queuedPingNumber)
                                     {
                                         // The same as the distance axis: a ping covers every time
                                         // line up to its PingTime.
-                                        while (_nextNewLine <= entry.Value.PingTime)
+                                        while (_nextTimeLine <= entry.Value.PingTime)
                                         {
-                                            _nextNewLine += _timeInterval;
+                                            _nextTimeLine += _timeInterval;
                                             displayedPings.Add(entry.Key);
                                             if (displayedPings.Count > writableBitmap.PixelWidth)
                                                 displayedPings.RemoveAt(0);

@@ -136,7 +136,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
     /// Time and distance of the next scale mark. Each mark is drawn once when its threshold is
     /// passed, and the threshold then moves forward.
     /// </summary>
-    private ulong _nextNewLine;
+    private ulong _nextTimeLine;
     private ulong lastTickmark;
     private double lastTickDistance;
     /// <summary>
