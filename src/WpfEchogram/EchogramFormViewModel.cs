@@ -568,11 +568,11 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 enumViewAxis viewaxis = (enumViewAxis)(int)args.parameterValue;
                 switch (viewaxis)
                 {
-                    case enumViewAxis.Distance:
+                    case enumViewAxis.axisDistance:
                         AxisDistance = true;
                         break;
 
-                    case enumViewAxis.Time:
+                    case enumViewAxis.axisTime:
                         AxisTime = true;
                         break;
                     
@@ -585,7 +585,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         AxisPing2 = true;
                         break;
 
-                    case enumViewAxis.ViewSize:
+                    case enumViewAxis.axisViewSize:
                     default:
                         AxisPing = true;
                         AxisViewSize = true;
@@ -1341,7 +1341,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     AxisPing = false;
                     AxisDistance = false;
                     AxisPing2 = false;
-                    horizontalAxis.SetValue((int)enumViewAxis.Time);
+                    horizontalAxis.SetValue((int)enumViewAxis.axisTime);
 
                 }
                 Notify("AxisTime");
@@ -1367,7 +1367,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     // ping span can be edited only in ping-number mode.
                     if (AxisViewSize == true)
                     {
-                        horizontalAxis.SetValue((int)enumViewAxis.ViewSize);
+                        horizontalAxis.SetValue((int)enumViewAxis.axisViewSize);
                     }
                     else
                     {
@@ -1395,7 +1395,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                     AxisTime = false;
                     AxisPing = false;
                     AxisPing2 = false;
-                    horizontalAxis.SetValue((int)enumViewAxis.Distance);
+                    horizontalAxis.SetValue((int)enumViewAxis.axisDistance);
                 }
                 Notify("AxisDistance");
             }
@@ -1437,7 +1437,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                 // another axis is active replaces that axis value.
                 if (value)
                 {
-                    horizontalAxis.SetValue((int)enumViewAxis.ViewSize);
+                    horizontalAxis.SetValue((int)enumViewAxis.axisViewSize);
                 }
                 else
                 {

@@ -765,8 +765,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             int count = 0;
             switch ((enumViewAxis)(int)horizontalAxis)
             {
-                case enumViewAxis.pings_per_date:
-                case enumViewAxis.pings_per_offset_date:
+                case enumViewAxis.axisPingNumber:
+                case enumViewAxis.axisDistanceTravelled:
                     _nextCompressPing = _nextCompressPing + 1;
                     while (_nextCompressPing >= 0.0)
                     {
@@ -775,7 +775,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         count++;
                     }
                     break;
-                case enumViewAxis.distance:
+                case enumViewAxis.axisDistance:
                     if (_nextDistanceLine <= distance)
                     {
                         // The first time this runs the next line is still 0, so it is started at
@@ -804,7 +804,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         }
                     }
                     break;
-                case enumViewAxis.time:
+                case enumViewAxis.axisTime:
                     if (_nextTimeLine <= time)
                     {
                         if (_nextTimeLine == 0)

@@ -203,8 +203,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                         switch ((enumViewAxis)(int)horizontalAxis)
                         {
 
-                            case enumViewAxis.VIEW_AXIS_SPAN:
-                            case enumViewAxis.VIEW_AXIS_SPEED_INTEGRATION:
+                            case enumViewAxis.axisPingNumber:
+                            case enumViewAxis.axisDistanceTravelled:
                                 displayedPings.Clear();
                                 SetPingCompression();
                                 _nextCompressPing = -1.0;
@@ -241,7 +241,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 }
                                 break;
 
-                            case enumViewAxis.VIEW_AXIS_LOG_DISTANCE:
+                            case enumViewAxis.axisDistance:
                                 displayedPings.Clear();
                                 // With no usable width, the previous interval is kept, which
                                 // avoids dividing by zero.
@@ -276,7 +276,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
                                 }
                                 break;
 
-                            case enumViewAxis.VIEW_AXIS_LOG_TIME:
+                            case enumViewAxis.axisTime:
                                 displayedPings.Clear();
                                 if (ActualWidth > 0.5)
                                     _timeInterval = (UInt64)((UInt64)((long)FTSECOND * (int)timeSpan) / ActualWidth);
@@ -512,7 +512,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         private void SetPingCompression()
         {
 
-            if ((int)horizontalAxis == (int)enumViewAxis.VIEW_AXIS_SPEED_INTEGRATION)
+            if ((int)horizontalAxis == (int)enumViewAxis.axisDistanceTravelled)
             {
                 // Positive speeds stretch by 2, 4 or 8 columns per ping, and negative speeds pack
                 // 2, 4 or 8 pings into one column. Any other value falls through to 1.0.

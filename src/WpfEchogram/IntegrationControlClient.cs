@@ -39,8 +39,8 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // matters only in ratio mode.
             switch ((enumViewAxis)integrationAxis.GetValue())
             {
-                case enumViewAxis.enumViewAxis_Ping:
-                case enumViewAxis.enumViewAxis_Time:
+                case enumViewAxis.axisPingNumber:
+                case enumViewAxis.axisTime:
                     break;
                 default:
                     NewFirstViewRatio();
@@ -54,10 +54,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // Ratio mode is recalculated only when the first view ping changes, not on every ping.
             switch ((enumViewAxis)integrationAxis.GetValue())
             {
-                case enumViewAxis.enumViewAxis_Time:
+                case enumViewAxis.axisTime:
                     NewCurrentTime();
                     break;
-                case enumViewAxis.enumViewAxis_Ping:
+                case enumViewAxis.axisPingNumber:
                     NewCurrentPing();
                     break;
                 default:
@@ -134,10 +134,10 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
         {
             switch ((enumViewAxis)integrationAxis.GetValue())
             {
-                case enumViewAxis.enumViewAxis_Time:
+                case enumViewAxis.axisTime:
                     NewCurrentTime();
                     break;
-                case enumViewAxis.enumViewAxis_Ping:
+                case enumViewAxis.axisPingNumber:
                     NewCurrentPing();
                     break;
                 default:
@@ -151,7 +151,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
             // ViewRatio is stored as an exponent: 0 gives 1.0, 1 gives 0.5, 3 gives 0.125 of the
             // visible pings.
             _viewRatio = Math.Pow(2.0, -1.0 * Convert.ToInt32(args.parameterValue));
-            if ((int)enumViewAxis.enumViewAxis_ViewRatio == integrationAxis.GetValue())
+            if ((int)enumViewAxis.axisViewSize == integrationAxis.GetValue())
             {
                 NewFirstViewRatio();
             }
@@ -159,7 +159,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
         private void pingSpan_ValueChangeEvent(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            if ((int)enumViewAxis.enumViewAxis_Ping == integrationAxis.GetValue())
+            if ((int)enumViewAxis.axisPingNumber == integrationAxis.GetValue())
             {
                 NewCurrentPing();
             }
@@ -167,7 +167,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
         private void timeSpan_ValueChangeEvent(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            if ((int)enumViewAxis.enumViewAxis_Time == integrationAxis.GetValue())
+            if ((int)enumViewAxis.axisTime == integrationAxis.GetValue())
             {
                 NewCurrentTime();
             }
