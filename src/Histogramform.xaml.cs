@@ -674,7 +674,7 @@ namespace Lornevia.EchoSounderViews
 
         private void lowerLimit_ValueChangeEvent(object sender, CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ValueChangeEventArgs args)
         {
-            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.AttributeChange)
+            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.Attribute)
             {
                 // An attribute change carries the server's range for the limit. The range is
                 // stored in TS units first, and the display-unit range and value are then derived
@@ -704,7 +704,7 @@ namespace Lornevia.EchoSounderViews
         /// <param name="args"></param>
         private void upperLimit_ValueChangeEvent(object sender, CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ValueChangeEventArgs args)
         {
-            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.AttributeChange)
+            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.Attribute)
             {
                 TSUpperLimitMinimum = (double)args.Attributes["Minimum"].Value;
                 TSUpperLimitMaximum = (double)args.Attributes["Maximum"].Value;
@@ -727,7 +727,7 @@ namespace Lornevia.EchoSounderViews
         /// <param name="args"></param>
         private void resolution_ValueChangeEvent(object sender, CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ValueChangeEventArgs args)
         {
-            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.AttributeChange)
+            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.Attribute)
             {
                 ResolutionMinimum = (double)args.Attributes["Minimum"].Value;
                 ResolutionMaximum = (double)args.Attributes["Maximum"].Value;
@@ -745,7 +745,7 @@ namespace Lornevia.EchoSounderViews
         /// <param name="args"></param>
         private void maxPercentage_ValueChangeEvent(object sender, CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ValueChangeEventArgs args)
         {
-            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.AttributeChange)
+            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.Attribute)
             {
                 MaxPercentageMinimum = (double)args.Attributes["Minimum"].Value;
                 MaxPercentageMaximum = (double)args.Attributes["Maximum"].Value;
@@ -764,7 +764,7 @@ namespace Lornevia.EchoSounderViews
         private void histogramMode_ValueChangeEvent(object sender, CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ValueChangeEventArgs args)
         {
             // adjust settings
-            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.ValueChange)
+            if (args.changeType == CommonAndInterfaces.Utility.Parameter.User.ParameterProxy.ChangeType.Actual)
             {
                 // Only real value changes enable Apply. Attribute changes still update the radio
                 // buttons and units.

@@ -152,7 +152,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
         private void DetectorLimit_ValueChangeEvent(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            if (args.changeType == ParameterProxy.ChangeType.UserChange)
+            if (args.changeType == ParameterProxy.ChangeType.Requested)
             {
                 ApplyIsEnabled = true;
             }
@@ -160,7 +160,7 @@ namespace Lornevia.EchoSounderViews.WpfEchogram
 
         private void bottomBackstep_ValueChangeEvent(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            if (args.changeType == ParameterProxy.ChangeType.UserChange)
+            if (args.changeType == ParameterProxy.ChangeType.Requested)
             {
                 ApplyIsEnabled = true;
             }

@@ -50,15 +50,12 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
     /// </summary>
     public class ParameterProxy : IParameterProxy, IParameterSubscriber2
     {
-        /// <summary>Where a change comes from; names for the same event share one value.</summary>
+        /// <summary>Where a change comes from.</summary>
         public enum ChangeType
         {
             Attribute = 0,
-            AttributeChange = 0,
             Actual = 1,
-            ValueChange = 1,
             Requested = 2,
-            UserChange = 2,
         }
 
         public enum ChildPatternType
