@@ -1,6 +1,6 @@
 // The project's own ScopeView, missing from the first commit; written from its
-// callers, EchogramView.ViewUpdated and RedrawViewInternal (EchogramView.2.cs) and
-// SetParameter_r("ScopeView") (EchogramView.5.xaml.cs).
+// callers, EchogramView.ViewUpdated and RedrawViewInternal (EchogramView.PingDrawing.cs) and
+// SetParameter_r("ScopeView") (EchogramView.Redraw.cs).
 using System;
 using System.Windows;
 using System.Windows.Media;
